@@ -1,0 +1,7 @@
+public interface IFHierarchyIcon
+{
+    /// <summary>
+    /// Path of the icon shown for an implementing type in the editor hierarchy.
+    /// </summary>
+    string EditorIconPath { get; }
+}

@@ -1,0 +1,7 @@
+namespace Telbenix.Client
+{
+    public class ClientBackendInfo
+    {
+        public static readonly string hostAddress = "https://api.backend.example:8190/";
+    }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Telbenix.Core
+{
+    /// <summary>
+    /// Adds nothing to ServiceBase.
+    /// </summary>
+    public abstract class LogServiceBase : ServiceBase
+    {
+    }
+}

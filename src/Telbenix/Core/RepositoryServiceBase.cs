@@ -1,0 +1,9 @@
+namespace Telbenix.Core
+{
+    /// <summary>
+    /// Adds nothing to ServiceBase.
+    /// </summary>
+    public abstract class RepositoryServiceBase : ServiceBase
+    {
+    }
+}
