@@ -18,14 +18,14 @@ namespace Telbenix.Core
         {
             // Scenes that unload before their scope claims a parent are dropped here, so stale
             // scopes are not kept alive.
-            SceneManager.sceneUnloaded += OnSceneUnloaded;
+            UnityEngine.SceneManagement.SceneManager.sceneUnloaded += OnSceneUnloaded;
         }
 
         public static void Stop()
         {
             _gameObjectToParentScope.Clear();
             _sceneToParentScope.Clear();
-            SceneManager.sceneUnloaded -= OnSceneUnloaded;
+            UnityEngine.SceneManagement.SceneManager.sceneUnloaded -= OnSceneUnloaded;
         }
 
         public static void RegisterParentScope(Scene scene, LifetimeScope parentScope)

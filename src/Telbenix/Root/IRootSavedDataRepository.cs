@@ -1,0 +1,7 @@
+namespace Telbenix.Root {
+  public interface IRootSavedDataRepository {
+    SavedData GetSavedData();
+    void SaveSavedData();
+    SavedData ResetSavedData();
+  }
+}
