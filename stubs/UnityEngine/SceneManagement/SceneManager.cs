@@ -1,0 +1,149 @@
+// Stand-in for UnityEngine.SceneManagement.SceneManager: scene loads and unloads queued and run by the
+// frame loop (a load builds the scene, then activates it once allowSceneActivation is true; later loads
+// wait behind one held back, as Unity's do), the active scene, and the sceneLoaded/sceneUnloaded/
+// activeSceneChanged events.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+
+namespace UnityEngine.SceneManagement
+{
+    public static partial class SceneManager
+    {
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityAction<Scene> sceneUnloaded;
+        public static event UnityAction<Scene, Scene> activeSceneChanged;
+
+        internal static void RaiseLoaded(Scene s, LoadSceneMode m) { try { sceneLoaded?.Invoke(s, m); } catch (Exception e) { Debug.LogException(e); } }
+        internal static void RaiseUnloaded(Scene s) { try { sceneUnloaded?.Invoke(s); } catch (Exception e) { Debug.LogException(e); } }
+        internal static void RaiseActiveChanged(Scene a, Scene b) { try { activeSceneChanged?.Invoke(a, b); } catch (Exception e) { Debug.LogException(e); } }
+
+        public static int sceneCount { get { int n = 0; foreach (var _ in SceneRegistry.Loaded()) n++; return n; } }
+        public static int loadedSceneCount => sceneCount;
+        public static int sceneCountInBuildSettings => 0;
+        public static Scene GetActiveScene() => SceneRegistry.s_active != null ? new Scene(SceneRegistry.s_active.handle) : default;
+        public static bool SetActiveScene(Scene scene)
+        {
+            var d = scene.Data;
+            if (d == null || !d.isLoaded) return false;
+            SceneRegistry.SetActive(d);
+            return true;
+        }
+        public static Scene GetSceneAt(int index)
+        {
+            int i = 0;
+            foreach (var s in SceneRegistry.Loaded()) if (i++ == index) return new Scene(s.handle);
+            throw new ArgumentException("Invalid index");
+        }
+        public static Scene GetSceneByName(string name)
+        {
+            foreach (var s in SceneRegistry.s_scenes) if (s.name == name) return new Scene(s.handle);
+            return default;
+        }
+        public static Scene GetSceneByPath(string scenePath)
+        {
+            foreach (var s in SceneRegistry.s_scenes) if (s.path == scenePath) return new Scene(s.handle);
+            return default;
+        }
+        public static Scene GetSceneByBuildIndex(int buildIndex)
+        {
+            foreach (var s in SceneRegistry.s_scenes) if (s.buildIndex == buildIndex && s.isLoaded) return new Scene(s.handle);
+            return default;
+        }
+        public static void MoveGameObjectToScene(GameObject go, Scene scene)
+        {
+            if (go.transform.parent != null || scene.Data == null) return;
+            SceneRegistry.MoveHierarchy(go, scene.Data);
+        }
+
+        // ---- loading ----
+        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(sceneName, mode);
+        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { Queue(sceneName, parameters.loadSceneMode); return default; }
+        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(SceneRegistry.KeyOfIndex(sceneBuildIndex) ?? $"#{sceneBuildIndex}", mode);
+
+        public static AsyncOperation LoadSceneAsync(string sceneName) => Queue(sceneName, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(sceneName, mode);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => Queue(sceneName, parameters.loadSceneMode);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Queue(SceneRegistry.KeyOfIndex(sceneBuildIndex) ?? $"#{sceneBuildIndex}", mode);
+
+        private static AsyncOperation Queue(string key, LoadSceneMode mode)
+        {
+            if (!SceneRegistry.HasBuilder(key))
+            {
+                Debug.LogError($"Scene '{key}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+                return null;
+            }
+            var op = new SceneOp { key = key, mode = mode, operation = new AsyncOperation() };
+            SceneOps.Enqueue(op);
+            return op.operation;
+        }
+
+        // ---- unloading ----
+        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
+        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
+        public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene, UnloadSceneOptions.None);
+        public static AsyncOperation UnloadSceneAsync(string sceneName, UnloadSceneOptions options) => UnloadSceneAsync(GetSceneByName(sceneName), options);
+        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options)
+        {
+            var d = scene.Data;
+            if (d == null) { Debug.LogError("Scene to unload is invalid"); return null; }
+            if (d.isLoaded && sceneCount <= 1) { Debug.LogError("Unloading the last loaded scene " + d.path + "(" + d.name + "), is not supported. Please use SceneManager.LoadScene()/EditorSceneManager.OpenScene() to switch to another scene."); return null; }
+            var op = new SceneOp { unload = d, operation = new AsyncOperation() };
+            SceneOps.Enqueue(op);
+            return op.operation;
+        }
+
+        internal static void ResetStatics() { sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null; }
+    }
+
+    /// <summary>A queued load or unload; Addressables' scene loads use the same queue.</summary>
+    internal sealed class SceneOp
+    {
+        internal string key;
+        internal LoadSceneMode mode;
+        internal SceneData unload;
+        internal AsyncOperation operation;
+        internal SceneData built;
+        internal Action<SceneData> onBuilt; // called once the scene is built, before activation
+        internal Action<SceneData> onActivated;
+    }
+
+    internal static class SceneOps
+    {
+        private static readonly List<SceneOp> s_queue = new List<SceneOp>();
+
+        internal static void Enqueue(SceneOp op) => s_queue.Add(op);
+        internal static void Reset() => s_queue.Clear();
+        internal static bool Busy => s_queue.Count > 0;
+
+        /// <summary>Advances the queue by one frame: finishes what it can, stops at a load held back.</summary>
+        internal static void Tick()
+        {
+            while (s_queue.Count > 0)
+            {
+                var op = s_queue[0];
+                if (op.unload != null)
+                {
+                    SceneRegistry.Unload(op.unload);
+                    s_queue.RemoveAt(0);
+                    op.operation.MarkDone();
+                    continue;
+                }
+                if (op.built == null)
+                {
+                    op.built = SceneRegistry.Build(op.key);
+                    op.operation.SetProgress(0.9f);
+                    op.onBuilt?.Invoke(op.built);
+                }
+                if (!op.operation.allowSceneActivation) return;
+                s_queue.RemoveAt(0);
+                SceneRegistry.Activate(op.built, op.mode);
+                op.onActivated?.Invoke(op.built);
+                op.operation.MarkDone();
+            }
+        }
+    }
+}
