@@ -122,7 +122,7 @@ namespace UnityEngine
             if (t.IsArray) return t.GetArrayRank() == 1 && IsSerializableType(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return IsSerializableType(t.GetGenericArguments()[0]);
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Dictionary<,>)) return false;
-            return t.IsSerializable || t.IsDefined(typeof(SerializableAttribute), false) || IsStandIn(t);
+            return t.IsDefined(typeof(SerializableAttribute), false) || IsStandIn(t);
         }
 
         private static object CopyValue(object v, Dictionary<object, object> map, bool standIn, int depth)
@@ -147,7 +147,7 @@ namespace UnityEngine
             }
             if (t.IsValueType) return v;
             if (t.Assembly == typeof(object).Assembly) return standIn ? v : null;
-            if (t.IsSerializable || IsStandIn(t))
+            if (t.IsDefined(typeof(SerializableAttribute), false) || IsStandIn(t))
             {
                 object copy;
                 try { copy = Activator.CreateInstance(t, true); }

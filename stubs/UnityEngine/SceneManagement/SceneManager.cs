@@ -122,24 +122,28 @@ namespace UnityEngine.SceneManagement
         /// <summary>Advances the queue by one frame: finishes what it can, stops at a load held back.</summary>
         internal static void Tick()
         {
-            while (s_queue.Count > 0)
+            bool held = false;
+            for (int i = 0; i < s_queue.Count; i++)
             {
-                var op = s_queue[0];
+                var op = s_queue[i];
                 if (op.unload != null)
                 {
+                    s_queue.RemoveAt(i);
+                    s_queue.RemoveAll(o => o.built == op.unload);
                     SceneRegistry.Unload(op.unload);
-                    s_queue.RemoveAt(0);
                     op.operation.MarkDone();
+                    i = -1; held = false;
                     continue;
                 }
+                if (held) continue;
                 if (op.built == null)
                 {
                     op.built = SceneRegistry.Build(op.key);
                     op.operation.SetProgress(0.9f);
                     op.onBuilt?.Invoke(op.built);
                 }
-                if (!op.operation.allowSceneActivation) return;
-                s_queue.RemoveAt(0);
+                if (!op.operation.allowSceneActivation) { held = true; continue; }
+                s_queue.Remove(op); i--;
                 SceneRegistry.Activate(op.built, op.mode);
                 op.onActivated?.Invoke(op.built);
                 op.operation.MarkDone();

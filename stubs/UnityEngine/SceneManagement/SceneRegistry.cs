@@ -17,7 +17,7 @@ namespace UnityEngine.SceneManagement
         private static int s_nextHandle;
         internal static SceneData s_active;
         private static SceneData s_dontDestroy;
-        private static SceneData s_building;
+        private static SceneData s_building, s_untitled;
         private static readonly SceneData s_assets = new SceneData { handle = 0, name = null };
 
         internal static SceneData Get(int handle) => handle != 0 && s_byHandle.TryGetValue(handle, out var d) ? d : null;
@@ -26,7 +26,7 @@ namespace UnityEngine.SceneManagement
         {
             s_builders.Clear(); s_buildOrder.Clear(); s_scenes.Clear(); s_byHandle.Clear();
             s_building = null; s_dontDestroy = null;
-            s_active = Create("Untitled", null);
+            s_active = s_untitled = Create("Untitled", null);
             s_active.isLoaded = true; s_active.woken = true;
         }
 
@@ -114,16 +114,17 @@ namespace UnityEngine.SceneManagement
         {
             if (d == null || !s_byHandle.ContainsKey(d.handle)) return;
             foreach (var root in d.Roots()) Lifecycle.DestroyNow(root);
-            bool wasLoaded = d.isLoaded;
+            bool raise = d.isLoaded && d != s_untitled;
             d.isLoaded = false;
-            s_scenes.Remove(d); s_byHandle.Remove(d.handle);
+            s_scenes.Remove(d);
             if (s_active == d)
             {
                 SceneData next = null;
                 foreach (var s in s_scenes) if (s.isLoaded && s != s_dontDestroy) { next = s; break; }
                 if (next != null) SetActive(next); else s_active = null;
             }
-            if (wasLoaded) SceneManager.RaiseUnloaded(new Scene(d.handle));
+            if (raise) SceneManager.RaiseUnloaded(new Scene(d.handle));
+            s_byHandle.Remove(d.handle);
         }
 
         internal static IEnumerable<SceneData> Loaded()
