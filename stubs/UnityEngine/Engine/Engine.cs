@@ -173,6 +173,7 @@ namespace UnityEngine
             if (!Application.RaiseWantsToQuit()) return;
             try { Application.RaiseQuitting(); } catch (Exception e) { Debug.LogException(e); }
             Lifecycle.Broadcast("OnApplicationQuit");
+            try { PlayerPrefs.Save(); } catch (Exception e) { Debug.LogException(e); }
             Lifecycle.Clear();
             Application.s_quitDone = true;
         }
