@@ -31,8 +31,10 @@ namespace UnityEngine
 
         public static bool operator ==(Object a, Object b)
         {
-            bool aAlive = IsAlive(a), bAlive = IsAlive(b);
-            if (!aAlive || !bAlive) return !aAlive && !bAlive;
+            bool aNull = ReferenceEquals(a, null), bNull = ReferenceEquals(b, null);
+            if (aNull && bNull) return true;
+            if (bNull) return a._destroyed;
+            if (aNull) return b._destroyed;
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);

@@ -77,6 +77,7 @@ namespace UnityEngine
             SpeedFactor = 1.0;
             s_lastReal = s_clock.Elapsed.TotalSeconds;
             s_inFrame = false;
+            SessionReset();
             ResetPartial();
             Resetting?.Invoke();
         }

@@ -64,6 +64,7 @@ namespace UnityEngine.SceneManagement
         {
             var resolved = Resolve(key);
             if (resolved == null) return null;
+            Engine.BeforeFirstScene();
             var d = Create(Path.GetFileNameWithoutExtension(resolved), resolved);
             var previous = s_building;
             s_building = d;
@@ -101,6 +102,7 @@ namespace UnityEngine.SceneManagement
                 SetActive(d);
             }
             SceneManager.RaiseLoaded(new Scene(d.handle), mode);
+            Engine.AfterFirstScene();
         }
 
         internal static void SetActive(SceneData d)
