@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's QualitySettings, SystemInfo, Screen (Resolution, RefreshRate,
-// ScreenOrientation, FullScreenMode), Gizmos (drawing calls do nothing: there is no scene view) and
+// ScreenOrientation, DeviceOrientation, FullScreenMode), Gizmos (drawing calls do nothing: there is no scene view) and
 // LayerMask. Values come from the machine (memory, OS, CPU) or from the state the calls set.
 using System;
 using System.Collections.Generic;
@@ -48,6 +48,7 @@ namespace UnityEngine
     }
 
     public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public enum DeviceOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, FaceUp = 5, FaceDown = 6 }
     public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
 
     [Serializable]
