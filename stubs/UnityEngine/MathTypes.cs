@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's math types: Quaternion (Unity's Z-X-Y Euler order), Color, Color32,
-// Rect, Bounds, Mathf and Random.
+// Rect, Ray, Bounds, Mathf and Random.
 using System;
 using System.Globalization;
 
@@ -226,6 +226,16 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Rect r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(_x, _y, _w, _h);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", _x, _y, _w, _h);
+    }
+
+    public partial struct Ray
+    {
+        private Vector3 _origin, _direction;
+        public Ray(Vector3 origin, Vector3 direction) { _origin = origin; _direction = direction.normalized; }
+        public Vector3 origin { get => _origin; set => _origin = value; }
+        public Vector3 direction { get => _direction; set => _direction = value.normalized; }
+        public Vector3 GetPoint(float distance) => _origin + _direction * distance;
+        public override string ToString() => $"Origin: {_origin}, Dir: {_direction}";
     }
 
     [Serializable]
