@@ -14,11 +14,20 @@ namespace Cysharp.Threading.Tasks
         LastPostLateUpdate
     }
 
-    public static partial class PlayerLoopHelper
+    internal static partial class PlayerLoopHelper
     {
         private static readonly object _lock = new();
         private static readonly List<Func<bool>>[] _waiting = { new(), new() };
         private static readonly List<Func<bool>>[] _running = { new(), new() };
+
+        static PlayerLoopHelper()
+        {
+            // Update-timing items are polled as each frame starts (before the scripts' Update), end-of-frame
+            // items once the frame's work is done; a fresh engine drops them all.
+            UnityEngine.Engine.FrameStarted += () => Run(PlayerLoopTiming.Update);
+            UnityEngine.Engine.FrameEnded += () => Run(PlayerLoopTiming.LastPostLateUpdate);
+            UnityEngine.Engine.Resetting += Clear;
+        }
 
         /// <summary>
         /// Adds an item polled at each run of <paramref name="timing"/> until it returns false; an item added
@@ -32,8 +41,7 @@ namespace Cysharp.Threading.Tasks
             }
         }
 
-        /// <summary>Polls the items of one timing; the engine's frame loop calls this.</summary>
-        public static void Run(PlayerLoopTiming timing)
+        private static void Run(PlayerLoopTiming timing)
         {
             var running = _running[(int)timing];
             lock (_lock)
@@ -65,8 +73,7 @@ namespace Cysharp.Threading.Tasks
             running.RemoveRange(kept, running.Count - kept);
         }
 
-        /// <summary>Drops every waiting item (a fresh engine starts with none).</summary>
-        public static void Clear()
+        private static void Clear()
         {
             lock (_lock)
             {

@@ -1,7 +1,6 @@
 // Stand-in for VContainer.Unity: LifetimeScope (builds its container in Awake, injects its scene objects,
 // dispatches entry points, disposes on destroy), IInitializable/IStartable and RegisterEntryPoint.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -79,29 +78,49 @@ namespace VContainer.Unity
             var startables = container.ResolveLocalAll<IStartable>();
             if (startables.Count > 0)
             {
-                StartCoroutine(StartOnNextFrame(container, startables));
+                StartQueue.Enqueue(this, container, startables);
             }
         }
 
-        private IEnumerator StartOnNextFrame(IObjectResolver container, List<IStartable> startables)
+        /// <summary>IStartable.Start runs as the next frame starts (VContainer's Startup timing), before Update.</summary>
+        private static class StartQueue
         {
-            yield return null;
+            private static readonly List<(LifetimeScope scope, IObjectResolver container, List<IStartable> startables)> s_pending = new();
 
-            foreach (var startable in startables)
+            static StartQueue()
             {
-                // A scope disposed before its start frame starts nothing.
-                if (Container != container)
-                {
-                    yield break;
-                }
+                Engine.FrameStarted += Run;
+                Engine.Resetting += s_pending.Clear;
+            }
 
-                try
+            internal static void Enqueue(LifetimeScope scope, IObjectResolver container, List<IStartable> startables)
+            {
+                s_pending.Add((scope, container, startables));
+            }
+
+            private static void Run()
+            {
+                var due = s_pending.ToArray();
+                s_pending.Clear();
+                foreach (var (scope, container, startables) in due)
                 {
-                    startable.Start();
-                }
-                catch (Exception exception)
-                {
-                    Debug.LogException(exception);
+                    foreach (var startable in startables)
+                    {
+                        // A scope disposed before its start frame starts nothing more.
+                        if (scope.Container != container)
+                        {
+                            break;
+                        }
+
+                        try
+                        {
+                            startable.Start();
+                        }
+                        catch (Exception exception)
+                        {
+                            Debug.LogException(exception);
+                        }
+                    }
                 }
             }
         }
