@@ -14,7 +14,8 @@ namespace Cysharp.Threading.Tasks
         public static UniTask.Awaiter GetAwaiter(this AsyncOperation asyncOperation) => asyncOperation.ToUniTask().GetAwaiter();
 
         /// <summary>Completes at the first poll of <paramref name="timing"/> that finds the operation done.</summary>
-        public static UniTask ToUniTask(this AsyncOperation asyncOperation, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
+        public static UniTask ToUniTask(this AsyncOperation asyncOperation, PlayerLoopTiming timing = PlayerLoopTiming.Update,
+            CancellationToken cancellationToken = default, bool cancelImmediately = false)
         {
             if (cancellationToken.IsCancellationRequested)
             {
@@ -29,9 +30,18 @@ namespace Cysharp.Threading.Tasks
 
         public static UniTask<T>.Awaiter GetAwaiter<T>(this AsyncOperationHandle<T> handle) => handle.ToUniTask().GetAwaiter();
 
-        /// <summary>The handle's result once done; a failed handle throws its OperationException.</summary>
-        public static UniTask<T> ToUniTask<T>(this AsyncOperationHandle<T> handle, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
+        /// <summary>
+        /// The handle's result once done; a failed handle throws its OperationException. An invalid (released)
+        /// handle counts as done with no result.
+        /// </summary>
+        public static UniTask<T> ToUniTask<T>(this AsyncOperationHandle<T> handle, PlayerLoopTiming timing = PlayerLoopTiming.Update,
+            CancellationToken cancellationToken = default, bool cancelImmediately = false)
         {
+            if (!handle.IsValid())
+            {
+                return default;
+            }
+
             Func<T> getResult = () =>
             {
                 if (handle.Status == AsyncOperationStatus.Failed)
@@ -47,14 +57,7 @@ namespace Cysharp.Threading.Tasks
             }
             if (handle.IsDone)
             {
-                try
-                {
-                    return new UniTask<T>(Task.FromResult(getResult()));
-                }
-                catch (Exception exception)
-                {
-                    return new UniTask<T>(Task.FromException<T>(exception));
-                }
+                return FromResultOf(getResult);
             }
             return new UniTask<T>(PlayerLoopHelper.Poll(timing, cancellationToken, cancelImmediately, () => handle.IsDone, getResult));
         }
@@ -65,7 +68,8 @@ namespace Cysharp.Threading.Tasks
         /// The request once done; a connection, protocol or data-processing error throws UnityWebRequestException.
         /// Cancelling aborts the request.
         /// </summary>
-        public static UniTask<UnityWebRequest> ToUniTask(this UnityWebRequestAsyncOperation asyncOperation, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
+        public static UniTask<UnityWebRequest> ToUniTask(this UnityWebRequestAsyncOperation asyncOperation, PlayerLoopTiming timing = PlayerLoopTiming.Update,
+            CancellationToken cancellationToken = default, bool cancelImmediately = false)
         {
             var request = asyncOperation.webRequest;
             Func<UnityWebRequest> getResult = () =>
@@ -81,10 +85,26 @@ namespace Cysharp.Threading.Tasks
             {
                 return new UniTask<UnityWebRequest>(Task.FromCanceled<UnityWebRequest>(cancellationToken));
             }
+            if (asyncOperation.isDone)
+            {
+                return FromResultOf(getResult);
+            }
 
             var task = PlayerLoopHelper.Poll(timing, cancellationToken, cancelImmediately, () => asyncOperation.isDone, getResult);
             task.ContinueWith(_ => request.Abort(), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled | TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
             return new UniTask<UnityWebRequest>(task);
+        }
+
+        private static UniTask<T> FromResultOf<T>(Func<T> getResult)
+        {
+            try
+            {
+                return new UniTask<T>(Task.FromResult(getResult()));
+            }
+            catch (Exception exception)
+            {
+                return new UniTask<T>(Task.FromException<T>(exception));
+            }
         }
     }
 

@@ -32,7 +32,6 @@ namespace VContainer.Unity
         protected List<GameObject> autoInjectGameObjects = new();
 
         public IObjectResolver Container { get; private set; }
-        public LifetimeScope Parent { get; private set; }
 
         protected virtual void Awake()
         {
@@ -53,12 +52,12 @@ namespace VContainer.Unity
 
         public void Build()
         {
-            Parent = FindParent();
+            var parent = FindParent();
 
             var builder = new ContainerBuilder();
             builder.RegisterInstance(this, typeof(LifetimeScope)).As(GetType());
             Configure(builder);
-            var container = (ScopedContainer)builder.Build(Parent != null ? Parent.Container : null);
+            var container = (ScopedContainer)builder.Build(parent != null ? parent.Container : null);
             Container = container;
 
             AutoInjectAll();
