@@ -62,8 +62,6 @@ namespace Cysharp.Threading.Tasks
             return new UniTask<T>(PlayerLoopHelper.Poll(timing, cancellationToken, cancelImmediately, () => handle.IsDone, getResult));
         }
 
-        public static UniTask<UnityWebRequest>.Awaiter GetAwaiter(this UnityWebRequestAsyncOperation asyncOperation) => asyncOperation.ToUniTask().GetAwaiter();
-
         /// <summary>
         /// The request once done; a connection, protocol or data-processing error throws UnityWebRequestException.
         /// Cancelling aborts the request.
