@@ -50,6 +50,7 @@ namespace UnityEngine
         public void Play()
         {
             if (m_Clip == null) return;
+            if (!isActiveAndEnabled) { Debug.LogWarning("Can not play a disabled audio source"); return; }
             m_Position = 0;
             m_Carry = 0;
             m_LastDsp = AudioSettings.dspTime;
@@ -85,6 +86,8 @@ namespace UnityEngine
                 samples[i] = m_Clip.m_Data[frame * m_Clip.channels + channel] * m_Volume;
             }
         }
+
+        private void Update() => Advance();
 
         /// <summary>Moves the play position by the audio time passed since the last step.</summary>
         internal void Advance()

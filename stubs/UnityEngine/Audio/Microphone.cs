@@ -18,6 +18,8 @@ namespace UnityEngine
 
         private static readonly Dictionary<string, Recording> s_Recordings = new Dictionary<string, Recording>();
 
+        static Microphone() => Engine.Resetting += () => s_Recordings.Clear();
+
         public static string[] devices => new[] { k_Device };
 
         private static string Resolve(string deviceName) => string.IsNullOrEmpty(deviceName) ? k_Device : deviceName;

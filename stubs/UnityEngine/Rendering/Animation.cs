@@ -13,7 +13,6 @@ namespace UnityEngine
         /// <summary>Seconds; set by whoever loads or builds the clip.</summary>
         public float length { get; set; }
         public bool isLooping { get; set; }
-        public float frameRate { get; set; } = 60f;
     }
 
     [System.Serializable]
