@@ -17,7 +17,10 @@ namespace UnityEngine
             if (texture == null) throw new System.ArgumentNullException(nameof(texture));
             if (rect.x < 0 || rect.y < 0 || rect.width <= 0 || rect.height <= 0 ||
                 rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
-                throw new System.ArgumentException($"Sprite rect {rect} lies outside the {texture.width}x{texture.height} texture.");
+            {
+                Debug.LogError($"Could not create a sprite: rect {rect} lies outside the {texture.width}x{texture.height} texture.");
+                return null;
+            }
             return new Sprite
             {
                 texture = texture,
