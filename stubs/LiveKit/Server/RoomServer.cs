@@ -32,7 +32,19 @@ namespace LiveKit.Server
         readonly Dictionary<string, string> _keys;
         readonly Dictionary<string, ServerRoom> _rooms = new Dictionary<string, ServerRoom>();
         readonly List<(Endpoint endpoint, Action action)> _outbox = new List<(Endpoint, Action)>();
+        readonly HostLink _host;
         bool _stopped;
+
+        /// <summary>The server's own listener: room-level events for the host and the server stand-ins.</summary>
+        sealed class HostLink : Endpoint
+        {
+            public HostLink(Dispatcher dispatcher) : base(dispatcher) { }
+        }
+
+        /// <summary>Someone (client or stand-in, hidden or not) joined a room: room name, participant.</summary>
+        public event Action<string, ParticipantSummary> ParticipantJoined;
+        /// <summary>Someone left or was removed from a room: room name, participant.</summary>
+        public event Action<string, ParticipantSummary> ParticipantLeft;
 
         sealed class ServerRoom
         {
@@ -45,11 +57,15 @@ namespace LiveKit.Server
         /// <summary>The address clients connect with: ws://127.0.0.1:port.</summary>
         public string Url => $"ws://{Host}:{Port}";
 
-        /// <summary>Starts a server at ws://127.0.0.1:port accepting tokens signed with any of the key/secret pairs.</summary>
+        /// <summary>
+        /// Starts a server at ws://127.0.0.1:port accepting tokens signed with any of the key/secret
+        /// pairs. Its own events run on the SynchronizationContext current here (at once when none).
+        /// </summary>
         public RoomServer(int port, IDictionary<string, string> apiKeys)
         {
             Host = "127.0.0.1";
             Port = port;
+            _host = new HostLink(Dispatcher.Current());
             _keys = new Dictionary<string, string>(apiKeys);
             lock (Registry)
             {
@@ -173,7 +189,16 @@ namespace LiveKit.Server
                     Send(o, ep => ep.OnParticipantJoined(self));
             room.Members.Add(m);
             m.InRoom = true;
+            var joined = Summary(m);
+            _outbox.Add((_host, () => ParticipantJoined?.Invoke(roomName, joined)));
         }
+
+        static ParticipantSummary Summary(Member m) => new ParticipantSummary
+        {
+            Sid = m.Sid, Identity = m.Identity, Name = m.Name, Metadata = m.Metadata, Hidden = m.Hidden,
+            Attributes = new Dictionary<string, string>(m.Attributes),
+            Tracks = m.Tracks.Select(t => t.Sid).ToList(),
+        };
 
         /// <summary>Takes a member out; tells the others, and the member itself when removed by the server.</summary>
         void RemoveLocked(Member m, string reason, bool tellSelf)
@@ -190,6 +215,9 @@ namespace LiveKit.Server
             }
             if (tellSelf) Send(m, ep => ep.OnRemoved(reason));
             if (room.Members.Count == 0) _rooms.Remove(room.Name);
+            var left = Summary(m);
+            var roomName = room.Name;
+            _outbox.Add((_host, () => ParticipantLeft?.Invoke(roomName, left)));
         }
 
         internal void Leave(Member m)
@@ -381,12 +409,7 @@ namespace LiveKit.Server
             lock (_gate)
             {
                 if (!_rooms.TryGetValue(room ?? "", out var r)) return new List<ParticipantSummary>();
-                return r.Members.Select(m => new ParticipantSummary
-                {
-                    Sid = m.Sid, Identity = m.Identity, Name = m.Name, Metadata = m.Metadata, Hidden = m.Hidden,
-                    Attributes = new Dictionary<string, string>(m.Attributes),
-                    Tracks = m.Tracks.Select(t => t.Sid).ToList(),
-                }).ToList();
+                return r.Members.Select(Summary).ToList();
             }
         }
 
