@@ -80,7 +80,12 @@ namespace LiveKit
         {
             if (audioTrack == null) throw new ArgumentNullException(nameof(audioTrack));
             _source = source;
-            if (_source != null) _source.Play();
+            if (_source == null) return;
+            // The stand-in's remote audio is silence: a looping one-second silent clip.
+            var rate = (int)RtcAudioSource.DefaultSampleRate;
+            _source.clip = AudioClip.Create($"livekit-{audioTrack.Sid}", rate, 1, rate, false);
+            _source.loop = true;
+            _source.Play();
         }
 
         public void Dispose()
