@@ -98,7 +98,7 @@ namespace UnityEngine.Networking
             if (sent) throw new InvalidOperationException("UnityWebRequest has already been sent; a request can only be sent once");
             sent = true;
             var operation = new UnityWebRequestAsyncOperation(this);
-            var context = SynchronizationContext.Current;
+            var context = (SynchronizationContext)Lifecycle.Context ?? SynchronizationContext.Current;
             cancellation = new CancellationTokenSource();
             if (timeout > 0) cancellation.CancelAfter(TimeSpan.FromSeconds(timeout));
             HttpRequestMessage message;
