@@ -31,10 +31,10 @@ namespace UnityEngine.Networking
         public string text => received == null ? string.Empty : Encoding.UTF8.GetString(received);
 
         /// <summary>Takes the response body on the loop thread; returns the processing error, if any.</summary>
-        internal string Receive(byte[] body)
+        internal string Receive(byte[] body, bool process)
         {
             received = body ?? Array.Empty<byte>();
-            error = ProcessReceived(received);
+            if (process) error = ProcessReceived(received);
             isDone = true;
             return error;
         }

@@ -138,7 +138,9 @@ namespace UnityEngine.Networking
 
         private HttpRequestMessage BuildMessage()
         {
-            var message = new HttpRequestMessage(new HttpMethod(method), url);
+            // As in Unity, a URL without a scheme is taken as http.
+            var target = url != null && !url.Contains("://") ? "http://" + url : url;
+            var message = new HttpRequestMessage(new HttpMethod(method), target);
             var body = uploadHandler?.data;
             if (body != null)
             {
@@ -228,7 +230,7 @@ namespace UnityEngine.Networking
                 responseCode = outcome.Code;
                 responseHeaders = outcome.Headers;
                 string processingError = null;
-                if (downloadHandler != null && !disposed) processingError = downloadHandler.Receive(outcome.Body);
+                if (downloadHandler != null && !disposed) processingError = downloadHandler.Receive(outcome.Body, outcome.Code < 400);
                 if (outcome.Code >= 400)
                 {
                     result = Result.ProtocolError;
