@@ -61,13 +61,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             }
             remove { }
         }
-        public TObject WaitForCompletion()
-        {
-            if (!IsValid()) return default;
-            var s = state;
-            Engine.RunUntil(() => s.done, 30f, 0f);
-            return Result;
-        }
         public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> h) => new AsyncOperationHandle(h.state);
         public bool Equals(AsyncOperationHandle<TObject> other) => ReferenceEquals(state, other.state);
         public override bool Equals(object obj) => obj is AsyncOperationHandle<TObject> h && Equals(h);

@@ -58,13 +58,13 @@ namespace UnityEngine
 
         public static void Reset(string dataRoot)
         {
+            // the old session's objects go first, still on the old context, which then drops what they posted
+            Lifecycle.LoopThreadId = Thread.CurrentThread.ManagedThreadId;
+            Lifecycle.Clear();
             if (Lifecycle.Context != null) Lifecycle.Context.dead = true;
             var ctx = new MainThreadContext();
             Lifecycle.Context = ctx;
-            Lifecycle.LoopThreadId = Thread.CurrentThread.ManagedThreadId;
             SynchronizationContext.SetSynchronizationContext(ctx);
-
-            Lifecycle.Clear();
             SceneOps.Reset();
             Application.ResetStatics();
             SceneManager.ResetStatics();
