@@ -1,7 +1,7 @@
 // Stand-in for Unity's Instantiate: copies an object tree (GameObjects, their components, children) or a
 // single component/ScriptableObject. Script fields are copied by Unity's serialization rules (public or
-// [SerializeField], serializable types; references into the copied tree point at the copies); stand-in
-// components copy all their own fields. The copy wakes at once if it lands active in a running scene.
+// [SerializeField], serializable types, or [OdinSerialize] of any type; references into the copied tree
+// point at the copies); stand-in components copy all their own fields. The copy wakes at once if it lands active in a running scene.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -97,11 +97,25 @@ namespace UnityEngine
                 bool standIn = IsStandIn(t);
                 foreach (var f in t.GetFields(Flags))
                 {
-                    if (f.IsInitOnly || f.IsLiteral) continue;
-                    if (standIn ? !IsStandInCopyable(f) : !IsSerialized(f)) continue;
-                    f.SetValue(dst, CopyValue(f.GetValue(src), map, standIn, 0));
+                    if (f.IsLiteral) continue;
+                    bool odin = IsOdinSerialized(f);
+                    if (f.IsInitOnly && !odin) continue;
+                    if (!odin && (standIn ? !IsStandInCopyable(f) : !IsSerialized(f))) continue;
+                    f.SetValue(dst, CopyValue(f.GetValue(src), map, standIn || odin, 0));
                 }
             }
+        }
+
+        /// <summary>Fields (or auto-properties) marked [OdinSerialize]: Odin serializes them whatever their type or access.</summary>
+        private static bool IsOdinSerialized(FieldInfo f)
+        {
+            foreach (var a in f.GetCustomAttributes(true)) if (a.GetType().Name == "OdinSerializeAttribute") return true;
+            if (f.Name.StartsWith("<") && f.Name.Contains(">k__BackingField"))
+            {
+                var p = f.DeclaringType.GetProperty(f.Name.Substring(1, f.Name.IndexOf('>') - 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (p != null) foreach (var a in p.GetCustomAttributes(true)) if (a.GetType().Name == "OdinSerializeAttribute") return true;
+            }
+            return false;
         }
 
         private static bool IsStandInCopyable(FieldInfo f)
@@ -144,6 +158,12 @@ namespace UnityEngine
                 var list = (IList)Activator.CreateInstance(t);
                 foreach (var e in (IList)v) list.Add(CopyValue(e, map, standIn, depth + 1));
                 return list;
+            }
+            if (v is IDictionary dict && t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Dictionary<,>) && standIn)
+            {
+                var copy = (IDictionary)Activator.CreateInstance(t);
+                foreach (DictionaryEntry e in dict) copy[CopyValue(e.Key, map, standIn, depth + 1)] = CopyValue(e.Value, map, standIn, depth + 1);
+                return copy;
             }
             if (t.IsValueType) return v;
             if (t.Assembly == typeof(object).Assembly) return standIn ? v : null;
