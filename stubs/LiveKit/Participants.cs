@@ -61,7 +61,7 @@ namespace LiveKit
                 return;
             }
             var error = link.Server.SendData(link.Member, data,
-                reliable ? DataPacketKind.KindReliable : DataPacketKind.KindLossy, topic, destinationIdentities);
+                reliable ? DataPacketKind.Reliable : DataPacketKind.Lossy, topic, destinationIdentities);
             if (error != null) Debug.LogWarning($"LiveKit: PublishData refused: {error}");
         }
 

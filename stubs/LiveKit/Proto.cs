@@ -19,8 +19,8 @@ namespace LiveKit.Proto
 
     public enum DataPacketKind
     {
-        KindLossy = 0,
-        KindReliable = 1,
+        Lossy = 0,
+        Reliable = 1,
     }
 
     public enum TrackKind

@@ -84,7 +84,7 @@ namespace Servers
                 return;
             }
             var sender = packet.SenderIdentity;
-            var reliable = packet.Kind == DataPacketKind.KindReliable;
+            var reliable = packet.Kind == DataPacketKind.Reliable;
             try
             {
                 switch (envelope.Type)

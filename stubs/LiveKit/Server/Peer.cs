@@ -112,7 +112,7 @@ namespace LiveKit.Server
         /// <summary>Sends a packet to the named identities, or to everyone else when none are named.</summary>
         public void SendData(byte[] data, bool reliable = true, string topic = null, params string[] destinationIdentities)
         {
-            var error = _server.SendData(Member, data, reliable ? DataPacketKind.KindReliable : DataPacketKind.KindLossy,
+            var error = _server.SendData(Member, data, reliable ? DataPacketKind.Reliable : DataPacketKind.Lossy,
                 topic, destinationIdentities);
             if (error != null) throw new InvalidOperationException(error);
         }
