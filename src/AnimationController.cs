@@ -13,7 +13,9 @@ public class AnimationController : MonoBehaviour
     private AnimancerComponent animancer;
 
     public AnimancerLayer baseLayer;
+    public AnimancerLayer faceLayer;
     public AnimancerLayer vfxLayer;
+    public AnimancerLayer eyebrowLayer;
     public AnimancerState currentState;
 
     // Single dictionary: Emotion → List of Animations
@@ -21,6 +23,10 @@ public class AnimationController : MonoBehaviour
 
     public List<AnimationDataJsonLoader.AnimationData> defaultAnimations;
     public AnimationClip StartUpAnimation;
+    public AnimationClip faceLayerDefault;
+
+    // Gender of the avatar, the prefix of its face expression keys ("female", "male" ...)
+    public string currentGender;
 
     // Dance music audio source
     private AudioSource danceMusic;
@@ -62,7 +68,9 @@ public class AnimationController : MonoBehaviour
 
         // Initialize layers
         baseLayer = animancer.Layers[0];
+        faceLayer = animancer.Layers[1];
         vfxLayer = animancer.Layers[2];
+        eyebrowLayer = animancer.Layers[3];
 
         // Validate layers
         if (baseLayer == null || vfxLayer == null)
@@ -209,6 +217,31 @@ public class AnimationController : MonoBehaviour
             {
                 this.LogError($" Error: {e.Message}");
             }
+        }
+    }
+
+    /// <summary>
+    /// Plays one clip on its own layer: the face layer for faceLayerDefault, the base layer for any
+    /// other clip.
+    /// </summary>
+    public void PlayLayerAnimation(AnimationClip clip, float intensity = 1f, bool skipIntensity = false, float speed = 1f, bool skipUpdateUI = false)
+    {
+        if (clip == null)
+        {
+            return;
+        }
+
+        AnimancerLayer layer = clip == faceLayerDefault ? faceLayer : baseLayer;
+        AnimancerState state = layer.Play(clip, 0.25f, FadeMode.FixedSpeed);
+        state.Speed = speed;
+        if (layer == baseLayer)
+        {
+            currentState = state;
+        }
+
+        if (showDebugLogs)
+        {
+            this.Log($"Playing '{clip.name}' on the {(layer == baseLayer ? "base" : "face")} layer with speed: {speed}");
         }
     }
 

@@ -138,7 +138,7 @@ public class CameraFrameSender : MonoBehaviour
         {
             // Don't send if no source is available
             if (!(usingUSBCamera && usbCameraTexture != null || 
-                 !usingUSBCamera && sourceTexture != null && sourceTexture.isPlaying) ||
+                 !usingUSBCamera && this.sourceTexture != null && this.sourceTexture.isPlaying) ||
                 livekitController == null ||
                 !livekitController.IsConnected)
             {

@@ -627,6 +627,16 @@ public class ChatSystem : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Adds a finished message box with the given sender name shown over it.
+    /// </summary>
+    public void AddMessage(string sender, string message, bool isUserMessage)
+    {
+        GameObject messageBox = CreateMessageBox(message, isUserMessage);
+        UpdateNameText(messageBox.transform.Find("OverlayBox").GetComponentInChildren<TMP_Text>(), sender);
+        lastMessageSender = isUserMessage ? MessageSender.User : MessageSender.AI;
+    }
+
     public void AddIndicationMessage()
     {
         // Check if the last message in the list is an IndicationBox

@@ -30,6 +30,9 @@ public class MouthBlendshapeCollector : MonoBehaviour
     [Tooltip("If true, will log the detected blendshapes to the console.")]
     public bool logResults = true;
 
+    [Tooltip("Gender of this face, the active language of its expression database.")]
+    public string currentGender;
+
     /// <summary>
     /// Rebuilds the list from scratch on each call, using indices from sharedMesh. Those indices
     /// are only valid for that mesh asset.

@@ -226,6 +226,7 @@ namespace Animancer
     public partial class AnimancerLayerList
     {
         private readonly List<AnimancerLayer> _layers = new();
+        internal AnimancerComponent Owner;
 
         /// <summary>Layers are made on first use, as Animancer adds them when an index beyond the count is asked for.</summary>
         public AnimancerLayer this[int index]
@@ -234,7 +235,7 @@ namespace Animancer
             {
                 while (_layers.Count <= index)
                 {
-                    _layers.Add(new AnimancerLayer());
+                    _layers.Add(new AnimancerLayer { Component = Owner });
                 }
                 return _layers[index];
             }
@@ -245,7 +246,8 @@ namespace Animancer
 
     public partial class AnimancerComponent : MonoBehaviour
     {
-        public AnimancerLayerList Layers { get; } = new();
+        private AnimancerLayerList _layers;
+        public AnimancerLayerList Layers => _layers ??= new AnimancerLayerList { Owner = this };
 
         public AnimancerState Play(AnimationClip clip) => Layers[0].Play(clip);
 
