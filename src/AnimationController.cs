@@ -203,7 +203,8 @@ public class AnimationController : MonoBehaviour
         try
         {
             // Play the animation and store the current state
-            currentState = baseLayer.Play(bodyClip, speed, FadeMode.FixedSpeed);
+            currentState = baseLayer.Play(bodyClip, 0.25f, FadeMode.FixedSpeed);
+            currentState.Speed = speed;
             if (showDebugLogs)
             {
                 this.Log($"Playing animation '{data.bodyAnimation}' with speed: {speed}");

@@ -562,14 +562,13 @@ public class AnimationManager : MonoBehaviour
         }
 
         /// <summary>
-        /// The category must be a key of animationDictionary. An empty or null list sends the
-        /// avatar to Idle.
+        /// A category that is not a key of animationDictionary, or has an empty or null list, sends
+        /// the avatar to Idle.
         /// </summary>
         private IEnumerator AnimationRoutine(string category, float intensity, bool skipIntensity = false)
         {
             // 1) Get dictionary items for that category
-            List<AnimationDataJsonLoader.AnimationData> availableAnims =
-                mgr.animationDictionary[category];
+            mgr.animationDictionary.TryGetValue(category, out List<AnimationDataJsonLoader.AnimationData> availableAnims);
 
             if (availableAnims == null || availableAnims.Count == 0)
             {
@@ -625,7 +624,7 @@ public class AnimationManager : MonoBehaviour
                 }
 
                 // 3) Select the chosen talking animation and intensity
-                ScriptManager.AnimationController.SelectAnimation(selectedAnim, category, intensity);
+                ScriptManager.AnimationController.SelectAnimation(selectedAnim, category);
             }
             else
             {
@@ -805,10 +804,11 @@ public class AnimationManager : MonoBehaviour
         private IEnumerator ThinkingTimeout()
         {
             float elapsed = 0f;
+            LivekitTopicHandler.EmotionDataJson emotionBefore = ScriptManager.LivekitTopicHandler.emotionData;
             // we want to wait until we receive the emotion from the agent, if we receive it earlier than the thinking time, thinking time becomes useless
             while (elapsed < thinkingTime)
             {
-                if (!string.IsNullOrEmpty(ScriptManager.LivekitTopicHandler.emotionData?.emotionName))
+                if (ScriptManager.LivekitTopicHandler.emotionData != emotionBefore && !string.IsNullOrEmpty(ScriptManager.LivekitTopicHandler.emotionData?.emotionName))
                 {
                     // An emotion name arrived, so the timeout stops and the transition is left to
                     // whoever handles the emotion.
@@ -927,6 +927,8 @@ public class AnimationManager : MonoBehaviour
 
         IEnumerator DanceRoutine(string songName)
         {
+            ScriptManager.AnimationController.PlayDanceMusic("Dance/music/" + songName.ToLower());
+            ScriptManager.ChatSystem.FadeOutChatSystem(2f);
             // Plays the category at 1.5 with the last flag true, then waits for the clip to end
             // before the thank-you message.
             ScriptManager.AnimationController.PlayAnimationCategory(songName, 0f, true, 1.5f, true);

@@ -1,6 +1,6 @@
 // Stand-in for the LiveKit Unity SDK's media plumbing: the microphone audio source behind a local
 // audio track (Unity's Microphone into an AudioSource), playback of a remote audio track on an
-// AudioSource (silence), and video streams that turn a remote video track into a Texture2D of the
+// AudioSource (a tone as loud as the publisher speaks), and video streams that turn a remote video track into a Texture2D of the
 // published size with blank frames.
 using System;
 using System.Collections;
@@ -70,22 +70,36 @@ namespace LiveKit
         }
     }
 
-    /// <summary>Plays a remote audio track on an AudioSource (the stand-in's audio is silence).</summary>
+    /// <summary>
+    /// Plays a remote audio track on an AudioSource: a streamed clip carrying a 220 Hz tone as loud as the
+    /// publisher's speaking level (silence while it is not speaking or the track is muted).
+    /// </summary>
     public sealed partial class AudioStream : IDisposable
     {
         readonly AudioSource _source;
+        readonly RemoteAudioTrack _track;
+        long _sample;
         bool _disposed;
 
         public AudioStream(IAudioTrack audioTrack, AudioSource source)
         {
             if (audioTrack == null) throw new ArgumentNullException(nameof(audioTrack));
             _source = source;
+            _track = audioTrack as RemoteAudioTrack;
             if (_source == null) return;
-            // The stand-in's remote audio is silence: a looping one-second silent clip.
             var rate = (int)RtcAudioSource.DefaultSampleRate;
-            _source.clip = AudioClip.Create($"livekit-{audioTrack.Sid}", rate, 1, rate, false);
+            _source.clip = AudioClip.Create($"livekit-{audioTrack.Sid}", rate, 1, rate, true, Read);
             _source.loop = true;
             _source.Play();
+        }
+
+        void Read(float[] data)
+        {
+            var owner = _track?.Owner;
+            float level = !_disposed && owner != null && owner.IsSpeaking && !_track.Muted ? owner.AudioLevel : 0f;
+            var rate = (double)RtcAudioSource.DefaultSampleRate;
+            for (int i = 0; i < data.Length; i++, _sample++)
+                data[i] = level * (float)Math.Sin(2 * Math.PI * 220 * _sample / rate);
         }
 
         public void Dispose()

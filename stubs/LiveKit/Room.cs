@@ -175,7 +175,7 @@ namespace LiveKit
             if (!link.AutoSubscribe || !link.CanSubscribe || publication.Track != null) return;
             IRemoteTrack track = publication.Kind == TrackKind.KindVideo
                 ? new RemoteVideoTrack { Sid = publication.Sid, Name = publication.Name, Kind = publication.Kind, Muted = publication.Muted, Publication = publication, Live = true }
-                : new RemoteAudioTrack { Sid = publication.Sid, Name = publication.Name, Kind = publication.Kind, Muted = publication.Muted, Publication = publication };
+                : new RemoteAudioTrack { Sid = publication.Sid, Name = publication.Name, Kind = publication.Kind, Muted = publication.Muted, Publication = publication, Owner = participant };
             publication.Track = track;
             Raise(() => TrackSubscribed?.Invoke(track, publication, participant));
         }

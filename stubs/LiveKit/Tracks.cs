@@ -58,6 +58,8 @@ namespace LiveKit
     public sealed partial class RemoteAudioTrack : Track, IRemoteTrack, IAudioTrack
     {
         internal RemoteTrackPublication Publication;
+        /// <summary>The publisher: its speaking level is what the track carries.</summary>
+        internal RemoteParticipant Owner;
     }
 
     public sealed partial class RemoteVideoTrack : Track, IRemoteTrack, IVideoTrack

@@ -1,12 +1,19 @@
-// Stand-in for UnityEngine's Microphone: one fixed stand-in device; a recording is a clip whose write position
-// advances with the audio clock and which is filled with silence as it goes (looping or ending when full).
+// Stand-in for UnityEngine's Microphone: fixed stand-in devices (StandInDevices, which the host may change);
+// a recording is a clip whose write position advances with the audio clock, once a frame, and which is filled
+// as it goes (looping or ending when full) with what the devices hear: a 440 Hz tone of amplitude InputLevel
+// (0, silence, unless the host sets it).
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public static partial class Microphone
     {
-        private const string k_Device = "Stand-in Microphone";
+        private static readonly string[] k_Devices = { "Stand-in Microphone", "Stand-in Headset Microphone" };
+
+        /// <summary>Stand-in only: the devices plugged in (reset to the two stand-in devices with the engine).</summary>
+        public static List<string> StandInDevices { get; } = new List<string>(k_Devices);
+        /// <summary>Stand-in only: the amplitude (0..1) of the tone every device hears.</summary>
+        public static float InputLevel { get; set; }
 
         private sealed class Recording
         {
@@ -18,16 +25,30 @@ namespace UnityEngine
 
         private static readonly Dictionary<string, Recording> s_Recordings = new Dictionary<string, Recording>();
 
-        static Microphone() => Engine.Resetting += () => s_Recordings.Clear();
+        static Microphone()
+        {
+            Engine.Resetting += () =>
+            {
+                s_Recordings.Clear();
+                StandInDevices.Clear();
+                StandInDevices.AddRange(k_Devices);
+                InputLevel = 0f;
+            };
+            Engine.FrameStarted += () =>
+            {
+                foreach (var device in new List<string>(s_Recordings.Keys)) Update(device);
+            };
+        }
 
-        public static string[] devices => new[] { k_Device };
+        public static string[] devices => StandInDevices.ToArray();
 
-        private static string Resolve(string deviceName) => string.IsNullOrEmpty(deviceName) ? k_Device : deviceName;
+        private static string Resolve(string deviceName) =>
+            string.IsNullOrEmpty(deviceName) ? (StandInDevices.Count > 0 ? StandInDevices[0] : "") : deviceName;
 
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
             string device = Resolve(deviceName);
-            if (device != k_Device) { Debug.LogError($"Microphone: no device named '{deviceName}'."); return null; }
+            if (!StandInDevices.Contains(device)) { Debug.LogError($"Microphone: no device named '{deviceName}'."); return null; }
             if (lengthSec <= 0 || lengthSec > 3600) { Debug.LogError("Microphone: length of the recording must be 1 to 3600 seconds."); return null; }
             if (frequency <= 0) { Debug.LogError("Microphone: frequency must be greater than 0."); return null; }
             var clip = AudioClip.Create("Microphone", lengthSec * frequency, 1, frequency, false);
@@ -48,7 +69,7 @@ namespace UnityEngine
 
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq)
         {
-            bool known = Resolve(deviceName) == k_Device;
+            bool known = StandInDevices.Contains(Resolve(deviceName));
             minFreq = known ? 16000 : 0;
             maxFreq = known ? 48000 : 0;
         }
@@ -56,6 +77,11 @@ namespace UnityEngine
         private static Recording Update(string device)
         {
             if (!s_Recordings.TryGetValue(device, out var recording)) return null;
+            if (!StandInDevices.Contains(device))
+            {
+                s_Recordings.Remove(device);
+                return null;
+            }
             var clip = recording.clip;
             long now = (long)((AudioSettings.dspTime - recording.start) * clip.frequency);
             if (!recording.loop && now >= clip.samples)
@@ -64,7 +90,8 @@ namespace UnityEngine
                 return null;
             }
             long from = System.Math.Max(recording.written, now - clip.samples);
-            for (long s = from; s < now; s++) clip.m_Data[s % clip.samples] = 0f;
+            for (long s = from; s < now; s++)
+                clip.m_Data[s % clip.samples] = InputLevel * (float)System.Math.Sin(2 * System.Math.PI * 440 * s / clip.frequency);
             recording.written = now;
             return recording;
         }
