@@ -64,9 +64,9 @@ public static class HostCommands
         var sb = new StringBuilder();
         if (path != null) Append(sb, Require(path), 0);
         else
-            for (int i = 0; i < SceneManager.sceneCount; i++)
+            for (int i = 0; i < UnityEngine.SceneManagement.SceneManager.sceneCount; i++)
             {
-                var scene = SceneManager.GetSceneAt(i);
+                var scene = UnityEngine.SceneManagement.SceneManager.GetSceneAt(i);
                 sb.AppendLine($"[scene {scene.name}]");
                 foreach (var root in scene.GetRootGameObjects()) Append(sb, root, 1);
             }

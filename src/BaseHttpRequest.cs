@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.UIElements;
 
 /// <summary>
 /// Sends JSON requests under one base URL. Adds a bearer header only after SetToken has been given

@@ -78,6 +78,6 @@ public class LobbyGet : MonoBehaviour
         }
         Debug.Log($"LobbyManager: Changing to scene '{sceneName}' in {delay} seconds...");
         yield return new WaitForSeconds(delay);
-        SceneManager.LoadScene(sceneName);
+        UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName);
     }
 }

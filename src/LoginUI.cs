@@ -214,13 +214,13 @@ public class LoginUI : MonoBehaviour
             if (target != null && !string.IsNullOrEmpty(target.id))
             {
                 Debug.Log($"Loading first allowed floor: {target.id}");
-                SceneManager.LoadScene(target.id);
+                UnityEngine.SceneManagement.SceneManager.LoadScene(target.id);
                 return;
             }
         }
         Debug.LogWarning("No allowed floors found or fetch failed; falling back to nextScene.");
         // Used when the fetch fails, returns no floors, or no floor is allowed with a non-empty
         // id.
-        SceneManager.LoadScene(nextScene);
+        UnityEngine.SceneManagement.SceneManager.LoadScene(nextScene);
     }
 }

@@ -46,7 +46,7 @@ public class SceneSwitcher : BaseInteractable
     private void SwitchScene()
     {
         Debug.Log($"Switching to scene: {sceneName}");
-        SceneManager.LoadScene(sceneName);
+        UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName);
         _isTransitioning = false;
         OnInteractionEnd();
     }

@@ -9,7 +9,8 @@
 //                                        select themselves on pointer down), up, then click on the object
 //                                        that handles clicks if it is the one pressed. False (nothing sent)
 //                                        when there is no active EventSystem, the object is inactive or
-//                                        Engine.PointerFilter refuses it.
+//                                        Engine.PointerFilter refuses it. A world object with a collider
+//                                        is clicked with the mouse where the main camera sees it (Physics).
 //   Engine.PointerFilter                 Func<GameObject,bool> the UI stand-in may set (CanvasGroup rules).
 //   Engine.MouseClick(Vector2 screen, int button = 0)
 //                                        Input.mousePosition moves there; the mouse button is down next frame.
@@ -47,6 +48,7 @@ namespace UnityEngine
 
         public static bool Click(GameObject target)
         {
+            if (Object.IsAlive(target) && ClickWorld(target)) return true;
             var es = EventSystem.current;
             if (es == null) { Debug.LogWarning("click: no active EventSystem, so no pointer events reach the scene"); return false; }
             if (!Object.IsAlive(target) || !target.activeInHierarchy) return false;
