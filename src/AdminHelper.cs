@@ -64,15 +64,14 @@ public class AdminHelper : MonoBehaviour
             userId = dto.userId,
             roomId = dto.roomId
         };
-        var kickTask = LazySingleton<AuthManager>.Instance.HttpRequest.PostAsync<LivekitTokenResponse, LivekitAudioRoomKickRequest>("/livekit/admin/participant/remove", kickReqDto);
+        var kickTask = LazySingleton<AuthManager>.Instance.HttpRequest.PostAsync<LivekitTokenResponse, LivekitAudioRoomKickRequest>("livekit/admin/participant/remove", kickReqDto);
 
         yield return new WaitUntil(() => kickTask.IsCompleted);
 
-        // Only a faulted or cancelled task counts as a failure here; the response result is not
-        // checked, so the removal event is raised whenever the task completes normally.
-        if (kickTask.IsFaulted || kickTask.IsCanceled)
+        // A refused request (an error status) fails as a faulted or cancelled task does.
+        if (kickTask.IsFaulted || kickTask.IsCanceled || !kickTask.Result.IsSuccess)
         {
-            Debug.LogWarning($"AdminHelper: Kick request failed: {kickTask.Exception}");
+            Debug.LogWarning($"AdminHelper: Kick request failed: {(kickTask.IsCompletedSuccessfully ? kickTask.Result.ErrorMessage : kickTask.Exception?.Message)}");
             yield break;
         }
 

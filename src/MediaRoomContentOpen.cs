@@ -16,12 +16,12 @@ public class MediaRoomContentOpen : BaseInteractable
 	}
 
 	/// <summary>
-	/// Does not call the base start, so IsInteracting stays false and OnInteractionEnd always
-	/// returns false for this object.
+	/// Opens the content and marks the interaction active, so E (OnInteractionEnd) leaves it.
 	/// </summary>
 	public override void OnInteractionStart()
 	{
 		OpenContentUrl();
+		base.OnInteractionStart();
 	}
 
 	/// <summary>

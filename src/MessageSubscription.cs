@@ -49,11 +49,12 @@ public class MessageSubscription<T> : MessageSubscriptionBase where T : IMessage
         if (lastReceivedTimestamps.TryGetValue(tag, out var lastTimestamp) && timestamp <= lastTimestamp)
             return true;
 
+        UpdateTimestampForTag(tag, timestamp);
         return false;
     }
 
     /// <summary>
-    /// Only this method records timestamps; ShouldDropMessage reads them but never updates them.
+    /// Records the newest timestamp of a tag; ShouldDropMessage calls it for each message it keeps.
     /// </summary>
     public void UpdateTimestampForTag(string tag, long timestamp)
     {
