@@ -127,12 +127,13 @@ public class EmojiPickerController : MonoBehaviour
     }
 
     /// <summary>
-    /// The grid is built in Start, not Awake, so the initial-open flags only matter for Open,
-    /// Toggle or Close calls that arrive before this runs.
+    /// The grid is built in Start, not Awake, while the window is still shown; then a window left
+    /// open in the scene is closed, unless Open or Toggle asked for it before this runs.
     /// </summary>
     void Start()
     {
         PopulateCategories();
+        if (shouldAutoHideWindowOnStart && !pendingInitialOpen) windowPanel.SetActive(false);
         shouldAutoHideWindowOnStart = false;
         hasInitialized = true;
         pendingInitialOpen = false;
