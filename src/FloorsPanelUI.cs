@@ -38,7 +38,7 @@ public class FloorsPanelUI : MonoBehaviour
 
     private void HandleFetchSuccess(ValueResult<FloorValue[]> res)
     {
-        // This receives the full fetched list, so floors that are not allowed still get buttons.
+        // This receives the allowed floors only.
         Populate(res.Value);
     }
 

@@ -55,7 +55,7 @@ public class LobbyGet : MonoBehaviour
 
         // Keep only floors that are allowed
         floorValues = result.Value.Where(f => f.isAllowed).ToArray();
-        OnFetchFloorsSuccess?.Invoke(ValueResult<FloorValue[]>.Success(result.Value));
+        OnFetchFloorsSuccess?.Invoke(ValueResult<FloorValue[]>.Success(floorValues));
         return ValueResult<FloorValue[]>.Success(result.Value);
     }
 

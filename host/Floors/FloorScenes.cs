@@ -68,7 +68,7 @@ public static partial class FloorsHost
 
     private static void BuildFloor(string floorId)
     {
-        var camera = HostBuild.Child(null, "Main Camera");
+        var camera = HostBuild.Child(null, "Main Camera").AddComponent<Camera>();
         camera.tag = "MainCamera";
         camera.transform.SetPositionAndRotation(new Vector3(0, 8, -8), Quaternion.Euler(45, 0, 0));
         EventSystem();
@@ -85,7 +85,7 @@ public static partial class FloorsHost
         call.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
         call.AddComponent<SceneSwitcher>().Set("sceneName", LobbyScene).Set("sceneTriggerable", doors);
 
-        BuildFloorContents(new FloorScene { FloorId = floorId, Camera = camera.AddComponent<Camera>(), Canvas = canvas, World = world });
+        BuildFloorContents(new FloorScene { FloorId = floorId, Camera = camera, Canvas = canvas, World = world });
     }
 
     // ---- parts ----

@@ -29,15 +29,19 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(json)) return null;
             if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException($"Cannot deserialize JSON to new instances of type '{type.Name}.'");
-            var target = Create(type);
-            return Read(JObject.Parse(json), target);
+            var root = ParseObject(json);
+            return Read(root, Create(type));
         }
         public static void FromJsonOverwrite(string json, object objectToOverwrite)
         {
             if (string.IsNullOrEmpty(json)) return;
             if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            Read(JObject.Parse(json), objectToOverwrite);
+            Read(ParseObject(json), objectToOverwrite);
         }
+
+        /// <summary>The top-level JSON object; anything else (an array, a number ...) is refused as Unity refuses it.</summary>
+        private static JObject ParseObject(string json)
+            => JToken.Parse(json) as JObject ?? throw new ArgumentException("JSON must represent an object type.");
 
         private static object Create(Type t)
         {
