@@ -1,6 +1,9 @@
-// The host's UI commands: `type PATH TEXT` (a user typing into an input field, choosing a dropdown option by its
-// text or index, or setting a slider) and the UI details `show [PATH]` prints for each active object.
+// The host's UI commands: `type PATH TEXT` (a user typing into an input field - focusing it selects all, so the
+// text replaces what was there; `key enter` then submits -, choosing a dropdown option by its text or index, or
+// setting a slider) and the UI details `show [PATH]` prints for each active object (texts, inputs, dropdowns,
+// toggles, sliders, buttons, images, faded/locked canvas groups).
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Globalization;
 using System.Linq;
 using TMPro;
@@ -9,6 +12,17 @@ using UnityEngine.UI;
 
 public static partial class UiCommands
 {
+    [ModuleInitializer]
+    internal static void Install()
+    {
+        HostCommands.Register("type", args =>
+        {
+            if (args.Length < 1) throw new System.ArgumentException("usage: type PATH TEXT");
+            System.Console.Out.WriteLine(Type(args[0], string.Join(" ", args.Skip(1))));
+        });
+        HostCommands.Describers.Add(Describe);
+    }
+
     /// <summary>Types TEXT into the field at PATH as a user does; returns what was done, or why not.</summary>
     public static string Type(string path, string text)
     {
@@ -74,8 +88,9 @@ public static partial class UiCommands
                 case Text t: parts.Add($"text \"{t.text}\""); break;
                 case Image i when i.sprite != null: parts.Add($"image {Name(i.sprite)}"); break;
                 case RawImage r when r.texture != null: parts.Add($"rawimage {Name(r.texture)} {r.texture.width}x{r.texture.height}"); break;
-                case CanvasGroup g when g.alpha < 1f || !g.interactable:
-                    parts.Add($"group alpha={g.alpha.ToString("0.##", CultureInfo.InvariantCulture)}" + (g.interactable ? "" : " not-interactable"));
+                case CanvasGroup g when g.alpha < 1f || !g.interactable || !g.blocksRaycasts:
+                    parts.Add($"group alpha={g.alpha.ToString("0.##", CultureInfo.InvariantCulture)}"
+                              + (g.interactable ? "" : " not-interactable") + (g.blocksRaycasts ? "" : " no-raycasts"));
                     break;
             }
         }

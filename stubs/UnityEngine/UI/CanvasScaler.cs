@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine.UI's CanvasScaler and GraphicRaycaster: scaler settings are kept (no scaling is
-// computed); the raycaster marks a canvas whose graphics receive pointer events.
+// Stand-in for UnityEngine.UI's CanvasScaler: its settings are kept; no scaling is computed.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -13,9 +12,5 @@ namespace UnityEngine.UI
         public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
         public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
         public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
-    }
-
-    public partial class GraphicRaycaster : BaseRaycaster
-    {
     }
 }

@@ -1,10 +1,10 @@
 // Stand-in for UnityEngine.UI's Selectable and ColorBlock: the interactable base of controls; interactivity
-// follows the parent CanvasGroups as Unity's does.
+// follows the parent CanvasGroups as Unity's does, and a pointer press selects an interactable control.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public partial class Selectable : UIBehaviour
+    public partial class Selectable : UIBehaviour, IPointerDownHandler
     {
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
@@ -27,6 +27,12 @@ namespace UnityEngine.UI
                 }
             }
             return true;
+        }
+
+        public virtual void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData != null && eventData.button != PointerEventData.InputButton.Left) return;
+            if (IsInteractable() && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject, eventData);
         }
 
         /// <summary>Makes this object the EventSystem's selected object.</summary>
