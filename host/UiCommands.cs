@@ -97,7 +97,7 @@ public static partial class UiCommands
         return string.Join(" | ", parts);
     }
 
-    private static string Name(Object o) => string.IsNullOrEmpty(o.name) ? "(unnamed)" : o.name;
+    private static string Name(Object o) => string.IsNullOrEmpty(o.name) ? o.GetType().Name : o.name;
 
     private static string Disabled(Selectable s) => s.IsInteractable() ? "" : " (disabled)";
 }
