@@ -144,6 +144,8 @@ namespace UnityEngine
 
     public partial class RenderTexture : Texture
     {
+        static RenderTexture() => Engine.Resetting += () => active = null;
+
         public static RenderTexture active { get; set; }
 
         public RenderTextureFormat format { get; }
