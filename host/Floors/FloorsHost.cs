@@ -1,11 +1,10 @@
 // The floors program's start: the stand-in servers on 127.0.0.1 (backend, LiveKit room server, a game
 // server in each floor's data room), the login scene first, then the lobby scene and one scene per floor
-// id of the backend's data file, loaded by name as the code asks for them. Commands: `type PATH TEXT`,
-// `restart` (the app quits, its preferences saved, and starts again; the backend keeps its sessions) and
-// `logout` (AuthManager.Logout). A floor scene's own contents are added by BuildFloorContents (FloorScenes.cs).
+// id of the backend's data file, loaded by name as the code asks for them. Commands: `restart` (the app
+// quits, its preferences saved, and starts again; the backend keeps its sessions), `logout` (AuthManager.Logout).
+// A floor scene's own contents are added by BuildFloorContents (FloorScenes.cs).
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -31,10 +30,8 @@ public static partial class FloorsHost
     {
         Backend.Start();
         StartApp();
-        HostCommands.Register("type", a => Console.Out.WriteLine(a.Length < 1 ? "usage: type PATH TEXT" : UiCommands.Type(a[0], string.Join(" ", a.Skip(1)))));
         HostCommands.Register("restart", _ => Restart());
         HostCommands.Register("logout", _ => LazySingleton<AuthManager>.Instance.Logout());
-        if (!HostCommands.Describers.Contains(UiCommands.Describe)) HostCommands.Describers.Add(UiCommands.Describe);
         if (!HostCommands.Describers.Contains(Position)) HostCommands.Describers.Add(Position);
     }
 

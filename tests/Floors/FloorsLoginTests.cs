@@ -32,6 +32,14 @@ public class FloorsLoginTests : FloorsTest
     }
 
     [Fact]
+    public void A_user_with_no_allowed_floor_goes_to_the_next_scene()
+    {
+        Login("dave", "dave-pass", FloorsHost.LobbyScene);
+        RunFor(1f);
+        Assert.Empty(FloorButtons());
+    }
+
+    [Fact]
     public void An_empty_field_is_marked_and_nothing_is_sent_a_wrong_password_marks_both_and_stays()
     {
         Type("Canvas/Username", "bob");
