@@ -35,12 +35,18 @@ public static partial class FloorsHost
         if (!HostCommands.Describers.Contains(Position)) HostCommands.Describers.Add(Position);
     }
 
-    /// <summary>The app quits (preferences saved, as Unity saves them on quit) and starts again on a fresh engine.</summary>
+    /// <summary>
+    /// The app quits (preferences saved, as Unity saves them on quit) and starts again on a fresh engine,
+    /// at the same speed, running its first frame as the first start does.
+    /// </summary>
     public static void Restart()
     {
+        var speed = Engine.SpeedFactor;
         PlayerPrefs.Save();
         Engine.Reset(Engine.DataRoot);
+        Engine.SpeedFactor = speed;
         StartApp();
+        Engine.Frame();
     }
 
     /// <summary>

@@ -9,12 +9,6 @@ public class FloorsLoginTests : FloorsTest
 {
     private string DeniedOrNot(string path) => Get<Image>(path).sprite.name;
 
-    private void Restart()
-    {
-        Command("restart");
-        Engine.SpeedFactor = Speed;
-        Engine.Frame();
-    }
 
     [Fact]
     public void Enter_logs_in_stores_the_session_and_loads_the_first_allowed_floor()
@@ -64,13 +58,13 @@ public class FloorsLoginTests : FloorsTest
     {
         Click("Canvas/RememberMe");
         Login("alice", "alice-pass", "ground_floor");
-        Restart();
+        Command("restart");
         Assert.Equal("alice", Get<TMPro.TMP_InputField>("Canvas/Username").text);
         Assert.True(Get<Toggle>("Canvas/RememberMe").isOn);
 
         Click("Canvas/RememberMe");
         Login("alice", "alice-pass", "ground_floor");
-        Restart();
+        Command("restart");
         Assert.Equal("", Get<TMPro.TMP_InputField>("Canvas/Username").text);
         Assert.False(Get<Toggle>("Canvas/RememberMe").isOn);
     }
@@ -80,7 +74,7 @@ public class FloorsLoginTests : FloorsTest
     {
         Login("bob", "bob-pass", "ground_floor");
         var token = LazySingleton<AuthManager>.Instance.HttpRequest.Token;
-        Restart();
+        Command("restart");
 
         var auth = LazySingleton<AuthManager>.Instance;
         Assert.Equal(token, auth.HttpRequest.Token);
