@@ -1,3 +1,4 @@
+using Sirenix.Serialization;
 using Telbenix.Core;
 using UnityEngine;
 
@@ -9,7 +10,7 @@ namespace Telbenix.Client
     [RequireComponent(typeof(Camera))]
     public abstract class ClientCameraObjectBase : ObjectBaseWithSceneScopeInstaller
     {
-        Camera _camera;
+        [OdinSerialize] Camera _camera;
 
         public Camera CurrentCamera => _camera;
 

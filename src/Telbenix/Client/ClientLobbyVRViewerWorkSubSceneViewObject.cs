@@ -70,7 +70,7 @@ namespace Telbenix.Client {
             await _clientSceneTransitionMainSceneViewObject.Hide();
 
             if (!string.IsNullOrEmpty(localizedMessage)) {
-                await _clientToastMessageMainSceneViewObject.ShowAndAutoHide(localizedMessage);
+                await _clientToastMessageMainSceneViewObject.ShowAndAutoHide(localizedMessage, 2f);
             }
         }
 

@@ -50,10 +50,10 @@ namespace Telbenix.Client
 
             try
             {
-                // autoReleaseHandle is false so the handle stays valid after the await, which the
-                // catch block needs in order to unload a partly loaded scene.
+                // Loaded without activation so the parent scope and the sub-scene info are
+                // registered before any object in the scene wakes.
                 addressableLoadAsyncOperationHandle = Addressables.LoadSceneAsync(subSceneAddressablePath, new LoadSceneParameters(LoadSceneMode.Additive),
-                    releaseMode: SceneReleaseMode.ReleaseSceneWhenSceneUnloaded,autoReleaseHandle: false);
+                    releaseMode: SceneReleaseMode.ReleaseSceneWhenSceneUnloaded,activateOnLoad: false);
                 var sceneInstance = await addressableLoadAsyncOperationHandle.ToUniTask(cancellationToken: cancellationToken);
 
                 // Must run before activation so the sub-scene's scope resolves its parent from

@@ -7,7 +7,6 @@ using System.Threading;
 
 using Cysharp.Threading.Tasks;
 
-using HandyUtility;
 
 using Newtonsoft.Json;
 

@@ -284,6 +284,7 @@ namespace Telbenix.Client
             private LiveKit.RemoteParticipant _participant = null;
 
             private LiveKit.VideoStream _videoStream = null;
+            private UnityEngine.Coroutine _videoStreamCoroutine = null;
             private LiveKit.VideoFrame _videoFrame = null;
             
             private UnityEngine.AudioSource _audioSource = null;
@@ -356,7 +357,7 @@ namespace Telbenix.Client
                 };
                 _videoStream.Start();
                 
-                _service.StartCoroutine(_videoStream.Update());
+                _videoStreamCoroutine = _service.StartCoroutine(_videoStream.Update());
             }
 
             public void DetachVideoTrack()
@@ -365,7 +366,7 @@ namespace Telbenix.Client
                 {
                     _videoFrame = null;
                     
-                    _service.StopCoroutine(_videoStream.Update());
+                    _service.StopCoroutine(_videoStreamCoroutine);
 
                     _videoStream.Stop();
                     _videoStream.Dispose();

@@ -34,7 +34,7 @@ namespace Telbenix.Client
                 // lobby when autoEnter is set and the title otherwise.
                 switch (savedData.connectionMode)
                 {
-                    case XRClientConnectionMode.PCVR:
+                    case ConnectionMode.ONLINE:
                         if (savedData.autoEnter)
                         {
                             await _clientLobbyVRViewerWorkSubSceneViewObject.Show(linkedCTS.Token);
@@ -44,7 +44,7 @@ namespace Telbenix.Client
                             await _clientTitleVRViewerWorkSubSceneViewObject.Show(linkedCTS.Token);
                         }
                         break;
-                    case XRClientConnectionMode.BuiltInXR:
+                    case ConnectionMode.OFFLINE:
                     default:
                         if (savedData.autoEnter)
                         {

@@ -127,7 +127,7 @@ namespace Telbenix.Client
         {
             switch (sortingType)
             {
-                case SortingType.LATEST:
+                case SortingType.JOINED_TIME:
                 {
                     // Ascending join time; sibling order must follow, since the grid lays out
                     // children in hierarchy order.

@@ -166,7 +166,7 @@ namespace Telbenix.Client
     /// </summary>
     private void SortUserItems(SortingType sortingType)
     {
-      if (sortingType is SortingType.DATE_ASC)
+      if (sortingType is SortingType.JOINED_TIME)
       {
         _userItems.Sort((_userItem1, _userItem2) => _userItem1.JoinedAt.CompareTo(_userItem2.JoinedAt));
         
