@@ -17,13 +17,13 @@ namespace Telbenix.Client
         /// </summary>
         public static void Start()
         {
-            SceneManager.sceneUnloaded += OnSceneUnloaded;
+            UnityEngine.SceneManagement.SceneManager.sceneUnloaded += OnSceneUnloaded;
         }
 
         public static void Stop()
         {
             _sceneToClientSubSceneInfo.Clear();
-            SceneManager.sceneUnloaded -= OnSceneUnloaded;
+            UnityEngine.SceneManagement.SceneManager.sceneUnloaded -= OnSceneUnloaded;
         }
 
         public static void RegisterInstallData(Scene scene, ClientSubSceneInfo clientSubSceneInfo)
