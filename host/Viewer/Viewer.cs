@@ -1,6 +1,7 @@
 // The viewer's start: the root scene (first scene of the build) and, as Addressables keys, the main scene and the
 // splash and work sub-scenes, built in code with the objects and serialized fields their scene files would hold.
-// Views without clips show and hide through their CanvasGroup; the splash views play blank placeholder clips.
+// Views without clips show and hide through their CanvasGroup; the scene transition overlay and the splash views
+// play blank placeholder clips (they stay active: `show` prints each view's visual status).
 // Extension points for other host files (partial methods): StartServers(args) runs before the root scene loads,
 // ConfigureViewer(config) sets the VRViewerConfig the root scene holds, ExtendWorkScene(root, canvas) adds to the
 // work scene; each view has its own builder method (Title, Lobby, TopMenu, MultiView ...) returning the view.
@@ -31,6 +32,8 @@ public static partial class Viewer
     public const string Version = "1.0.0";
     /// <summary>Length of the splash views' placeholder show and hide clips, in seconds.</summary>
     public const float SplashClipLength = 0.5f;
+    /// <summary>Length of the scene transition overlay's placeholder fade clips, in seconds.</summary>
+    public const float TransitionClipLength = 0.3f;
 
     /// <summary>The UIThemes asset the root repository service and the lobby option share.</summary>
     public static UIThemes.Theme Theme { get; private set; }
@@ -45,6 +48,7 @@ public static partial class Viewer
         // the UI commands every scene of this program is driven by: `type PATH TEXT` and the details `show` prints
         HostCommands.Register("type", a => Console.Out.WriteLine(a.Length < 1 ? "usage: type PATH TEXT" : UiCommands.Type(a[0], string.Join(" ", a, 1, a.Length - 1))));
         if (!HostCommands.Describers.Contains(UiCommands.Describe)) HostCommands.Describers.Add(UiCommands.Describe);
+        if (!HostCommands.Describers.Contains(DescribeView)) HostCommands.Describers.Add(DescribeView);
         Application.version = Version;
         Application.productName = "VRViewer";
         LocalizationSettings.StringTablesPath = Path.Combine(AppContext.BaseDirectory, "Viewer", "strings.json");
@@ -61,6 +65,11 @@ public static partial class Viewer
         Engine.RegisterScene(WorkSceneKey, BuildWorkScene);
         Engine.LoadFirstScene(RootSceneKey);
     }
+
+    private static string DescribeView(GameObject go)
+        => go.GetComponent<ViewObjectBase>() is ViewObjectBase view && view != null && view.CurrentVisualStatus != null
+            ? "view " + view.CurrentVisualStatus.CurrentValue
+            : null;
 
     // ---- scenes
 
@@ -114,7 +123,7 @@ public static partial class Viewer
     // ---- main-scene views
 
     public static ClientSceneTransitionMainSceneViewObject SceneTransition(Transform canvas)
-        => View<ClientSceneTransitionMainSceneViewObject>(canvas, "SceneTransition");
+        => View<ClientSceneTransitionMainSceneViewObject>(canvas, "SceneTransition", TransitionClipLength);
 
     public static ClientCircleProgressMainSceneViewObject CircleProgress(Transform canvas)
     {
