@@ -45,13 +45,10 @@ public static partial class Viewer
 
     public static void Setup(string[] args)
     {
-        // the UI commands every scene of this program is driven by: `type PATH TEXT` and the details `show` prints
-        HostCommands.Register("type", a => Console.Out.WriteLine(a.Length < 1 ? "usage: type PATH TEXT" : UiCommands.Type(a[0], string.Join(" ", a, 1, a.Length - 1))));
-        if (!HostCommands.Describers.Contains(UiCommands.Describe)) HostCommands.Describers.Add(UiCommands.Describe);
         if (!HostCommands.Describers.Contains(DescribeView)) HostCommands.Describers.Add(DescribeView);
         Application.version = Version;
         Application.productName = "VRViewer";
-        LocalizationSettings.StringTablesPath = Path.Combine(AppContext.BaseDirectory, "Viewer", "strings.json");
+        LocalizationSettings.StringTablesPath = Path.Combine(AppContext.BaseDirectory, "Resources", "Localization", "strings.json");
         Theme = ScriptableObject.CreateInstance<UIThemes.Theme>();
         Theme.name = "Theme";
         Theme.variations.AddRange(Enum.GetNames(typeof(Telbenix.Root.Theme)));

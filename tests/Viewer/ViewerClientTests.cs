@@ -85,7 +85,7 @@ public class ViewerClientTests : ViewerTest
 
         Assert.Equal("The server information is not set up.", Get<TMP_Text>(Main + "MessageBox/Message").text);
         Assert.Equal("Cancel", Get<TMP_Text>(Main + "MessageBox/TwoButton/CancelButton/Text").text);
-        Assert.Equal("Set up", Get<TMP_Text>(Main + "MessageBox/TwoButton/ActionButton/Text").text);
+        Assert.Equal("Set up server", Get<TMP_Text>(Main + "MessageBox/TwoButton/ActionButton/Text").text);
         Assert.False(IsShown(Main + "MessageBox/OneButton"));
 
         Click(Main + "MessageBox/TwoButton/CancelButton");
