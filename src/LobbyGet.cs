@@ -55,7 +55,7 @@ public class LobbyGet : MonoBehaviour
 
         // Keep only floors that are allowed
         floorValues = result.Value.Where(f => f.isAllowed).ToArray();
-        OnFetchFloorsSuccess?.Invoke(ValueResult<FloorValue[]>.Success(result.Value));
+        OnFetchFloorsSuccess?.Invoke(ValueResult<FloorValue[]>.Success(floorValues));
         return ValueResult<FloorValue[]>.Success(result.Value);
     }
 
@@ -78,6 +78,6 @@ public class LobbyGet : MonoBehaviour
         }
         Debug.Log($"LobbyManager: Changing to scene '{sceneName}' in {delay} seconds...");
         yield return new WaitForSeconds(delay);
-        SceneManager.LoadScene(sceneName);
+        UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName);
     }
 }
