@@ -1,6 +1,6 @@
 // Stand-in for the kiosk's AI voice agent (a LiveKit agent worker): when a kiosk user (identity
-// "participant-…") joins a room of the LiveKit stand-in, an "agent-…" participant joins it too and
-// publishes its microphone; it leaves when the last user has left. It answers the kiosk's
+// "participant-…") joins a room of the LiveKit stand-in, an "agent-…" participant is dispatched to it
+// (joining JoinDelay later) and publishes its microphone; it leaves when the last user has left. It answers the kiosk's
 // {"topic":"user_enter_message","text":…} with agent_start_speak, the transcription of a reply made from
 // the message (word by word, each partial restating its sentence so far) and agent_stop_speak, speaking
 // (its audio level up) in between; "interrupt" cuts the reply short. The host makes it send any topic,
@@ -26,6 +26,8 @@ namespace Servers
         public const string UserPrefix = "participant-";
         /// <summary>Game seconds between two transcription partials.</summary>
         public const float WordInterval = 0.15f;
+        /// <summary>Game seconds between a user's arrival and the agent's joining (the worker's dispatch).</summary>
+        public const float JoinDelay = 0.5f;
         /// <summary>The audio level the agent speaks at.</summary>
         public const float SpeakingLevel = 0.6f;
 
@@ -73,7 +75,10 @@ namespace Servers
         private void OnParticipantJoined(string room, ParticipantSummary participant)
         {
             if (!AutoJoin || participant.Identity == null || !participant.Identity.StartsWith(UserPrefix)) return;
-            if (PeerIn(room) == null) Join(room);
+            timeline.Add((Time.time + JoinDelay, room, () =>
+            {
+                if (PeerIn(room) == null && server.ListParticipants(room).Any(p => p.Identity.StartsWith(UserPrefix))) Join(room);
+            }));
         }
 
         private void OnParticipantLeft(string room, ParticipantSummary participant)
