@@ -33,16 +33,11 @@ public static class Kiosk
 
     public static RoomServer LiveKitServer { get; private set; }
     public static Agent Agent { get; private set; }
-    private static bool s_hooked;
 
     public static void Setup(string[] args)
     {
-        if (!s_hooked)
-        {
-            Engine.Resetting += Stop;
-            s_hooked = true;
-        }
         Stop();
+        Engine.Resetting += Stop;
         Backend.Start();
         LiveKitServer = new RoomServer(LiveKitPort, ApiKey, ApiSecret);
         Backend.UseLiveKit(LiveKitServer.Url, ApiKey, ApiSecret);
@@ -54,8 +49,11 @@ public static class Kiosk
         Engine.LoadFirstScene(KioskScene.Name);
     }
 
+    /// <summary>Stops the kiosk's servers (once, at the next engine reset after its start).</summary>
     private static void Stop()
     {
+        Engine.Resetting -= Stop;
+        if (LiveKitServer == null) return;
         Agent?.Dispose();
         Agent = null;
         LiveKitServer?.Dispose();
