@@ -2,6 +2,6 @@ namespace Telbenix.Client
 {
     public class ClientBackendInfo
     {
-        public static readonly string hostAddress = "https://api.backend.example:8190/";
+        public static string hostAddress => System.Environment.GetEnvironmentVariable("TELBENIX_BACKEND_URL") ?? "https://api.backend.example:8190/";
     }
 }

@@ -53,7 +53,7 @@ namespace Telbenix.Client
                 using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 0);
                 // Connecting a UDP socket sends no packets. It only picks the outgoing route, so
                 // LocalEndPoint gives the address of the interface that reaches the internet.
-                socket.Connect("8.8.8.8", 53);
+                socket.Connect(Environment.GetEnvironmentVariable("TELBENIX_ROUTE_PROBE_IP") ?? "8.8.8.8", 53);
                 
                 return (socket.LocalEndPoint as IPEndPoint)?.Address.ToString();
             }

@@ -38,7 +38,7 @@ namespace Telbenix.Client
     public sealed class ClientTitleVRViewerWorkSubSceneViewObject : ViewObjectBase
     {
         // VISUAL
-        private static readonly string VERSION_CHECK_URL = "https://app-patch.example/mirror_vr_patcher/vr_viewer_config.json";
+        private static string VERSION_CHECK_URL => Environment.GetEnvironmentVariable("TELBENIX_VERSION_CHECK_URL") ?? "https://app-patch.example/mirror_vr_patcher/vr_viewer_config.json";
         /// <summary>
         /// The patcher path is relative, so Path.GetFullPath resolves it against the process's
         /// current directory, not the executable's folder.
