@@ -76,7 +76,9 @@ public static partial class Viewer
     {
         var root = SceneRoot<ClientVRViewerMainScene>("MainScene").transform;
         var cameras = Obj<ClientCameraService>(root, "Cameras").transform;
-        CameraObject<ClientViewCameraObject>(cameras, "ViewCamera");
+        // In front of the canvases (centred on the origin) at the distance where its 60-degree view spans their
+        // 1080 pixels, so a screen point's ray meets a canvas at that point's pixel, as a screen-space-camera canvas does.
+        CameraObject<ClientViewCameraObject>(cameras, "ViewCamera").transform.position = new Vector3(0f, 0f, -540f / Mathf.Tan(30f * Mathf.Deg2Rad));
         CameraObject<ClientActionCameraObject>(cameras, "ActionCamera").CurrentCamera.enabled = false;
         Obj<EventSystem>(root, "EventSystem").gameObject.AddComponent<StandaloneInputModule>();
         var canvas = Canvas<ClientMainSceneViewService>(root);
@@ -291,7 +293,9 @@ public static partial class Viewer
 
         var divider = Ui<SingleViewDragHandler>(view.transform, "Divider");
         ((RectTransform)divider.transform).anchoredPosition = new Vector2(400, 0);
-        divider.Set("_dragGuideImage", Ui<Image>(divider.transform, "DragGuide")).Set("_parentRectTransform", view.transform)
+        var guide = Ui<Image>(divider.transform, "DragGuide");
+        guide.gameObject.SetActive(false);
+        divider.Set("_dragGuideImage", guide).Set("_parentRectTransform", view.transform)
             .Set("_leftTarget", users.transform).Set("_rightTarget", selected.transform);
         return view.Set("users", users).Set("selectedUser", selected);
     }
@@ -300,9 +304,14 @@ public static partial class Viewer
     {
         var view = Ui<FullView>(lobby, "FullView");
         var animation = view.gameObject.AddComponent<AnimationUI>();
+        // the show clip turns Root on, the hide clip turns it off
+        var show = Clip("SHOW_FULL_VIEW", 0.25f);
+        var hide = Clip("HIDE_FULL_VIEW", 0.25f);
+        show.Clip.SetCurve("Root", typeof(GameObject), "m_IsActive", AnimationCurve.EaseInOut(0f, 1f, 0.25f, 1f));
+        hide.Clip.SetCurve("Root", typeof(GameObject), "m_IsActive", AnimationCurve.EaseInOut(0f, 1f, 0.25f, 0f));
         animation.Set("_animancer", view.GetComponent<AnimancerComponent>()).Set("_clipTransitions", new Dictionary<string, ClipTransition>
         {
-            ["SHOW_FULL_VIEW"] = Clip("SHOW_FULL_VIEW", 0.25f), ["HIDE_FULL_VIEW"] = Clip("HIDE_FULL_VIEW", 0.25f)
+            ["SHOW_FULL_VIEW"] = show, ["HIDE_FULL_VIEW"] = hide
         });
         var root = Ui(view.transform, "Root");
         root.SetActive(false);
@@ -324,8 +333,13 @@ public static partial class Viewer
     {
         parent ??= owner.transform;
         var screen = Ui<RawImage>(parent, "Screen");
+        var unpublished = Ui<Image>(parent, "Unpublished");
+        var left = Ui<Image>(parent, "Left");
+        // the status images start hidden; the views turn them on
+        unpublished.gameObject.SetActive(false);
+        left.gameObject.SetActive(false);
         owner.Set(rawImageField, screen).Set(fitterField, screen.gameObject.AddComponent<AspectRatioFitter>())
-            .Set("_unpublishedImg", Ui<Image>(parent, "Unpublished")).Set("_leavedImg", Ui<Image>(parent, "Left"));
+            .Set("_unpublishedImg", unpublished).Set("_leavedImg", left);
     }
 
     // ---- building blocks

@@ -8,7 +8,19 @@
 using System;
 using System.IO;
 using LiveKit.Server;
+using Telbenix.Root;
 using UnityEngine;
+
+public static partial class Viewer
+{
+    static partial void StartServers(string[] args) => ViewerServers.Start(args);
+
+    static partial void ConfigureViewer(VRViewerConfig config)
+    {
+        config.apiKey = ViewerServers.ApiKey;
+        config.apiSecret = ViewerServers.ApiSecret;
+    }
+}
 
 public static class ViewerServers
 {
@@ -49,6 +61,7 @@ public static class ViewerServers
         }
         Environment.CurrentDirectory = player;
         ViewerPeers.Register();
+        ViewerWorkScene.Register();
     }
 
     /// <summary>At the next engine reset the servers stop and the working directory is given back.</summary>

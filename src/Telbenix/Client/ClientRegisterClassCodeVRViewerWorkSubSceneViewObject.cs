@@ -138,11 +138,11 @@ namespace Telbenix.Client
                     onResult?.Invoke(Result.REGISTERED, appAccessInfoResponse.data.access_host,
                         appAccessInfoResponse.data.access_port ?? 0, classCode);
                 }).Forget();
-                
-                await _clientCircleProgressMainSceneViewObject.Hide();
             }
             finally
             {
+                await _clientCircleProgressMainSceneViewObject.Hide();
+                
                 // Clears the field only if no newer click has replaced it, so a finishing older
                 // click does not drop the newer source.
                 if (_registerCTS == currentRegisterCTS)

@@ -175,7 +175,8 @@ namespace Telbenix.Client
                     else if (_track is RemoteAudioTrack _remoteAudioTrack)
                     {
                         var _foundRemoteUser = _remoteUsers.FirstOrDefault(_remoteUser => string.Equals(_remoteUser.Id, _participant?.Identity));
-                        if (null == _foundRemoteUser && null != _participant)
+                        if (null == _foundRemoteUser && null != _participant
+                            && !(_participant.Attributes.TryGetValue("role", out var _roleValue) && (string.Equals(_roleValue, "teacher", StringComparison.OrdinalIgnoreCase) || string.Equals(_roleValue, "viewer", StringComparison.OrdinalIgnoreCase))))
                         {
                             var _remoteParticipant = _participant as RemoteParticipant;
                             _foundRemoteUser = new RemoteUser(this);

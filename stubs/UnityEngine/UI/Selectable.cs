@@ -1,10 +1,11 @@
 // Stand-in for UnityEngine.UI's Selectable and ColorBlock: the interactable base of controls; interactivity
-// follows the parent CanvasGroups as Unity's does.
+// follows the parent CanvasGroups as Unity's does. A control takes the pointer press on itself (selecting
+// itself), so a press on a button never reaches a pointer-down handler above it, as in Unity.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public partial class Selectable : UIBehaviour
+    public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler
     {
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
@@ -28,6 +29,13 @@ namespace UnityEngine.UI
             }
             return true;
         }
+
+        public virtual void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable()) Select();
+        }
+
+        public virtual void OnPointerUp(PointerEventData eventData) { }
 
         /// <summary>Makes this object the EventSystem's selected object.</summary>
         public virtual void Select()

@@ -1,4 +1,5 @@
 // Stand-in for UnityEngine.UI's Toggle: keeps isOn, raises onValueChanged on a change; a click flips it.
+// In a ToggleGroup, turning it on turns the group's others off, and the group may keep it from turning off.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -10,6 +11,18 @@ namespace UnityEngine.UI
 
         [SerializeField] private bool m_IsOn;
         [SerializeField] private ToggleEvent m_OnValueChanged = new ToggleEvent();
+        [SerializeField] private ToggleGroup m_Group;
+
+        public ToggleGroup group
+        {
+            get => m_Group;
+            set
+            {
+                if (m_Group != null) m_Group.UnregisterToggle(this);
+                m_Group = value;
+                if (m_Group != null) m_Group.RegisterToggle(this);
+            }
+        }
 
         public ToggleEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
@@ -25,6 +38,11 @@ namespace UnityEngine.UI
         {
             if (m_IsOn == value) return;
             m_IsOn = value;
+            if (m_Group != null && m_Group.isActiveAndEnabled && IsActive() && (m_IsOn || (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff)))
+            {
+                m_IsOn = true;
+                m_Group.NotifyToggleOn(this, sendCallback);
+            }
             if (sendCallback) m_OnValueChanged.Invoke(m_IsOn);
         }
 
