@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.UI's Selectable and ColorBlock: the interactable base of controls; interactivity
-// follows the parent CanvasGroups as Unity's does. A control takes the pointer press on itself (selecting
-// itself), so a press on a button never reaches a pointer-down handler above it, as in Unity.
+// follows the parent CanvasGroups as Unity's does, and a pointer press selects an interactable control.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler
+    public partial class Selectable : UIBehaviour, IPointerDownHandler
     {
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
@@ -32,10 +31,9 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerDown(PointerEventData eventData)
         {
-            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable()) Select();
+            if (eventData != null && eventData.button != PointerEventData.InputButton.Left) return;
+            if (IsInteractable() && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject, eventData);
         }
-
-        public virtual void OnPointerUp(PointerEventData eventData) { }
 
         /// <summary>Makes this object the EventSystem's selected object.</summary>
         public virtual void Select()
