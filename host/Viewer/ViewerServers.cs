@@ -7,6 +7,7 @@
 // Argument: --manifest-version=X (the newest version the manifest offers; empty offers none).
 using System;
 using System.IO;
+using System.Threading;
 using LiveKit.Server;
 using Telbenix.Root;
 using UnityEngine;
@@ -37,6 +38,10 @@ public static class ViewerServers
 
     public static void Start(string[] args)
     {
+        // The in-process servers answer on the thread pool, which grows by about a thread a second once its
+        // minimum is busy: on a machine with few cores replies would then outlast the code's timeouts.
+        ThreadPool.GetMinThreads(out var workers, out var ports);
+        ThreadPool.SetMinThreads(Math.Max(workers, 16), Math.Max(ports, 16));
         RoomServer.StopAll();
         Room = new RoomServer(RoomPort, ApiKey, ApiSecret);
         Servers.Backend.Start();
@@ -51,7 +56,7 @@ public static class ViewerServers
 
         var patcher = Path.Combine(Engine.DataRoot, PatcherFile);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Patcher", PatcherFile), patcher, true);
-        File.SetUnixFileMode(patcher, File.GetUnixFileMode(patcher) | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(patcher, File.GetUnixFileMode(patcher) | UnixFileMode.UserExecute);
         var player = Path.Combine(Engine.DataRoot, "player");
         Directory.CreateDirectory(player);
         if (s_initialDirectory == null)
