@@ -110,8 +110,8 @@ public static partial class KioskScene
                      ("WifiConnection", "Connected", "Disconnected"), ("NetworkStatus", "Maximum", "NoSignal") })
         {
             var g = Child(display, group, true).transform;
-            Icon(g, on);
-            Icon(g, off).SetActive(false);
+            Icon(g, on).SetActive(false);
+            Icon(g, off);
         }
         return canvas;
     }
