@@ -37,7 +37,7 @@ public class AndroidMicrophoneController : MonoBehaviour
     private readonly object _audioProcessingLock = new object();
     private float[] _pendingLeftoverSamples;
 
-    public AudioSource TargetAudioSource { get; set; }
+    [field: SerializeField] public AudioSource TargetAudioSource { get; set; }
     public string CurrentSelectedDeviceName { get { return _currentSelectedPluginDeviceName; } }
     public bool IsStreaming { get { return _isCurrentlyStreamingByPlugin; } }
     public IReadOnlyList<string> CurrentAvailableMicNames { get { return _availableMicrophoneNames.AsReadOnly(); } }
@@ -560,6 +560,7 @@ public class AndroidMicrophoneController : MonoBehaviour
             }
             
             _isCurrentlyStreamingByPlugin = true;
+            TargetAudioSource.Play();
             OnStatusMessage?.Invoke($"Streaming: {GetFriendlyDeviceName(_currentSelectedPluginDeviceName)}");
             Debug.Log($"[AndroidMicrophoneController] Plugin streaming initiated. Effective device: '{_currentSelectedPluginDeviceName}'.");
             OnMicrophoneListUpdated?.Invoke(_availableMicrophoneNames.AsReadOnly(), _currentSelectedPluginDeviceName);
