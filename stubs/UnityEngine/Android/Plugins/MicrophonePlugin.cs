@@ -55,7 +55,7 @@ namespace UnityEngine.Android.Plugins
         /// <summary>Stand-in only: the sample value of the stand-in signal at sample index n of a stream.</summary>
         public static float Signal(long n, int rate)
         {
-            float amplitude = (double)n / rate % 1.0 < 0.6 ? 0.3f : 0.003f;
+            float amplitude = n % rate < rate * 6L / 10 ? 0.3f : 0.003f;
             long halfPeriod = Math.Max(1, rate / 882);
             return n / halfPeriod % 2 == 0 ? amplitude : -amplitude;
         }
