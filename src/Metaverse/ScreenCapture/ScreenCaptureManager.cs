@@ -31,7 +31,8 @@ namespace Metaverse.ScreenCapture
                 _screenCapture = null;
             }
 
-            _screenCapture = new WindowsScreenCapture();
+            _screenCapture = Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.WindowsEditor
+                ? new WindowsScreenCapture() : new UnityScreenCapture();
 
             if (!_screenCapture.Initialize())
             {
