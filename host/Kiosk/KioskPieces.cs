@@ -68,10 +68,9 @@ public static partial class KioskPieces
         var qr = Panel(canvas, "QRCode", 600, 600);
         qr.GetComponent<Image>().sprite = MakeSprite("qr-code");
         var countdown = Panel(canvas, "CountDown", 300, 100);
-        countdown.AddComponent<CanvasGroup>();
+        countdown.AddComponent<CanvasGroup>().alpha = 0f;      // shown by the countdown itself
         Text(countdown.transform, "Time", "00:30");
         overlay1.SetActive(false);
-        countdown.SetActive(false);
 
         game.Set("fortuneBagGameObject", bags).Set("fortuneBagLeft", left).Set("fortuneBagMiddle", middle).Set("fortuneBagRight", right)
             .Set("overlay", overlay).Set("overlay1", overlay1).Set("qrCode", qr).Set("audioObject", audioVisual)
