@@ -81,7 +81,7 @@ public static partial class KioskPieces
             .Set("countDownObject", countdown);
     }
 
-    // ---- background switcher: its backgrounds and the hidden mode button stay outside the settings canvas it hides
+    // ---- background switcher: its backgrounds, the hidden mode button and the UI button stay outside the settings canvas it hides
 
     private static void BuildBackground(GameObject sceneRoot, RectTransform settings)
     {
@@ -107,7 +107,8 @@ public static partial class KioskPieces
         switcher.canvasSettings = settings.gameObject;
         switcher.inputField = bar;
         switcher.chatPanelRectTransform = chat != null ? chat.GetComponent<RectTransform>() : null;
-        switcher.chatPanelAdjuster = chat != null ? chat.GetComponent<ChatPanelAdjuster>() : null;
+        switcher.chatPanelAdjuster = FindInScene<ChatPanelAdjuster>(sceneRoot);
+        Button(canvas, "UiButton", switcher.ToggleUIInNormal);     // the Normal mode's show/hide of the settings UI
     }
 
     // ---- graphics settings panel

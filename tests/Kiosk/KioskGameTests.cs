@@ -58,6 +58,7 @@ public class KioskGameTests : HostTest
         FiveClicks();
         Assert.True(IsShown("Background/NormalLandscape") && !IsShown("Background/Black"));
         Assert.Equal(1800f, ChatPanel().y);
+        Assert.Equal((1f, true), (Get<CanvasGroup>("Settings").alpha, Get<CanvasGroup>("Settings").interactable));
     }
 
     [Fact]
