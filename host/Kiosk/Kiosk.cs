@@ -1,7 +1,6 @@
 // The kiosk's start: `dotnet run --project host -- kiosk [--android]`. Starts the backend stand-in (token API),
 // the LiveKit room server and the agent stand-in, points the code's settings at them, builds the kiosk scene
 // (KioskScene) and adds the kiosk's commands:
-//   type PATH TEXT                 types into an input field, picks a dropdown option, sets a slider
 //   peer send TOPIC [PAYLOAD]      the agent sends {"topic":TOPIC,"payload":PAYLOAD}; PAYLOAD is a text, or
 //                                  key=value words that make a JSON object (emotionName=happy emotionValue=0.8)
 //   peer topic TOPIC [PAYLOAD]     the agent sends PAYLOAD alone under the LiveKit data topic TOPIC
@@ -49,7 +48,7 @@ public static class Kiosk
         Backend.UseLiveKit(LiveKitServer.Url, ApiKey, ApiSecret);
         Agent = Agent.Start(LiveKitServer);
 
-        Engine.ResourcesFolder = FindUp(Path.Combine("src", "Resources"));
+        Engine.ResourcesFolder = Path.Combine(AppContext.BaseDirectory, "Resources");
         RegisterCommands();
         Engine.RegisterScene(KioskScene.Name, KioskScene.Build);
         Engine.LoadFirstScene(KioskScene.Name);
@@ -64,18 +63,8 @@ public static class Kiosk
         Backend.Stop();
     }
 
-    /// <summary>The folder rel under the nearest ancestor of the program's folder that holds it.</summary>
-    private static string FindUp(string rel)
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            if (Directory.Exists(Path.Combine(dir.FullName, rel))) return Path.Combine(dir.FullName, rel);
-        throw new DirectoryNotFoundException($"no {rel} above {AppContext.BaseDirectory}");
-    }
-
     private static void RegisterCommands()
     {
-        HostCommands.Register("type", a => Console.Out.WriteLine(UiCommands.Type(Arg(a, 0, "type PATH TEXT"), a.Length > 1 ? a[1] : "")));
-        if (!HostCommands.Describers.Contains(UiCommands.Describe)) HostCommands.Describers.Add(UiCommands.Describe);
         if (!HostCommands.Describers.Contains(DescribeAvatar)) HostCommands.Describers.Add(DescribeAvatar);
         HostCommands.Register("mic", a => Microphone.InputLevel = float.Parse(Arg(a, 0, "mic LEVEL"), System.Globalization.CultureInfo.InvariantCulture));
         HostCommands.Register("peer", Peer);
