@@ -146,9 +146,3 @@ namespace UnityEngine.InputSystem
         }
     }
 }
-
-namespace UnityEngine.InputSystem.UI
-{
-    /// <summary>The Input System's UI module: the same work as StandaloneInputModule here.</summary>
-    public partial class InputSystemUIInputModule : StandaloneInputModule { }
-}

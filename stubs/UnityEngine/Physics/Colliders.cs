@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's 3D colliders (Collider, BoxCollider, SphereCollider, CapsuleCollider) and
+// Stand-in for UnityEngine's 3D colliders (Collider, BoxCollider, CapsuleCollider) and
 // Rigidbody. Each shape answers ClosestPoint from its transform (position, rotation, lossy scale), which
 // is all that the queries and trigger checks in Physics.cs need. The Rigidbody is not simulated: it only
 // marks the object whose colliders take part in trigger messages, as Unity requires.
@@ -49,28 +49,6 @@ namespace UnityEngine
         }
 
         public override Bounds bounds => WorldBounds(center, size);
-    }
-
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        internal Vector3 WorldCenter => transform.TransformPoint(center);
-        internal float WorldRadius
-        {
-            get { var s = transform.lossyScale; return radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)); }
-        }
-
-        public override Vector3 ClosestPoint(Vector3 point)
-        {
-            var c = WorldCenter;
-            var r = WorldRadius;
-            var d = point - c;
-            return d.magnitude <= r ? point : c + d.normalized * r;
-        }
-
-        public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
     }
 
     public partial class CapsuleCollider : Collider

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Pool: CollectionPool<TCollection,TItem> and ListPool<T> handing out cleared
+// Stand-in for UnityEngine.Pool: CollectionPool<TCollection,TItem> handing out cleared
 // collections, returned through the disposable PooledObject.
 using System;
 using System.Collections.Generic;
@@ -32,7 +32,4 @@ namespace UnityEngine.Pool
             lock (s_free) if (!s_free.Contains(toRelease)) s_free.Push(toRelease);
         }
     }
-
-    public partial class ListPool<T> : CollectionPool<List<T>, T> { }
-    public partial class HashSetPool<T> : CollectionPool<HashSet<T>, T> { }
 }
