@@ -35,12 +35,6 @@ namespace Servers
         /// <summary>Where the first player appears (X, Y, Z and yaw); later ones stand SpawnSpacing apart.</summary>
         public (double X, double Y, double Z, double RotY) Spawn { get; set; }
 
-        /// <summary>The identities of the players who have joined the game, in join order.</summary>
-        public IReadOnlyList<string> PlayerIds
-        {
-            get { lock (gate) return players.OrderBy(p => p.Value.Slot).Select(p => p.Key).ToList(); }
-        }
-
         private FloorGameServer(RoomServer server, string room)
         {
             Room = room;

@@ -13,7 +13,6 @@ namespace UnityEngine
         LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17
     }
     public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
-    public enum SystemLanguage { English = 10, Chinese = 6, ChineseSimplified = 40, ChineseTraditional = 41, Indonesian = 26, Unknown = 42 }
 
     public static partial class Application
     {
@@ -31,24 +30,16 @@ namespace UnityEngine
         internal static bool s_quitPending, s_quitDone;
 
         public static string persistentDataPath => Dir("persistent");
-        public static string dataPath => Dir("data");
-        public static string streamingAssetsPath => Dir("streaming");
-        public static string temporaryCachePath => Dir("cache");
         private static string Dir(string sub) { var p = Path.Combine(s_dataRoot, sub); Directory.CreateDirectory(p); return p; }
 
         public static RuntimePlatform platform => s_platform;
-        public static bool isEditor => false;
         public static bool isMobilePlatform => s_platform == RuntimePlatform.Android || s_platform == RuntimePlatform.IPhonePlayer;
         public static bool isPlaying => true;
         public static bool isFocused => true;
-        public static bool runInBackground { get; set; }
         public static string version { get; set; } = "1.0.0";
         public static string productName { get; set; } = "Product";
-        public static string companyName { get; set; } = "Company";
         public static string identifier { get; set; } = "com.company.product";
-        public static string unityVersion => "6000.0.0f1";
         public static int targetFrameRate { get; set; } = -1;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static NetworkReachability internetReachability => s_reachability;
 
         public static void Quit() => s_quitPending = true;

@@ -72,10 +72,6 @@ namespace UnityEngine
         internal readonly List<Coroutine> _coroutines = new List<Coroutine>();
         internal readonly List<InvokeEntry> _invokes = new List<InvokeEntry>();
 
-        public bool useGUILayout { get; set; } = true;
-
-        public static void print(object message) => Debug.Log(message);
-
         // ---- coroutines ----
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -132,7 +128,5 @@ namespace UnityEngine
             => _invokes.Add(new InvokeEntry { method = methodName, due = Time.time + Math.Max(0f, time), rate = repeatRate });
         public void CancelInvoke() => _invokes.Clear();
         public void CancelInvoke(string methodName) => _invokes.RemoveAll(e => e.method == methodName);
-        public bool IsInvoking() => _invokes.Count > 0;
-        public bool IsInvoking(string methodName) => _invokes.Exists(e => e.method == methodName);
     }
 }

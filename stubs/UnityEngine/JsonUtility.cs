@@ -32,12 +32,6 @@ namespace UnityEngine
             var root = ParseObject(json);
             return Read(root, Create(type));
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            Read(ParseObject(json), objectToOverwrite);
-        }
 
         /// <summary>The top-level JSON object; anything else (an array, a number ...) is refused as Unity refuses it.</summary>
         private static JObject ParseObject(string json)

@@ -84,10 +84,6 @@ namespace UnityEngine
         private static List<Object> All(Type type, bool includeInactive) => new List<Object>(FindAll(type, includeInactive));
         private static T[] AllOf<T>(bool includeInactive) where T : Object { var r = new List<T>(); foreach (var o in FindAll(typeof(T), includeInactive)) r.Add((T)o); return r.ToArray(); }
 
-        public static T FindObjectOfType<T>() where T : Object => (T)First(typeof(T), false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)First(typeof(T), includeInactive);
-        public static Object FindObjectOfType(Type type) => First(type, false);
-        public static Object FindObjectOfType(Type type, bool includeInactive) => First(type, includeInactive);
         public static T FindAnyObjectByType<T>() where T : Object => (T)First(typeof(T), false);
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)First(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
         public static Object FindAnyObjectByType(Type type) => First(type, false);
@@ -97,9 +93,5 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object => AllOf<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => AllOf<T>(includeInactive);
         public static Object[] FindObjectsOfType(Type type) => All(type, false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => AllOf<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-            => AllOf<T>(findObjectsInactive == FindObjectsInactive.Include);
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => All(type, false).ToArray();
     }
 }

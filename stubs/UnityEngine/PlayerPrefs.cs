@@ -28,7 +28,6 @@ namespace UnityEngine
         private static void Forget(string key) { s_store.ints.Remove(key); s_store.floats.Remove(key); s_store.strings.Remove(key); }
 
         public static void SetInt(string key, int value) { Forget(key); s_store.ints[key] = value; }
-        public static void SetFloat(string key, float value) { Forget(key); s_store.floats[key] = value; }
         public static void SetString(string key, string value) { Forget(key); s_store.strings[key] = value ?? ""; }
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) => s_store.ints.TryGetValue(key, out var v) ? v : defaultValue;
@@ -38,7 +37,6 @@ namespace UnityEngine
         public static string GetString(string key, string defaultValue) => s_store.strings.TryGetValue(key, out var v) ? v : defaultValue;
         public static bool HasKey(string key) => s_store.ints.ContainsKey(key) || s_store.floats.ContainsKey(key) || s_store.strings.ContainsKey(key);
         public static void DeleteKey(string key) => Forget(key);
-        public static void DeleteAll() => s_store = new Store();
         public static void Save() => File.WriteAllText(FilePath, JsonConvert.SerializeObject(s_store, Formatting.Indented));
     }
 }

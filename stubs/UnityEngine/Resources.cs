@@ -17,7 +17,6 @@ namespace UnityEngine
         internal TextAsset(string name, byte[] bytes) { this.name = name; _bytes = bytes; }
         public string text => Encoding.UTF8.GetString(_bytes);
         public byte[] bytes => _bytes;
-        public long dataSize => _bytes.Length;
         public override string ToString() => text;
     }
 
@@ -52,13 +51,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var l = new List<T>();
-            var prefix = string.IsNullOrEmpty(path) ? "" : path.TrimEnd('/') + "/";
-            foreach (var kv in s_registered) if (kv.Key.StartsWith(prefix) && kv.Value is T t) l.Add(t);
-            return l.ToArray();
-        }
         public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
         public static ResourceRequest LoadAsync(string path, Type type)
         {
@@ -66,7 +58,6 @@ namespace UnityEngine
             Lifecycle.Context?.Post(_ => r.MarkDone(), null);
             return r;
         }
-        public static void UnloadAsset(Object assetToUnload) { }
         public static AsyncOperation UnloadUnusedAssets()
         {
             var op = new AsyncOperation();

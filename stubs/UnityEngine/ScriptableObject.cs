@@ -16,6 +16,5 @@ namespace UnityEngine
             Messages.Call(so, "OnEnable");
             return so;
         }
-        public void SetDirty() { }
     }
 }

@@ -1,10 +1,9 @@
 // Stand-in for UnityEngine's QualitySettings, SystemInfo, Screen (Resolution, RefreshRate,
 // ScreenOrientation, DeviceOrientation, FullScreenMode), Gizmos (drawing calls do nothing: there is no scene view) and
-// LayerMask. Values come from the machine (memory, OS, CPU) or from the state the calls set.
+// LayerMask. Values come from the machine (memory, machine name) or from the state the calls set.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
@@ -20,11 +19,8 @@ namespace UnityEngine
         internal static void ResetStatics() { s_level = 3; vSyncCount = 1; antiAliasing = 0; }
     }
 
-    public enum DeviceType { Unknown = 0, Handheld = 1, Console = 2, Desktop = 3 }
-
     public static partial class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
         /// <summary>A GUID kept in the engine's data folder, so it is stable per data folder.</summary>
         public static string deviceUniqueIdentifier
         {
@@ -37,14 +33,9 @@ namespace UnityEngine
         }
         public static string deviceModel => Environment.MachineName;
         public static string deviceName => Environment.MachineName;
-        public static DeviceType deviceType => Application.isMobilePlatform ? DeviceType.Handheld : DeviceType.Desktop;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         /// <summary>No graphics device here: the host may set Engine.GraphicsMemoryMB.</summary>
         public static int graphicsMemorySize => Engine.GraphicsMemoryMB;
-        public static string graphicsDeviceName => "stand-in";
-        public static string operatingSystem => RuntimeInformation.OSDescription;
-        public static int processorCount => Environment.ProcessorCount;
-        public static string processorType => RuntimeInformation.ProcessArchitecture.ToString();
     }
 
     public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
@@ -63,7 +54,6 @@ namespace UnityEngine
         public int width { get; set; }
         public int height { get; set; }
         public RefreshRate refreshRateRatio { get; set; }
-        public int refreshRate => (int)Math.Round(refreshRateRatio.value);
         public override string ToString() => $"{width} x {height} @ {refreshRateRatio.value}Hz";
     }
 
@@ -85,8 +75,6 @@ namespace UnityEngine
             get => s_orientation != ScreenOrientation.AutoRotation ? s_orientation : s_width >= s_height ? ScreenOrientation.LandscapeLeft : ScreenOrientation.Portrait;
             set => s_orientation = value;
         }
-        public static Rect safeArea => new Rect(0, 0, s_width, s_height);
-        public static int sleepTimeout { get; set; }
         public static Resolution currentResolution => Make(s_width, s_height);
         public static Resolution[] resolutions
         {
@@ -106,10 +94,8 @@ namespace UnityEngine
     {
         public static Color color { get; set; } = Color.white;
         public static void DrawLine(Vector3 from, Vector3 to) { }
-        public static void DrawRay(Vector3 from, Vector3 direction) { }
         public static void DrawSphere(Vector3 center, float radius) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawCube(Vector3 center, Vector3 size) { }
         public static void DrawWireCube(Vector3 center, Vector3 size) { }
     }
 
@@ -127,12 +113,6 @@ namespace UnityEngine
             if (i >= 0 && layerName != "") return i;
             foreach (var kv in Engine.LayerNames) if (kv.Value == layerName) return kv.Key;
             return -1;
-        }
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
         }
     }
 }

@@ -10,20 +10,13 @@ namespace UnityEngine
         private static float s_timeScale = 1f;
 
         public static float time => s_time;
-        public static double timeAsDouble => s_time;
         public static float deltaTime => s_deltaTime;
-        public static float smoothDeltaTime => s_deltaTime;
         public static float unscaledTime => s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float realtimeSinceStartup => s_unscaledTime;
         public static double realtimeSinceStartupAsDouble => s_unscaledTime;
-        public static float timeSinceLevelLoad => s_time - s_levelLoadTime;
         internal static float s_levelLoadTime;
-        public static float fixedTime => s_fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount => s_frameCount;
         public static float timeScale { get => s_timeScale; set => s_timeScale = value < 0f ? 0f : value; }
 

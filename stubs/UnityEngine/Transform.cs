@@ -62,7 +62,6 @@ namespace UnityEngine
             if (index < 0 || index >= _children.Count) throw new UnityException("Transform child out of bounds");
             return _children[index];
         }
-        public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : SceneManagement.SceneRegistry.RootIndex(gameObject);
         public void SetSiblingIndex(int index)
         {
             if (_parent == null) return;
@@ -70,14 +69,12 @@ namespace UnityEngine
             list.Remove(this);
             list.Insert(Math.Clamp(index, 0, list.Count), this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p)
         {
             for (var t = this; t != null; t = t._parent) if (t == p) return true;
             return false;
         }
-        public void DetachChildren() { foreach (var c in ChildrenSnapshot()) c.SetParent(null); }
 
         /// <summary>Finds a descendant by name or by a "a/b/c" path relative to this transform.</summary>
         public Transform Find(string n)
@@ -94,7 +91,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
 
         internal static bool PathEndsAt(Transform t, string path)
         {
@@ -140,7 +136,6 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -154,7 +149,6 @@ namespace UnityEngine
             return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
 
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);
@@ -170,12 +164,6 @@ namespace UnityEngine
         }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
         public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -261,14 +249,6 @@ namespace UnityEngine
                 _anchoredPosition += Vector2.Scale(d, _pivot);
             }
         }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var pr = ParentRect;
-            int i = (int)axis;
-            var s = _sizeDelta;
-            s[i] = size - (i == 0 ? (_anchorMax.x - _anchorMin.x) * pr.width : (_anchorMax.y - _anchorMin.y) * pr.height);
-            _sizeDelta = s;
-        }
         public void GetWorldCorners(Vector3[] corners)
         {
             var r = rect;
@@ -277,13 +257,6 @@ namespace UnityEngine
             corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0));
             corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0));
         }
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin, 0); corners[1] = new Vector3(r.xMin, r.yMax, 0);
-            corners[2] = new Vector3(r.xMax, r.yMax, 0); corners[3] = new Vector3(r.xMax, r.yMin, 0);
-        }
-        public void ForceUpdateRectTransforms() { }
     }
 
     public partial class UnityException : Exception

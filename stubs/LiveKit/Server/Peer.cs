@@ -89,8 +89,6 @@ namespace LiveKit.Server
 
         public bool Unpublish(string trackSid) => _server.Unpublish(Member, trackSid);
 
-        public bool SetMuted(string trackSid, bool muted) => _server.SetTrackMuted(Member, trackSid, muted);
-
         /// <summary>Mutes or unmutes every microphone track; false when there is none.</summary>
         public bool SetMicrophoneMuted(bool muted)
         {

@@ -44,9 +44,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => Valid.status;
         public TObject Result => Valid.result is TObject t ? t : default;
         public bool IsDone => !IsValid() || state.done;
-        public float PercentComplete => Valid.progress;
         public Exception OperationException => Valid.exception;
-        public string DebugName => IsValid() ? state.debugName : "InvalidHandle";
         public Task<TObject> Task
         {
             get { var s = Valid; return s.tcs.Task.ContinueWith(t => t.Result is TObject r ? r : default, TaskScheduler.Default); }
@@ -77,9 +75,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => Valid.status;
         public object Result => Valid.result;
         public bool IsDone => !IsValid() || state.done;
-        public float PercentComplete => Valid.progress;
         public Exception OperationException => Valid.exception;
-        public string DebugName => IsValid() ? state.debugName : "InvalidHandle";
         public Task<object> Task => Valid.tcs.Task;
         public event Action<AsyncOperationHandle> Completed
         {

@@ -90,9 +90,6 @@ namespace UnityEngine
             AndroidJavaStandInAttribute.Find(className)
             ?? throw new AndroidJavaException($"java.lang.ClassNotFoundException: {className}");
 
-        /// <summary>The stand-in object behind this reference (null for a class).</summary>
-        public object StandIn => _instance;
-
         public void Call(string methodName, params object[] args) => Invoke(false, methodName, args);
         public ReturnType Call<ReturnType>(string methodName, params object[] args) => Convert<ReturnType>(Invoke(false, methodName, args));
         public void CallStatic(string methodName, params object[] args) => Invoke(true, methodName, args);

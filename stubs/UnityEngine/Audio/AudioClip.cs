@@ -57,14 +57,5 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Writes data into the clip from offsetSamples on, wrapping at the clip's end.</summary>
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (m_Stream) { Debug.LogError("Cannot set data on a streamed AudioClip."); return false; }
-            if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length && i < m_Data.Length; i++) m_Data[(start + i) % m_Data.Length] = data[i];
-            return true;
-        }
     }
 }

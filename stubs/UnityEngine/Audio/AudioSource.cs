@@ -44,7 +44,6 @@ namespace UnityEngine
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
 
         public bool isPlaying { get { Advance(); return m_Playing; } }
-        public int timeSamples { get { Advance(); return (int)m_Position; } }
         public float time { get { Advance(); return m_Clip != null ? (float)m_Position / m_Clip.frequency : 0f; } }
 
         public void Play()

@@ -58,15 +58,6 @@ namespace UnityEngine
 
         public static void End(string deviceName) => s_Recordings.Remove(Resolve(deviceName));
 
-        public static bool IsRecording(string deviceName) => Update(Resolve(deviceName)) != null;
-
-        /// <summary>The sample the recording will write next.</summary>
-        public static int GetPosition(string deviceName)
-        {
-            var recording = Update(Resolve(deviceName));
-            return recording == null ? 0 : (int)(recording.written % recording.clip.samples);
-        }
-
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq)
         {
             bool known = StandInDevices.Contains(Resolve(deviceName));

@@ -27,8 +27,6 @@ namespace UnityEngine
 
         public override SynchronizationContext CreateCopy() => this;
 
-        internal bool HasWork => !_queue.IsEmpty;
-
         /// <summary>Runs what was queued when the drain began; later posts wait for the next drain.</summary>
         internal void Drain()
         {

@@ -29,9 +29,6 @@ namespace UnityEngine
         public bool control => (modifiers & EventModifiers.Control) != 0;
         public bool alt => (modifiers & EventModifiers.Alt) != 0;
         public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type <= EventType.MouseDrag;
-        public string commandName { get; set; } = "";
 
         public Event() { }
         public Event(Event other)
@@ -42,11 +39,6 @@ namespace UnityEngine
 
         public static Event current { get; set; }
         public void Use() => type = EventType.Used;
-        public static Event KeyboardEvent(string key)
-        {
-            var k = KeyNames.Parse(key);
-            return new Event { type = EventType.KeyDown, keyCode = k, character = KeyNames.Character(k, false) };
-        }
 
         /// <summary>Copies the next of this frame's key events into outEvent; false when none are left.</summary>
         public static bool PopEvent(Event outEvent)
@@ -57,7 +49,6 @@ namespace UnityEngine
             outEvent.mousePosition = e.mousePosition; outEvent.button = e.button; outEvent.clickCount = e.clickCount;
             return true;
         }
-        public static int GetEventCount() => s_frameEvents.Count - s_popIndex;
 
         internal static void BeginFrame(List<Event> events)
         {

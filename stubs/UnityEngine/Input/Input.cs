@@ -14,7 +14,6 @@ namespace UnityEngine
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 rawPosition { get; set; }
-        public Vector2 deltaPosition { get; set; }
         public float deltaTime { get; set; }
         public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
@@ -36,17 +35,9 @@ namespace UnityEngine
         public static bool GetKey(string name) => GetKey(KeyNames.Parse(name));
         public static bool GetKeyDown(string name) => GetKeyDown(KeyNames.Parse(name));
         public static bool GetKeyUp(string name) => GetKeyUp(KeyNames.Parse(name));
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static string inputString => s_inputString;
         public static Vector3 mousePosition => s_mousePosition;
-        public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static bool mousePresent => true;
-        public static bool touchSupported => Application.isMobilePlatform;
-        public static bool multiTouchEnabled { get; set; } = true;
         public static int touchCount => s_touches.Count;
         public static Touch[] touches => s_touches.ToArray();
         public static Touch GetTouch(int index)
@@ -54,16 +45,12 @@ namespace UnityEngine
             if (index < 0 || index >= s_touches.Count) throw new ArgumentException("Index out of bounds.");
             return s_touches[index];
         }
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
         public static float GetAxisRaw(string axisName) => axisName switch
         {
             "Horizontal" => (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1f : 0f),
             "Vertical" => (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1f : 0f),
             _ => 0f,
         };
-        public static bool GetButton(string buttonName) => ButtonKeys(buttonName, GetKey);
-        public static bool GetButtonDown(string buttonName) => ButtonKeys(buttonName, GetKeyDown);
-        public static bool GetButtonUp(string buttonName) => ButtonKeys(buttonName, GetKeyUp);
         private static bool ButtonKeys(string name, Func<KeyCode, bool> f) => name switch
         {
             "Submit" => f(KeyCode.Return) || f(KeyCode.KeypadEnter) || f(KeyCode.Space),

@@ -71,29 +71,10 @@ namespace UnityEngine.InputSystem
         public ButtonControl anyKey => new AnyKey { device = this, name = "anyKey" };
         private sealed class AnyKey : ButtonControl { public override float ReadValue() => UnityEngine.Input.anyKey ? 1f : 0f; }
 
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl numpadEnterKey => this[Key.NumpadEnter];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl deleteKey => this[Key.Delete];
         public KeyControl leftShiftKey => this[Key.LeftShift];
         public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl upArrowKey => this[Key.UpArrow];
-        public KeyControl downArrowKey => this[Key.DownArrow];
-        public KeyControl leftArrowKey => this[Key.LeftArrow];
-        public KeyControl rightArrowKey => this[Key.RightArrow];
-        public KeyControl aKey => this[Key.A];
-        public KeyControl dKey => this[Key.D];
-        public KeyControl eKey => this[Key.E];
-        public KeyControl sKey => this[Key.S];
-        public KeyControl wKey => this[Key.W];
-        public KeyControl fKey => this[Key.F];
 
         /// <summary>The legacy KeyCode a Key reads (same physical key).</summary>
         internal static KeyCode ToKeyCode(Key k)

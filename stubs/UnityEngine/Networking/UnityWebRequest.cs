@@ -14,10 +14,8 @@ namespace UnityEngine.Networking
     public partial class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
         public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result
@@ -87,11 +85,6 @@ namespace UnityEngine.Networking
         }
 
         public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var value) ? value : null;
-
-        public string GetResponseHeader(string name) =>
-            responseHeaders != null && responseHeaders.TryGetValue(name, out var value) ? value : null;
-
-        public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {

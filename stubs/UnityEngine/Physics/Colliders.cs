@@ -102,6 +102,5 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
     }
 }

@@ -10,7 +10,6 @@ namespace Unity.Collections
         public NativeArray(T[] array) { m_Array = array; }
 
         public int Length => m_Array?.Length ?? 0;
-        public bool IsCreated => m_Array != null;
 
         public T this[int index]
         {

@@ -29,8 +29,6 @@ namespace UnityEngine.SceneManagement
         public string path => Data?.path;
         public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data != null && Data.isLoaded;
-        public bool isDirty => false;
-        public int rootCount => Data?.Roots().Count ?? 0;
         public bool IsValid() => Data != null;
         public GameObject[] GetRootGameObjects() => Data?.Roots().ToArray() ?? Array.Empty<GameObject>();
         public void GetRootGameObjects(List<GameObject> rootGameObjects)

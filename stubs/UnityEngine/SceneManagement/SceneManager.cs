@@ -19,16 +19,7 @@ namespace UnityEngine.SceneManagement
         internal static void RaiseActiveChanged(Scene a, Scene b) { try { activeSceneChanged?.Invoke(a, b); } catch (Exception e) { Debug.LogException(e); } }
 
         public static int sceneCount { get { int n = 0; foreach (var _ in SceneRegistry.Loaded()) n++; return n; } }
-        public static int loadedSceneCount => sceneCount;
-        public static int sceneCountInBuildSettings => 0;
         public static Scene GetActiveScene() => SceneRegistry.s_active != null ? new Scene(SceneRegistry.s_active.handle) : default;
-        public static bool SetActiveScene(Scene scene)
-        {
-            var d = scene.Data;
-            if (d == null || !d.isLoaded) return false;
-            SceneRegistry.SetActive(d);
-            return true;
-        }
         public static Scene GetSceneAt(int index)
         {
             int i = 0;
@@ -40,20 +31,10 @@ namespace UnityEngine.SceneManagement
             foreach (var s in SceneRegistry.s_scenes) if (s.name == name) return new Scene(s.handle);
             return default;
         }
-        public static Scene GetSceneByPath(string scenePath)
-        {
-            foreach (var s in SceneRegistry.s_scenes) if (s.path == scenePath) return new Scene(s.handle);
-            return default;
-        }
         public static Scene GetSceneByBuildIndex(int buildIndex)
         {
             foreach (var s in SceneRegistry.s_scenes) if (s.buildIndex == buildIndex && s.isLoaded) return new Scene(s.handle);
             return default;
-        }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go.transform.parent != null || scene.Data == null) return;
-            SceneRegistry.MoveHierarchy(go, scene.Data);
         }
 
         // ---- loading ----
@@ -117,7 +98,6 @@ namespace UnityEngine.SceneManagement
 
         internal static void Enqueue(SceneOp op) => s_queue.Add(op);
         internal static void Reset() => s_queue.Clear();
-        internal static bool Busy => s_queue.Count > 0;
 
         /// <summary>Advances the queue by one frame: finishes what it can, stops at a load held back.</summary>
         internal static void Tick()
