@@ -98,17 +98,9 @@ namespace UnityEngine
             foreach (var c in _components) if (IsAlive(c) && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (var c in _components) if (IsAlive(c) && c.GetType().Name == type) return c;
-            return null;
-        }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); Collect(this, typeof(T), results); }
-        public Component[] GetComponents(Type type) { var l = new List<Component>(); Collect(this, type, l); return l.ToArray(); }
-        public void GetComponents(Type type, List<Component> results) { results.Clear(); Collect(this, type, results); }
 
         private static void Collect<T>(GameObject go, Type type, List<T> into)
         {
@@ -118,7 +110,6 @@ namespace UnityEngine
         // ---- children ----
         public T GetComponentInChildren<T>() => (T)(object)GetComponentInChildren(typeof(T), false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             var l = new List<Component>(); WalkChildren(this, type, includeInactive, l, true);
@@ -128,10 +119,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
         public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); WalkChildren(this, typeof(T), includeInactive, results, false); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var l = new List<Component>(); WalkChildren(this, type, includeInactive, l, false); return l.ToArray();
-        }
 
         private static bool WalkChildren<T>(GameObject go, Type type, bool includeInactive, List<T> into, bool firstOnly)
         {
@@ -145,15 +132,10 @@ namespace UnityEngine
 
         // ---- parents ----
         public T GetComponentInParent<T>() => (T)(object)GetComponentInParent(typeof(T), false);
-        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             var l = new List<Component>(); WalkParents(type, includeInactive, l, true); return l.Count > 0 ? l[0] : null;
         }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInParent(includeInactive, l); return l.ToArray(); }
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); WalkParents(typeof(T), includeInactive, results, false); }
 
         private void WalkParents<T>(Type type, bool includeInactive, List<T> into, bool firstOnly)
         {
@@ -167,7 +149,6 @@ namespace UnityEngine
         }
 
         // ---- messages ----
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
         public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {

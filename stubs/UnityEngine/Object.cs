@@ -9,9 +9,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-
     public partial class Object
     {
         private static int s_nextId;
@@ -51,21 +48,13 @@ namespace UnityEngine
         // ---- Instantiate ----
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-            => (T)Cloner.Clone(original, parent, instantiateInWorldSpace, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Cloner.Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)Cloner.Clone(original, parent, false, (position, rotation));
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, false, (position, rotation));
 
         // ---- Destroy ----
         public static void Destroy(Object obj) => Lifecycle.ScheduleDestroy(obj, 0f);
         public static void Destroy(Object obj, float t) => Lifecycle.ScheduleDestroy(obj, t);
         public static void DestroyImmediate(Object obj) => Lifecycle.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Lifecycle.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) => SceneManagement.SceneRegistry.MoveToDontDestroy(target);
 
         // ---- Find ----
@@ -81,17 +70,10 @@ namespace UnityEngine
             }
         }
         private static Object First(Type type, bool includeInactive) { foreach (var o in FindAll(type, includeInactive)) return o; return null; }
-        private static List<Object> All(Type type, bool includeInactive) => new List<Object>(FindAll(type, includeInactive));
         private static T[] AllOf<T>(bool includeInactive) where T : Object { var r = new List<T>(); foreach (var o in FindAll(typeof(T), includeInactive)) r.Add((T)o); return r.ToArray(); }
 
         public static T FindAnyObjectByType<T>() where T : Object => (T)First(typeof(T), false);
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)First(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
-        public static Object FindAnyObjectByType(Type type) => First(type, false);
         public static T FindFirstObjectByType<T>() where T : Object => (T)First(typeof(T), false);
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)First(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
-        public static Object FindFirstObjectByType(Type type) => First(type, false);
         public static T[] FindObjectsOfType<T>() where T : Object => AllOf<T>(false);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => AllOf<T>(includeInactive);
-        public static Object[] FindObjectsOfType(Type type) => All(type, false).ToArray();
     }
 }

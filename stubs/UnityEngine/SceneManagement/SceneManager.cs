@@ -26,29 +26,10 @@ namespace UnityEngine.SceneManagement
             foreach (var s in SceneRegistry.Loaded()) if (i++ == index) return new Scene(s.handle);
             throw new ArgumentException("Invalid index");
         }
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (var s in SceneRegistry.s_scenes) if (s.name == name) return new Scene(s.handle);
-            return default;
-        }
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (var s in SceneRegistry.s_scenes) if (s.buildIndex == buildIndex && s.isLoaded) return new Scene(s.handle);
-            return default;
-        }
 
         // ---- loading ----
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Queue(sceneName, mode);
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { Queue(sceneName, parameters.loadSceneMode); return default; }
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => Queue(SceneRegistry.KeyOfIndex(sceneBuildIndex) ?? $"#{sceneBuildIndex}", mode);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) => Queue(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Queue(sceneName, mode);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => Queue(sceneName, parameters.loadSceneMode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => Queue(SceneRegistry.KeyOfIndex(sceneBuildIndex) ?? $"#{sceneBuildIndex}", mode);
 
         private static AsyncOperation Queue(string key, LoadSceneMode mode)
         {
@@ -58,21 +39,6 @@ namespace UnityEngine.SceneManagement
                 return null;
             }
             var op = new SceneOp { key = key, mode = mode, operation = new AsyncOperation() };
-            SceneOps.Enqueue(op);
-            return op.operation;
-        }
-
-        // ---- unloading ----
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene, UnloadSceneOptions.None);
-        public static AsyncOperation UnloadSceneAsync(string sceneName, UnloadSceneOptions options) => UnloadSceneAsync(GetSceneByName(sceneName), options);
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options)
-        {
-            var d = scene.Data;
-            if (d == null) { Debug.LogError("Scene to unload is invalid"); return null; }
-            if (d.isLoaded && sceneCount <= 1) { Debug.LogError("Unloading the last loaded scene " + d.path + "(" + d.name + "), is not supported. Please use SceneManager.LoadScene()/EditorSceneManager.OpenScene() to switch to another scene."); return null; }
-            var op = new SceneOp { unload = d, operation = new AsyncOperation() };
             SceneOps.Enqueue(op);
             return op.operation;
         }

@@ -45,7 +45,6 @@ namespace UnityEngine.SceneManagement
                 if (Path.GetFileNameWithoutExtension(k) == key || Path.GetFileNameWithoutExtension(key) == k) return k;
             return null;
         }
-        internal static string KeyOfIndex(int buildIndex) => buildIndex >= 0 && buildIndex < s_buildOrder.Count ? s_buildOrder[buildIndex] : null;
 
         private static SceneData Create(string name, string key)
         {
