@@ -116,7 +116,7 @@ public class KioskAnimationTests : KioskTest
     }
 
     [Fact]
-    public void An_animation_topic_plays_that_animation_once_with_its_face()
+    public void An_animation_topic_plays_that_animation_once_with_its_face_for_every_category()
     {
         StartKiosk();
         Agent.Send("animation", "wave", asDataTopic: true);
@@ -126,6 +126,15 @@ public class KioskAnimationTests : KioskTest
         RunFor(KioskScene.ClipLength * 2);
         Assert.Same(wave, Animancer.Layers[0].CurrentState);
         Assert.True(wave.NormalizedTime > 1.5f, "the clip was started again");
+
+        // a category whose face comes from the data file's own entry for it
+        Agent.Send("agent_start_speak", null);
+        Agent.Send("agent_stop_speak", null);
+        RunUntil(() => State == AnimationManager.AnimState.Default);
+        Agent.Send("animation", "pose", asDataTopic: true);
+        RunUntil(() => State == AnimationManager.AnimState.Animation && Playing(0).StartsWith("Pose_"), because: "pose did not play");
+        Assert.Equal(("F_Happy_Face", "F_Happy_Brow"), (Playing(1), Playing(3)));
+        Assert.DoesNotContain(Logs, l => l.type == LogType.Exception);
     }
 
     [Fact]
