@@ -142,7 +142,7 @@ public class ViewerRootTests : ViewerTest
     }
 
     [Fact]
-    public void Each_scene_scope_takes_its_parent_once_and_resolves_through_it()
+    public void Each_scene_scope_takes_its_parent_once_and_resolves_through_it_and_unclaimed_entries_go_with_their_scene()
     {
         BootToTitle();
         var root = Scope("Root");
@@ -160,6 +160,22 @@ public class ViewerRootTests : ViewerTest
         Assert.True(SceneScopeHierarchyManager.UnregisterParentScope(scene, out var parent));
         Assert.Same(Get<SceneScope>("MainScene"), parent);
         Assert.False(SceneScopeHierarchyManager.UnregisterParentScope(scene, out _));
+
+        // entries for a scene that unloads before they are claimed are dropped; quitting unhooks the handlers
+        var workScene = Find("WorkScene").scene;
+        SceneScopeHierarchyManager.RegisterParentScope(workScene, Get<SceneScope>("MainScene"));
+        ClientSubSceneDataInstaller.RegisterInstallData(workScene, new ClientSubSceneInfo());
+        Get<ClientVRViewerWorkSubScene>("WorkScene").ChangeNextSubScene(Viewer.SplashSceneKey);
+        RunUntil(() => Engine.Find("WorkScene") == null);
+        Assert.False(SceneScopeHierarchyManager.UnregisterParentScope(workScene, out _), "a parent for an unloaded scene was kept");
+        Assert.False(ClientSubSceneDataInstaller.UnregisterInstallData(workScene, out _), "sub-scene data for an unloaded scene was kept");
+
+        ClientSubSceneDataInstaller.RegisterInstallData(scene, new ClientSubSceneInfo());
+        Application.Quit();
+        RunUntil(() => Engine.QuitRequested);
+        Assert.False(ClientSubSceneDataInstaller.UnregisterInstallData(scene, out _), "quitting did not clear the table");
+        var unloaded = (Delegate)typeof(UnityEngine.SceneManagement.SceneManager).GetField("sceneUnloaded", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        Assert.DoesNotContain(unloaded?.GetInvocationList() ?? Array.Empty<Delegate>(), d => d.Method.DeclaringType.Namespace.StartsWith("Telbenix"));
     }
 
     private string ReadLog()

@@ -1,6 +1,7 @@
 using Cysharp.Threading.Tasks;
 using R3;
 using Sirenix.Serialization;
+using Telbenix.Client;
 using Telbenix.Core;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -33,6 +34,13 @@ namespace Telbenix.Root {
 
       // Registered before loading starts, so scenes loaded later are still unloaded on dispose.
       AddToFirstDisposable(Disposable.Create(() => UnloadScene().Forget()));
+
+      SceneScopeHierarchyManager.Start();
+      ClientSubSceneDataInstaller.Start();
+      AddToFirstDisposable(Disposable.Create(() => {
+        SceneScopeHierarchyManager.Stop();
+        ClientSubSceneDataInstaller.Stop();
+      }));
 
       // Unity ignores targetFrameRate while vSyncCount is above zero.
       Application.targetFrameRate = _config.targetFrameRate;
