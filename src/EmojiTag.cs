@@ -79,8 +79,8 @@ public class EmojiTag : MonoBehaviour
 			emojiText.gameObject.SetActive(isVisible);
 		}
 
-		// Toggled only on change to avoid redundant activation calls each message.
-		if (autoLook.gameObject.activeSelf != isVisible)
+		// Toggled only on change to avoid redundant activation calls each message; AutoLook is optional.
+		if (autoLook != null && autoLook.gameObject.activeSelf != isVisible)
 		{
 			autoLook.gameObject.SetActive(isVisible);
 		}

@@ -105,6 +105,24 @@ public class FloorWorldTests : FloorWorldTest
         Assert.Equal("", EmojiOf("user-alice"));
     }
 
+    [Fact]
+    public void An_emoji_tag_with_no_auto_look_shows_its_players_emoji_and_goes_when_the_player_leaves()
+    {
+        EnterFloor("alice", "ground_floor");
+        var prefab = typeof(EmojiTagFactory).GetField("emojiTagPrefab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        ((EmojiTag)prefab.GetValue(Get<EmojiTagFactory>("EmojiTagFactory"))).Set("autoLook", null);
+
+        Peer("join bob ground_floor");
+        RunUntil(() => IsShown("bob"));
+        Peer("emoji bob 😎");
+        RunUntil(() => EmojiOf("bob") == "😎");
+        Peer("leave bob");
+        RunUntil(() => Engine.Find("bob") == null);
+        Engine.Frame();
+        Assert.Single(Object.FindObjectsOfType<EmojiTag>());
+        Assert.Empty(Errors);
+    }
+
     private static string Marker(string owner) =>
         Regex.Match(HostCommands.Show("Canvas/Minimap"), $@"marker of {Regex.Escape(owner)} (at \([^)]*\)( hidden)?)").Groups[1].Value;
 
