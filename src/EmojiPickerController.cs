@@ -105,7 +105,8 @@ public class EmojiPickerController : MonoBehaviour
         {
             // Reuses an existing hover component so repeated setup never stacks two handlers that
             // fight over the sprite.
-            ModeButtonHover tempHover = temporaryModeButton.gameObject.GetComponent<ModeButtonHover>() ?? temporaryModeButton.gameObject.AddComponent<ModeButtonHover>();
+            ModeButtonHover tempHover = temporaryModeButton.gameObject.GetComponent<ModeButtonHover>();
+            if (tempHover == null) tempHover = temporaryModeButton.gameObject.AddComponent<ModeButtonHover>();
             tempHover.targetImage = tempModeTargetImage;
             tempHover.normalSprite = tempNormalSprite;
             tempHover.selectedSprite = tempSelectedSprite;
@@ -117,7 +118,8 @@ public class EmojiPickerController : MonoBehaviour
 
         if (fixedModeButton != null)
         {
-            ModeButtonHover fixedHover = fixedModeButton.gameObject.GetComponent<ModeButtonHover>() ?? fixedModeButton.gameObject.AddComponent<ModeButtonHover>();
+            ModeButtonHover fixedHover = fixedModeButton.gameObject.GetComponent<ModeButtonHover>();
+            if (fixedHover == null) fixedHover = fixedModeButton.gameObject.AddComponent<ModeButtonHover>();
             fixedHover.targetImage = fixedModeTargetImage;
             fixedHover.normalSprite = fixedNormalSprite;
             fixedHover.selectedSprite = fixedSelectedSprite;
