@@ -114,6 +114,8 @@ public class ElevatorFloorAnimation : SceneTriggerable
 
     IEnumerator DoorRoutine(bool opening)
     {
+        // Recorded as the move starts, so a Toggle during the move reverses it.
+        _isOpen = opening;
         float elapsed = 0f;
         Vector3 leftStart = leftDoor != null ? leftDoor.localPosition : Vector3.zero;
         Vector3 rightStart = rightDoor != null ? rightDoor.localPosition : Vector3.zero;
@@ -139,11 +141,9 @@ public class ElevatorFloorAnimation : SceneTriggerable
             yield return null;
         }
 
-        // Snaps exactly to the target, then records the state, so _isOpen only reflects completed
-        // moves.
+        // Snaps exactly to the target.
         if (leftDoor != null) leftDoor.localPosition = leftEnd;
         if (rightDoor != null) rightDoor.localPosition = rightEnd;
-        _isOpen = opening;
         _doorRoutine = null;
     }
 }
