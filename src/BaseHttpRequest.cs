@@ -227,7 +227,7 @@ public class BaseHttpRequest
     public async Task<ValueResult<bool>> DeleteAsync(string endpoint)
     {
         // Reports success without reading the response body.
-        var request = new UnityWebRequest(string.Concat(baseUrl, "/", endpoint), UnityWebRequest.kHttpVerbDELETE);
+        using var request = new UnityWebRequest(string.Concat(baseUrl, "/", endpoint), UnityWebRequest.kHttpVerbDELETE);
         request.SetRequestHeader("Content-Type", "application/json");
         if (!string.IsNullOrEmpty(token))
         {
