@@ -35,6 +35,9 @@ public class LoginUI : MonoBehaviour
     /// </summary>
     private int currentIndex = 0;
 
+    // Set while a login is awaited, so Enter or a second click does not send another one.
+    private bool isLoggingIn;
+
     private void Start()
     {
         loginButton.onClick.AddListener(OnLoginButtonClicked);
@@ -158,6 +161,7 @@ public class LoginUI : MonoBehaviour
 
     private async void OnLoginButtonClicked()
     {
+        if (isLoggingIn) return;
         string username = usernameInput.text;
         string password = passwordInput.text;
         
@@ -178,10 +182,12 @@ public class LoginUI : MonoBehaviour
 
         Debug.Log($"Attempting login with Username: {username}.");
 
+        isLoggingIn = true;
         var loginResult = await LazySingleton<AuthManager>.Instance.Login(username, password);
 
         if (!loginResult.IsSuccess)
         {
+            isLoggingIn = false;
             Debug.LogError($"Login failed: {loginResult.ErrorMessage}");
             // Both fields are marked because a failed login does not say which value was wrong.
             usernameInput.image.sprite = textfieldDeniedSprite;
