@@ -151,12 +151,28 @@ public abstract class BaseLiveKitPlatform : ILiveKitPlatform
     }
 
     /// <summary>
-    /// Yielding the nested enumerator runs the platform connect to its end. Success is then read
-    /// from the platform state rather than from the coroutine itself.
+    /// Steps the platform connect to its end, yielding what it yields. A throw partway through
+    /// cleans the room and faults the Task. Success is then read from the platform state rather
+    /// than from the coroutine itself.
     /// </summary>
     protected IEnumerator WaitForOperation(IEnumerator operation, TaskCompletionSource<bool> tcs)
     {
-        yield return operation;
+        while (true)
+        {
+            try
+            {
+                if (!operation.MoveNext()) break;
+            }
+            catch (Exception ex)
+            {
+                if (_coroutineRunner is not null)
+                    CustomLogger.LogError(_coroutineRunner, $"Platform connect operation failed: {ex.Message}", _loggerColor);
+                Cleanup();
+                tcs.TrySetException(ex);
+                yield break;
+            }
+            yield return operation.Current;
+        }
 
         bool connected = IsPlatformConnected();
         if (!connected)
@@ -167,6 +183,7 @@ public abstract class BaseLiveKitPlatform : ILiveKitPlatform
                     "WaitForOperation completed, but platform is not connected (IsPlatformConnected = false).",
                     _loggerColor
                 );
+            Cleanup();
         }
         // TrySetResult is used so a Task already completed on another path does not throw here.
         tcs.TrySetResult(connected);

@@ -60,8 +60,10 @@ public class LiveKitNativePlatform : BaseLiveKitPlatform
             yield break;
         }
         var connectOptions = new RoomOptions();
-        yield return _room.Connect(url, token, connectOptions);
-        // Runs only after Connect has finished. It needs a NativeMicrophoneModule in the scene, or
+        var connect = _room.Connect(url, token, connectOptions);
+        yield return connect;
+        if (connect.IsError) yield break;
+        // Runs only after Connect has succeeded. It needs a NativeMicrophoneModule in the scene, or
         // the call throws a NullReferenceException.
         UnityEngine.Object.FindFirstObjectByType<NativeMicrophoneModule>().SetupNativeMicrophone(_room);
     }

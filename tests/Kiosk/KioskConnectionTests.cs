@@ -35,6 +35,27 @@ public class KioskConnectionTests : KioskTest
     }
 
     [Fact]
+    public void A_connect_that_throws_after_joining_fails_leaves_the_room_and_is_retried()
+    {
+        StartKiosk();
+        UnityEngine.Object.Destroy(Find("Kiosk").GetComponent<NativeMicrophoneModule>());   // the connect's microphone setup throws
+        Agent.Leave();
+        RunUntil(() => Logs.Count(l => l.message.Contains("Retrying connection in")) >= 2, because: "the failed connect was never reported");
+        Assert.True(Server.ListRooms().Count(r => Server.ListParticipants(r).Any(p => p.Identity.StartsWith("participant-"))) <= 1);
+    }
+
+    [Fact]
+    public void A_connect_the_server_refuses_returns_false_and_keeps_no_room()
+    {
+        StartKiosk();
+        var platform = new LiveKitNativePlatform();
+        var task = platform.ConnectAsync(Server.Url, "not-a-token", Controller);
+        RunUntil(() => task.IsCompleted);
+        Assert.False(task.Result);
+        Assert.Null(platform.RoomInstance);
+    }
+
+    [Fact]
     public void A_failed_token_fetch_is_retried_until_the_token_api_answers()
     {
         StartKiosk();
