@@ -95,6 +95,8 @@ public class NativeMicrophoneModule : MonoBehaviour
             Utils.CustomLogger.LogError(this, "Cannot setup: Room is null.", loggerColor);
             return;
         }
+        // A previous room's handlers are detached first, so only the new room drives this module.
+        UnsubscribeFromRoomEvents();
         this.currentRoom = room;
         this.microphoneDropdown = ScriptManager.LivekitController.microphoneDropdown;
         Utils.CustomLogger.Log(this, "NativeMicrophoneModule Initialized.", loggerColor);
@@ -107,6 +109,8 @@ public class NativeMicrophoneModule : MonoBehaviour
         // ===== SETUP DROPDOWN UI =====
         if (microphoneDropdown != null)
         {
+            // Removed first so a setup for a new room does not add the listener twice.
+            microphoneDropdown.onValueChanged.RemoveListener(OnMicrophoneSelectionChanged);
             microphoneDropdown.onValueChanged.AddListener(OnMicrophoneSelectionChanged);
         }
 
@@ -555,13 +559,19 @@ public class NativeMicrophoneModule : MonoBehaviour
         UpdateMicrophoneDropdown();
 
         bool finalPermissionGranted = false;
+        // On Android the user is asked for microphone access first; the answer is read after the
+        // frame below.
+        bool isAndroid = Application.platform == RuntimePlatform.Android;
+        if (isAndroid && !Permission.HasUserAuthorizedPermission(Permission.Microphone))
+            Permission.RequestUserPermission(Permission.Microphone);
         // Waits one frame so the dropdown can show "Checking Permission..." before the device
         // query.
         yield return null; // Allow UI to update
 
-        // Access is inferred from the device list alone. No devices is treated as Denied, whether
-        // the cause is refused access or no microphone being present.
-        finalPermissionGranted = Microphone.devices != null && Microphone.devices.Length > 0;
+        // Access needs the Android permission where it applies and a device in the list. No
+        // devices is treated as Denied, whether the cause is refused access or no microphone.
+        finalPermissionGranted = (!isAndroid || Permission.HasUserAuthorizedPermission(Permission.Microphone))
+            && Microphone.devices != null && Microphone.devices.Length > 0;
         if (!finalPermissionGranted)
         {
             Utils.CustomLogger.LogWarning(this, "No microphone devices found. This implies permission is denied or no mic is connected.", loggerColor);
@@ -603,6 +613,12 @@ public class NativeMicrophoneModule : MonoBehaviour
                 if (newDefaultDevice != null)
                 {
                     Utils.CustomLogger.Log(this, $"[WATCHER] Attempting to fall back to new default device: '{newDefaultDevice}'", loggerColor);
+                    // The list SwitchMicrophone checks is refreshed first, so a device attached
+                    // since the last refresh is accepted; the refresh's own fallback selection is
+                    // undone so the switch still sees the vanished device as the active one.
+                    string vanishedDevice = selectedMicDevice;
+                    RefreshAudioDevicesInternal();
+                    selectedMicDevice = vanishedDevice;
                     // We reuse our robust SwitchMicrophone logic
                     SwitchMicrophone(newDefaultDevice);
                 }

@@ -39,6 +39,18 @@ public class KioskAndroidTests : HostTest
     }
 
     [Fact]
+    public void RoomMicrophone_AsksForThePermissionAndIsNotPublishedWithoutIt()
+    {
+        Start("kiosk", "--android");
+        Command("android deny");
+        RunUntil(() => Logs.Any(l => l.message.Contains("Permission check complete")));
+        Assert.Contains(Logs, l => l.message == "Permission dialog: android.permission.RECORD_AUDIO -> denied");
+        Click("Canvas/MicrophonePanel/MicrophoneToggle");
+        RunUntil(() => Logs.Any(l => l.message.Contains("Publish sequence finished")));
+        Assert.Contains(Logs, l => l.message.Contains("Publish sequence finished. Success: False"));
+    }
+
+    [Fact]
     public void PluginInit_ListsTheMicrophonesAndStreamsTheDropdownsChoice()
     {
         Start("kiosk", "--android");

@@ -56,6 +56,18 @@ public class KioskConnectionTests : KioskTest
     }
 
     [Fact]
+    public void An_unplugged_microphone_is_replaced_by_the_systems_first_one_even_when_just_attached()
+    {
+        StartKiosk();
+        Click(Mic + "MicrophoneToggle");
+        RunUntil(() => Controller.IsMicrophonePublished);
+        var module = Find("Kiosk").GetComponent<NativeMicrophoneModule>();
+        Assert.Equal("Stand-in Microphone", module.CurrentSelectedDeviceName);
+        Microphone.StandInDevices[0] = "USB Microphone";     // the active one unplugged, another plugged in
+        RunUntil(() => module.CurrentSelectedDeviceName == "USB Microphone" && module.IsMicPublished, because: "the microphone did not move to the new device");
+    }
+
+    [Fact]
     public void A_failed_token_fetch_is_retried_until_the_token_api_answers()
     {
         StartKiosk();
