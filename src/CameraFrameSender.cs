@@ -166,6 +166,13 @@ public class CameraFrameSender : MonoBehaviour
 
             // 1. Resize into RT
             EnsureRT(targetWidth, targetHeight);
+            // Without a render texture there is nothing to blit into or read back; the next
+            // interval tries again.
+            if (resizeRT == null)
+            {
+                yield return wait;
+                continue;
+            }
             // Graphics.Blit stretches the source to the target size, so a 640x480 webcam becomes
             // 320x240 and any other aspect ratio is distorted.
             Graphics.Blit(sourceTexture, resizeRT);     // GPU → GPU
@@ -287,8 +294,7 @@ public class CameraFrameSender : MonoBehaviour
         {
             enableRandomWrite = true      // lets GPU Blit write directly
         };
-        // On failure resizeRT is left null, so the following Blit and readback get no valid
-        // target.
+        // On failure resizeRT is left null, and the send loop skips that interval.
         if (!resizeRT.Create())
         {
             Utils.CustomLogger.LogError(this, $"Failed to create RenderTexture {w}x{h}", loggerColor);
@@ -365,8 +371,9 @@ public class CameraFrameSender : MonoBehaviour
         }
         else
         {
+            // A vertically mirrored feed is flipped vertically in the texture, whatever the rotation.
             debugRawImage.uvRect = mirrored
-                ? new Rect(1f, 0f, -1f, 1f)
+                ? new Rect(0f, 1f, 1f, -1f)
                 : new Rect(0f, 0f, 1f, 1f);
         }
     }

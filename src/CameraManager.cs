@@ -114,6 +114,8 @@ public class CameraManager : MonoBehaviour
         // Stopping the coroutines here keeps a pending delayed start or display setup from running
         // against a disabled component.
         StopAllCameraCoroutines();
+        // A delayed start stopped here can no longer clear the flag, so it is cleared here.
+        isTransitioning = false;
         cameraToggle.onValueChanged.RemoveListener(OnToggleCamera);
         cameraDropdown.onValueChanged.RemoveListener(OnCameraSelectionChanged);
     }
@@ -199,7 +201,7 @@ public class CameraManager : MonoBehaviour
     private void OnToggleCamera(bool isOn)
     {
         // A selection change that is still waiting to restart the camera blocks the toggle until
-        // DelayedStartCamera finishes.
+        // DelayedStartCamera finishes; that start then follows the toggle's state.
         if (isTransitioning) return;
         isTransitioning = true;
 
@@ -230,7 +232,8 @@ public class CameraManager : MonoBehaviour
     private IEnumerator DelayedStartCamera(int index, float delay)
     {
         yield return new WaitForSeconds(delay);
-        StartCamera(index);
+        // The toggle may have been turned off during the delay; its change was ignored then.
+        if (cameraToggle.isOn) StartCamera(index);
         isTransitioning = false;
     }
 
@@ -355,7 +358,7 @@ public class CameraManager : MonoBehaviour
         }
 
         // Handle Mirroring (independent of rotation)
-        cameraDisplay.uvRect = vertMirrored ? new Rect(1f, 0f, -1f, 1f) : new Rect(0f, 0f, 1f, 1f);
+        cameraDisplay.uvRect = vertMirrored ? new Rect(0f, 1f, 1f, -1f) : new Rect(0f, 0f, 1f, 1f);
 
         // Trigger Layout Rebuild on parent container (optional, helps UI snap faster)
         if (cameraDisplay.transform.parent != null)

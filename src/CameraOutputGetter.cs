@@ -68,9 +68,14 @@ public class CameraOutputGetter : LazySingleton<CameraOutputGetter>
 		// Update the output texture if needed
 		if (output == null)
 		{
-			// Created once at the first real frame size; later resolution changes are not
-			// reallocated here.
+			// Created at the first real frame size.
 			output = new Texture2D(webCamTexture.width, webCamTexture.height, TextureFormat.RGBA32, false);
+		}
+		else if (output.width != webCamTexture.width || output.height != webCamTexture.height)
+		{
+			// The webcam changed resolution (rotation, the driver settling): the same texture
+			// takes the new size.
+			output.Reinitialize(webCamTexture.width, webCamTexture.height);
 		}
 
 		// Optimized flip: use cached buffer and manual vertical flip

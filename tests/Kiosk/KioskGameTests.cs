@@ -91,6 +91,24 @@ public class KioskGameTests : HostTest
         Assert.False(IsShown("Settings/Camera/Live"));
     }
 
+    [Fact]
+    public void Webcam_AMirroredFeedIsShownUprightAndATurnOffRightAfterChangingTheCameraKeepsItOff()
+    {
+        Start("kiosk");
+        WebCamTexture.StandInDevices.Add("Second Camera");
+        WebCamTexture.StandInVerticallyMirrored = true;
+        Click("Settings/Camera/Toggle");
+        RunFor(1f);
+        var flipped = new Rect(0f, 1f, 1f, -1f);
+        Assert.Equal((flipped, flipped), (Get<RawImage>("Settings/Camera/Preview").uvRect, Get<RawImage>("Settings/Camera/SentFrame").uvRect));
+
+        Type("Settings/Camera/Dropdown", "Second Camera");
+        Click("Settings/Camera/Toggle");                 // off, while the change waits half a second
+        RunFor(1f);
+        Assert.False(Get<Toggle>("Settings/Camera/Toggle").isOn || IsShown("Settings/Camera/Live"));
+        Assert.Equal("no-camera", Get<RawImage>("Settings/Camera/Preview").texture.name);
+    }
+
     // ---- rules
 
     [Fact]

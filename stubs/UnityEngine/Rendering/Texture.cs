@@ -93,6 +93,12 @@ namespace UnityEngine
             m_Pixels = ReadAll();
         }
 
+        public bool Reinitialize(int width, int height)
+        {
+            SetSize(width, height, format);
+            return true;
+        }
+
         public Color32[] GetPixels32() => (Color32[])ReadAll().Clone();
 
         public void SetPixels32(Color32[] colors)

@@ -1,5 +1,9 @@
-// Stand-in for UnityEngine's WebCamTexture and WebCamDevice: one fixed stand-in camera that, while playing,
-// delivers a blank (opaque black) frame of the requested size every frame.
+// Stand-in for UnityEngine's WebCamTexture and WebCamDevice: stand-in cameras (one, unless the host changes
+// StandInDevices) that, while playing, deliver a blank (opaque black) frame of the requested size every frame,
+// reported as vertically mirrored when the host sets StandInVerticallyMirrored.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace UnityEngine
 {
     public partial struct WebCamDevice
@@ -14,7 +18,19 @@ namespace UnityEngine
         private bool m_Playing;
         private int m_LastFrame = -1;
 
-        public static WebCamDevice[] devices => new[] { new WebCamDevice { name = "Stand-in Camera", isFrontFacing = true } };
+        /// <summary>Stand-in only: the cameras plugged in (reset to the one stand-in camera with the engine).</summary>
+        public static List<string> StandInDevices { get; } = new List<string> { "Stand-in Camera" };
+        /// <summary>Stand-in only: whether the cameras report their image as vertically mirrored (reset with the engine).</summary>
+        public static bool StandInVerticallyMirrored { get; set; }
+
+        static WebCamTexture() => Engine.Resetting += () =>
+        {
+            StandInDevices.Clear();
+            StandInDevices.Add("Stand-in Camera");
+            StandInVerticallyMirrored = false;
+        };
+
+        public static WebCamDevice[] devices => StandInDevices.Select(n => new WebCamDevice { name = n, isFrontFacing = true }).ToArray();
 
         public string deviceName { get; set; }
         public int requestedWidth { get; set; }
@@ -22,7 +38,7 @@ namespace UnityEngine
         public float requestedFPS { get; set; }
         public bool isPlaying => m_Playing;
         public int videoRotationAngle => 0;
-        public bool videoVerticallyMirrored => false;
+        public bool videoVerticallyMirrored => StandInVerticallyMirrored;
 
         /// <summary>True on each frame the camera delivered a new image (every frame while playing).</summary>
         public bool didUpdateThisFrame => m_Playing && m_LastFrame != Time.frameCount;
