@@ -350,7 +350,7 @@ public class AndroidAudioOutputController : MonoBehaviour
              LogInfo("Plugin confirmed output preference cleared (now System Default).");
              _currentSelectedDeviceId = 0;
              int defaultIndex = _availableOutputDevices.FindIndex(d => d.id == 0);
-             if (defaultIndex >= 0 && outputDeviceDropdown.value != defaultIndex) {
+             if (defaultIndex >= 0 && outputDeviceDropdown != null && outputDeviceDropdown.value != defaultIndex) {
                  outputDeviceDropdown.SetValueWithoutNotify(defaultIndex);
                  Utils.CustomLogger.Log(this, $"Output: System Default");
              }

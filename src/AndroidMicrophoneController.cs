@@ -36,6 +36,7 @@ public class AndroidMicrophoneController : MonoBehaviour
     private ConcurrentQueue<float[]> _csharpAudioFloatQueue = new ConcurrentQueue<float[]>();
     private readonly object _audioProcessingLock = new object();
     private float[] _pendingLeftoverSamples;
+    private bool _wasStreamingBeforePause;
 
     [field: SerializeField] public AudioSource TargetAudioSource { get; set; }
     public string CurrentSelectedDeviceName { get { return _currentSelectedPluginDeviceName; } }
@@ -651,6 +652,8 @@ public class AndroidMicrophoneController : MonoBehaviour
         if (pauseStatus == true) // Paused
         {
             Debug.Log("[AndroidMicrophoneController] Application paused.");
+            // Kept for the resume, by which time the stop below has cleared the streaming flag.
+            _wasStreamingBeforePause = wasActuallyStreaming;
             if (_isCurrentlyStreamingByPlugin)
             {
                 StopPluginStreaming();
@@ -693,7 +696,7 @@ public class AndroidMicrophoneController : MonoBehaviour
 
             // If it was streaming before pause, its state is now stopped. User needs to re-press Start.
             // We keep _currentSelectedDeviceName as the device they want to start.
-            if (wasActuallyStreaming)
+            if (_wasStreamingBeforePause)
             {
                 // This message is sent after RefreshMicrophoneListInternal, so it replaces the
                 // status that the refresh set.

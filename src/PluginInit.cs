@@ -61,6 +61,7 @@ public class PluginInit : MonoBehaviour
     private int _audioClipWritePositionSamples = 0; // How much data has been written into the logical AudioClip
     private float[] _conversionBufferFloat;    // To convert 16-bit PCM to float for Unity
     private ConcurrentQueue<float[]> _csharpAudioFloatQueue = new ConcurrentQueue<float[]>();
+    private float[] _pendingLeftoverSamples;   // The uncopied tail of the last chunk, played first next time
     private readonly object _audioProcessingLock = new object();
     private volatile bool _pluginHasNewAudioData = false; // Flag set by Android callback
 
@@ -214,20 +215,23 @@ public class PluginInit : MonoBehaviour
 
         while (samplesSuppliedToUnity < samplesRequestedByUnity) 
         {
-            float[] audioChunkFromQueue;
+            // A leftover from the previous call is used before anything new is dequeued.
+            float[] audioChunkFromQueue = _pendingLeftoverSamples;
+            _pendingLeftoverSamples = null;
             // This runs on Unity's audio thread while chunks are enqueued from the main thread,
             // which is why the queue is a ConcurrentQueue.
-            bool dataAvailable = _csharpAudioFloatQueue.TryDequeue(out audioChunkFromQueue);
+            bool dataAvailable = audioChunkFromQueue != null || _csharpAudioFloatQueue.TryDequeue(out audioChunkFromQueue);
 
             if (dataAvailable) 
             {
                 // When a chunk holds more than Unity still wants, only the part that fits is
-                // copied and the rest of that chunk is lost, since it has already been dequeued.
+                // copied and the rest is kept for the next call.
                 int samplesToCopy = Mathf.Min(samplesRequestedByUnity - samplesSuppliedToUnity, audioChunkFromQueue.Length);
                 
                 // Copy float values
                 System.Array.Copy(audioChunkFromQueue, 0, data, samplesSuppliedToUnity, samplesToCopy);
                 samplesSuppliedToUnity += samplesToCopy;
+                if (samplesToCopy < audioChunkFromQueue.Length) _pendingLeftoverSamples = audioChunkFromQueue[samplesToCopy..];
                 Debug.Log($"Dequeued {audioChunkFromQueue.Length} float samples. Copied {samplesToCopy}. Samples written this call: {samplesSuppliedToUnity}.");
             } 
             else 
@@ -509,6 +513,8 @@ public class PluginInit : MonoBehaviour
         if (_isAndroidPlatform && !UnityEngine.Android.Permission.HasUserAuthorizedPermission(UnityEngine.Android.Permission.Microphone)) {
              UnityEngine.Android.Permission.RequestUserPermission(UnityEngine.Android.Permission.Microphone);
              UpdateStatusText("Requesting Mic permission... Try starting again after granting.");
+             // The plugin would fail without the permission; Start is pressed again once granted.
+             if (!UnityEngine.Android.Permission.HasUserAuthorizedPermission(UnityEngine.Android.Permission.Microphone)) return;
         }
 
         lock(_audioProcessingLock) {
@@ -526,6 +532,7 @@ public class PluginInit : MonoBehaviour
             
             // Initialize queue, AudioClip, and AudioSource buffer for float
             _csharpAudioFloatQueue = new ConcurrentQueue<float[]>();
+            _pendingLeftoverSamples = null;
             // The clip size counts interleaved samples across all channels. With the defaults it
             // is 44100 * 2 * 1 = 88200 samples; stereo doubles it to 176400.
             _totalSamplesInClip = streamSampleRate * unityAudioClipSeconds * streamChannels;
@@ -603,6 +610,7 @@ public class PluginInit : MonoBehaviour
         // The queue is drained after the plugin stop call, so chunks already pulled in just before
         // the stop do not linger into the next stream.
         while (_csharpAudioFloatQueue.TryDequeue(out dream)) { /* Drain queue */ }
+        _pendingLeftoverSamples = null;
 
         // _currentSelectedPluginDeviceName is kept; UI handlers decide whether to clear it.
 

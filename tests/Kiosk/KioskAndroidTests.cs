@@ -59,6 +59,7 @@ public class KioskAndroidTests : HostTest
         var source = Get<PluginInit>("Android/PluginTest").audioSource;
         Assert.Equal("Status: Streaming: USB Headset: Mic", Get<TMP_Text>("Android/PluginTest/Status").text);
         Assert.Equal(0.3f, Played(source, 1f).Max(), 3);
+        Assert.DoesNotContain(0f, Played(source, 1f));   // once going, no chunk's tail is dropped
 
         Command("android mics \"Built-in Microphone\"");
         RunFor(0.2f);
