@@ -879,10 +879,10 @@ public class LivekitController : MonoBehaviour
         }
 
         // The payload itself should be a string, potentially JSON, but we send it as an escaped string.
-        // Escaping handles quotes and backslashes within the payload string.
-        string escapedPayload = payload.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        // JsonConvert.ToString escapes quotes, backslashes and control characters and adds the quotes.
+        string escapedPayload = Newtonsoft.Json.JsonConvert.ToString(payload);
         // The topic is inserted without escaping, so it must not contain quotes or backslashes.
-        string structuredJson = $"{{\"topic\":\"{topic}\",\"text\":\"{escapedPayload}\"}}";
+        string structuredJson = $"{{\"topic\":\"{topic}\",\"text\":{escapedPayload}}}";
 
         // Publish the structured JSON string
         PublishJson(structuredJson);

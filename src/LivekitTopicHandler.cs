@@ -24,6 +24,7 @@ public class LivekitTopicHandler : MonoBehaviour
     [Header("UI References")]
     [SerializeField] private GameObject m_UsernameGameObject;
     [SerializeField] private RawImage m_VisionImage;
+    private Texture2D m_DownloadedVisionTexture;   // the last downloaded image, destroyed when replaced
     private string m_TemporaryAgentMessage; // Temporary storage for agent response text
 
     private readonly Utils.LoggerColor loggerColor = Utils.LoggerColor.Cyan;
@@ -594,6 +595,8 @@ public class LivekitTopicHandler : MonoBehaviour
                 // Apply the downloaded texture to the RawImage
                 Texture2D downloadedTexture = DownloadHandlerTexture.GetContent(www);
                 m_VisionImage.texture = downloadedTexture;
+                if (m_DownloadedVisionTexture != null) Destroy(m_DownloadedVisionTexture);
+                m_DownloadedVisionTexture = downloadedTexture;
                 Utils.CustomLogger.Log(this, "Successfully loaded and displayed vision image", loggerColor);
             }
         }

@@ -90,8 +90,9 @@ public class MainThreadInvoker : MonoBehaviour
 
     void OnDestroy()
     {
-        // Replacing the static queue drops actions still waiting when the instance is destroyed.
-        _actionQueue = new ConcurrentQueue<System.Action>();
+        // Replacing the static queue drops actions still waiting when the kept instance is
+        // destroyed; a second copy that destroyed itself leaves them to the kept one.
+        if (_instance == this) _actionQueue = new ConcurrentQueue<System.Action>();
     }
 
     void OnApplicationQuit()

@@ -65,6 +65,7 @@ namespace Metaverse.ScreenCapture
         private IntPtr _hdcSrc;
         private IntPtr _hdcDest;
         private IntPtr _hBitmap;
+        private IntPtr _hOldBitmap;
         private Texture2D _texture;
         private byte[] _buffer;
         private int _lastFrameTime;
@@ -93,10 +94,11 @@ namespace Metaverse.ScreenCapture
 
                 _hBitmap = CreateCompatibleBitmap(_hdcSrc, Width, Height);
                 // The bitmap must be selected into the memory DC, otherwise BitBlt has nowhere to
-                // draw.
-                SelectObject(_hdcDest, _hBitmap);
+                // draw. The DC's own bitmap is kept to be selected back before the delete.
+                _hOldBitmap = SelectObject(_hdcDest, _hBitmap);
 
-                _texture = new Texture2D(Width, Height, TextureFormat.RGBA32, false);
+                // GDI gives the pixels as BGRA bytes.
+                _texture = new Texture2D(Width, Height, TextureFormat.BGRA32, false);
                 // Four bytes per pixel to match biBitCount 32. For example, 1920x1080 gives
                 // 8,294,400 bytes.
                 _buffer = new byte[Width * Height * 4];
@@ -124,12 +126,13 @@ namespace Metaverse.ScreenCapture
             // 0x00CC0020 is SRCCOPY, which copies the source pixels unchanged.
             BitBlt(_hdcDest, 0, 0, Width, Height, _hdcSrc, 0, 0, 0x00CC0020);
 
-            // A negative height asks GDI for top-down rows. Compression 0 means uncompressed.
+            // A positive height asks GDI for bottom-up rows, the order of the texture's raw data.
+            // Compression 0 means uncompressed.
             BITMAPINFOHEADER bi = new BITMAPINFOHEADER
             {
                 biSize = Marshal.SizeOf(typeof(BITMAPINFOHEADER)),
                 biWidth = Width,
-                biHeight = -Height,
+                biHeight = Height,
                 biPlanes = 1,
                 biBitCount = 32,
                 biCompression = 0,
@@ -176,6 +179,8 @@ namespace Metaverse.ScreenCapture
 
             if (_hBitmap != IntPtr.Zero)
             {
+                // A bitmap still selected into a DC cannot be deleted.
+                SelectObject(_hdcDest, _hOldBitmap);
                 DeleteObject(_hBitmap);
                 _hBitmap = IntPtr.Zero;
             }
