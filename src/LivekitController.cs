@@ -962,8 +962,9 @@ public class LivekitController : MonoBehaviour
             // Wait until the unpublish operation completes (or a timeout occurs).
             float waitStartTime = Time.time;
             // The wait gives up after 5 seconds of scaled time. The mic is only published again
-            // after the unpublish is confirmed.
-            yield return new WaitUntil(() => !IsMicrophonePublished || Time.time - waitStartTime > 5.0f);
+            // after the unpublish is confirmed and the module's unpublish sequence has ended, as
+            // the room's unpublished event can arrive while that sequence still runs.
+            yield return new WaitUntil(() => (!IsMicrophonePublished && !_nativeMicrophoneModule.IsOperating) || Time.time - waitStartTime > 5.0f);
 
             if (IsMicrophonePublished)
             {

@@ -78,6 +78,7 @@ public class NativeMicrophoneModule : MonoBehaviour
     public string CurrentSelectedDeviceName => selectedMicDevice;
     public bool IsMicPublished => isMicPublished;
     public bool IsMicMuted => isMicrophoneMuted;
+    public bool IsOperating => isOperating;
     public IReadOnlyList<string> AvailableAudioInputDeviceNames => audioInputDeviceNames.AsReadOnly();
 
     #endregion

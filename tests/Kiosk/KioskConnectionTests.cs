@@ -35,6 +35,22 @@ public class KioskConnectionTests : KioskTest
     }
 
     [Fact]
+    public void A_microphone_left_on_is_published_again_in_the_new_room_after_the_agent_left()
+    {
+        StartKiosk();
+        var room = KioskRoom;
+        Click(Mic + "MicrophoneToggle");
+        RunUntil(() => Controller.IsMicrophonePublished);
+        Agent.AutoJoin = false;
+        Agent.Leave();
+        RunUntil(() => KioskRoom != room && Logs.Count(l => l.message.Contains("Publish sequence finished. Success: True")) == 2);
+        Agent.Join(KioskRoom);                           // the agent comes once the microphone is back
+        WaitForAgent();
+        RunFor(3);
+        Assert.True(Controller.IsMicrophonePublished && Get<UnityEngine.UI.Toggle>(Mic + "MicrophoneToggle").isOn);
+    }
+
+    [Fact]
     public void A_connect_that_throws_after_joining_fails_leaves_the_room_and_is_retried()
     {
         StartKiosk();
