@@ -513,8 +513,6 @@ public class PluginInit : MonoBehaviour
         if (_isAndroidPlatform && !UnityEngine.Android.Permission.HasUserAuthorizedPermission(UnityEngine.Android.Permission.Microphone)) {
              UnityEngine.Android.Permission.RequestUserPermission(UnityEngine.Android.Permission.Microphone);
              UpdateStatusText("Requesting Mic permission... Try starting again after granting.");
-             // The plugin would fail without the permission; Start is pressed again once granted.
-             if (!UnityEngine.Android.Permission.HasUserAuthorizedPermission(UnityEngine.Android.Permission.Microphone)) return;
         }
 
         lock(_audioProcessingLock) {
