@@ -39,6 +39,18 @@ public class KioskAndroidTests : HostTest
     }
 
     [Fact]
+    public void RoomMicrophone_AsksForThePermissionAndIsNotPublishedWithoutIt()
+    {
+        Start("kiosk", "--android");
+        Command("android deny");
+        RunUntil(() => Logs.Any(l => l.message.Contains("Permission check complete")));
+        Assert.Contains(Logs, l => l.message == "Permission dialog: android.permission.RECORD_AUDIO -> denied");
+        Click("Canvas/MicrophonePanel/MicrophoneToggle");
+        RunUntil(() => Logs.Any(l => l.message.Contains("Publish sequence finished")));
+        Assert.Contains(Logs, l => l.message.Contains("Publish sequence finished. Success: False"));
+    }
+
+    [Fact]
     public void PluginInit_ListsTheMicrophonesAndStreamsTheDropdownsChoice()
     {
         Start("kiosk", "--android");
@@ -47,6 +59,7 @@ public class KioskAndroidTests : HostTest
         var source = Get<PluginInit>("Android/PluginTest").audioSource;
         Assert.Equal("Status: Streaming: USB Headset: Mic", Get<TMP_Text>("Android/PluginTest/Status").text);
         Assert.Equal(0.3f, Played(source, 1f).Max(), 3);
+        Assert.DoesNotContain(0f, Played(source, 1f));   // once going, no chunk's tail is dropped
 
         Command("android mics \"Built-in Microphone\"");
         RunFor(0.2f);

@@ -35,6 +35,55 @@ public class KioskConnectionTests : KioskTest
     }
 
     [Fact]
+    public void A_microphone_left_on_is_published_again_in_the_new_room_after_the_agent_left()
+    {
+        StartKiosk();
+        var room = KioskRoom;
+        Click(Mic + "MicrophoneToggle");
+        RunUntil(() => Controller.IsMicrophonePublished);
+        Agent.AutoJoin = false;
+        Agent.Leave();
+        RunUntil(() => KioskRoom != room && Logs.Count(l => l.message.Contains("Publish sequence finished. Success: True")) == 2);
+        Agent.Join(KioskRoom);                           // the agent comes once the microphone is back
+        WaitForAgent();
+        RunFor(3);
+        Assert.True(Controller.IsMicrophonePublished && Get<UnityEngine.UI.Toggle>(Mic + "MicrophoneToggle").isOn);
+    }
+
+    [Fact]
+    public void A_connect_that_throws_after_joining_fails_leaves_the_room_and_is_retried()
+    {
+        StartKiosk();
+        UnityEngine.Object.Destroy(Find("Kiosk").GetComponent<NativeMicrophoneModule>());   // the connect's microphone setup throws
+        Agent.Leave();
+        RunUntil(() => Logs.Count(l => l.message.Contains("Retrying connection in")) >= 2, because: "the failed connect was never reported");
+        Assert.True(Server.ListRooms().Count(r => Server.ListParticipants(r).Any(p => p.Identity.StartsWith("participant-"))) <= 1);
+    }
+
+    [Fact]
+    public void A_connect_the_server_refuses_returns_false_and_keeps_no_room()
+    {
+        StartKiosk();
+        var platform = new LiveKitNativePlatform();
+        var task = platform.ConnectAsync(Server.Url, "not-a-token", Controller);
+        RunUntil(() => task.IsCompleted);
+        Assert.False(task.Result);
+        Assert.Null(platform.RoomInstance);
+    }
+
+    [Fact]
+    public void An_unplugged_microphone_is_replaced_by_the_systems_first_one_even_when_just_attached()
+    {
+        StartKiosk();
+        Click(Mic + "MicrophoneToggle");
+        RunUntil(() => Controller.IsMicrophonePublished);
+        var module = Find("Kiosk").GetComponent<NativeMicrophoneModule>();
+        Assert.Equal("Stand-in Microphone", module.CurrentSelectedDeviceName);
+        Microphone.StandInDevices[0] = "USB Microphone";     // the active one unplugged, another plugged in
+        RunUntil(() => module.CurrentSelectedDeviceName == "USB Microphone" && module.IsMicPublished, because: "the microphone did not move to the new device");
+    }
+
+    [Fact]
     public void A_failed_token_fetch_is_retried_until_the_token_api_answers()
     {
         StartKiosk();
