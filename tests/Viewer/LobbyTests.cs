@@ -97,6 +97,25 @@ public class LobbyTests : ViewerServerTest
     }
 
     [Fact]
+    public void Logging_out_while_joining_returns_to_the_title_without_a_failure_or_the_progress_circle_and_enter_works_again()
+    {
+        Enter("CLS101");
+        RunUntil(() => IsShown(Main + "CircleProgress"));
+        Click(Lobby + "TopMenu/QuitButton");
+        Click(Main + "QuitOrLogOut/LogOutButton");
+        RunUntil(() => IsShown(Title) && !IsShown(Lobby.TrimEnd('/')));
+        RunFor(2f);
+        Assert.False(IsShown(Main + "CircleProgress"), "the progress circle stayed up");
+        Assert.Null(ToastText);
+        Assert.DoesNotContain(Logs, l => l.type == LogType.Exception);
+
+        Click(Title + "/EnterButton");
+        WaitForToast("CONNECTED_TO_MEDIA_SERVER");
+        RunFor(1f);
+        Assert.True(IsShown(Lobby.TrimEnd('/')));
+    }
+
+    [Fact]
     public void Each_student_with_video_gets_a_tile_and_a_leavers_tile_stays_only_while_pinned()
     {
         EnterLobby();

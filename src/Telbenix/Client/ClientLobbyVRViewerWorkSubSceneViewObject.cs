@@ -181,8 +181,8 @@ namespace Telbenix.Client {
 
                 _clientToastMessageMainSceneViewObject.ShowAndAutoHide("CONNECTED_TO_MEDIA_SERVER", 2f, currentSequenceCTS.Token).Forget();
             } catch (Exception _e) {
-                // Cancellation still goes through the cleanup and the return to the title, but it
-                // is not logged as an error.
+                // Cancellation still goes through the cleanup, but it is not logged as an error. A
+                // cancelled run does not return to the title: whoever cancelled it moved the screen on.
                 if (_e is not OperationCanceledException) {
                     Debug.LogError($"failed to sequence.\n" +
                         $"exception: {_e}");
@@ -192,15 +192,19 @@ namespace Telbenix.Client {
                 _liveKitServiceDisposable = null;
                 _clientVRViewerLiveKitService.LeaveFromRoom();
 
+                if (currentSequenceCTS.IsCancellationRequested) {
+                    return;
+                }
+
                 savedData.autoEnter = false;
                 _rootSavedDataRepository.SaveSavedData();
 
                 ChangeLobbyToTitle("FAILED_TO_CONNECT_TO_MEDIA_SERVER").Forget();
             } finally {
-                // Hiding the progress circle uses the run's own token, so when the run was
-                // cancelled it may throw here. The source is disposed only after the ownership
-                // check.
-                await _clientCircleProgressMainSceneViewObject.Hide(currentSequenceCTS.Token);
+                // The progress circle is hidden whether or not the run was cancelled, so the run's
+                // token (possibly already disposed by OnHiding) is not passed. The source is
+                // disposed only after the ownership check.
+                await _clientCircleProgressMainSceneViewObject.Hide();
 
                 if (_sequenceCTS == currentSequenceCTS) {
                     _sequenceCTS = null;
