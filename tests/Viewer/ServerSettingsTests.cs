@@ -83,6 +83,15 @@ public class ServerSettingsTests : ViewerServerTest
         Click(Option + "Online/EditButton");
         RunUntil(() => IsShown(Register));
 
+        // closed while the lookup runs: nothing is saved
+        Type(Register + "ClassCodeInput", "CLS101");
+        Engine.Click(Find(Register + "RegisterButton"));
+        Click(Register + "CloseButton");
+        RunFor(2f);
+        Assert.Equal("", Saved.onlineInfo.classCode);
+        Click(Option + "Online/EditButton");
+        RunUntil(() => IsShown(Register));
+
         Type(Register + "ClassCodeInput", "NOPE99");
         Click(Register + "RegisterButton");
         WaitForToast("FAILED_REGISTER_CLASS_CODE");

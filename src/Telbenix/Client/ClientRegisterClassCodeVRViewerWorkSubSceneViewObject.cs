@@ -108,15 +108,15 @@ namespace Telbenix.Client
             
             try
             {
-                // The awaits use RunCT rather than the linked token, so cancelling _registerCTS
-                // does not stop a lookup already under way.
-                await _clientCircleProgressMainSceneViewObject.Show(RunCT);
+                // The awaits use the linked token, so a newer click or hiding the dialog stops a
+                // lookup already under way before it saves or reports.
+                await _clientCircleProgressMainSceneViewObject.Show(currentRegisterCTS.Token);
                 
                 string classCode = _classCodeInputField.text.Trim();
                 
                 // On failure the saved data is left untouched and the dialog stays open so the
                 // code can be corrected.
-                var appAccessInfoResult = await BackendUtility.GetAppAccessInfo(classCode, RunCT);
+                var appAccessInfoResult = await BackendUtility.GetAppAccessInfo(classCode, currentRegisterCTS.Token);
                 if (!appAccessInfoResult.Item1)
                 {
                     _clientToastMessageMainSceneViewObject.ShowAndAutoHide("FAILED_REGISTER_CLASS_CODE", 2f).Forget();
@@ -138,6 +138,10 @@ namespace Telbenix.Client
                     onResult?.Invoke(Result.REGISTERED, appAccessInfoResponse.data.access_host,
                         appAccessInfoResponse.data.access_port ?? 0, classCode);
                 }).Forget();
+            }
+            catch (OperationCanceledException)
+            {
+                // ignore cancellation
             }
             finally
             {
