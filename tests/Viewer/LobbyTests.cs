@@ -373,6 +373,9 @@ public class LobbyTests : ViewerServerTest
         var signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(parts[0] + "." + parts[1])))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
         Assert.Equal(signature, parts[2]);
+
+        var byDefault = JObject.Parse(Decode(new LiveKitTokenGenerator("key-1", "secret-1").GenerateToken("CLS101", "device_1", "Viewer", null).Split('.')[1]));
+        Assert.InRange((long)byDefault["exp"] - (long)byDefault["iat"], 12 * 3600, 12 * 3600 + 1);
     }
 
     private static string Decode(string part)

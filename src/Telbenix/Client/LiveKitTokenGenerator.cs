@@ -57,10 +57,7 @@ namespace Telbenix.Client
                 }
             };
 
-            if (expiration.HasValue)
-            {
-                payload.Add("exp", expiredAt);
-            }
+            payload.Add("exp", expiredAt);
 
             return CreateJWT(header, payload, _apiSecret);
         }
