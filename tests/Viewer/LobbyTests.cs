@@ -188,6 +188,12 @@ public class LobbyTests : ViewerServerTest
         Assert.True(Tile("Bob").transform.Find("Selected").gameObject.activeSelf);
         Assert.False(Tile("Ann").transform.Find("Selected").gameObject.activeSelf);
 
+        Peer("leave Bob");
+        RunUntil(() => IsShown(Lobby + "SingleView/SelectedUser/Left"));
+        Command("tile Ann");
+        RunUntil(() => Video(selected)?.width == 640);
+        Assert.False(IsShown(Lobby + "SingleView/SelectedUser/Left"), "Bob's left image stayed over Ann");
+
         Command($"drag {Lobby}SingleView/Divider 800 500");
         RunFor(0.1f);
         Assert.Equal(800f, ((RectTransform)Find(Lobby + "SingleView/Users").transform).sizeDelta.x, 1);

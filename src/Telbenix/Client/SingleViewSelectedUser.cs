@@ -63,6 +63,9 @@ namespace Telbenix.Client
         {
             _userId = string.Empty;
 
+            _unpublishedImg.gameObject.SetActive(false);
+            _leavedImg.gameObject.SetActive(false);
+
             _selectedUserScreenRawImage.texture = null;
             _selectedUserScreenRawImage.color = Color.clear;
 
@@ -140,8 +143,8 @@ namespace Telbenix.Client
         }
 
         /// <summary>
-        /// UnselectUser empties _userId. After that, the rejoin handler's id check never matches,
-        /// so a returning user is not shown again automatically.
+        /// A user who only left stays selected behind the left image, so the rejoin handler still
+        /// matches; a destroyed user is unselected.
         /// </summary>
         public void OnUserLeft((RemoteUser remoteUser, bool isDestroyed) remoteUser_isDestroyed)
         {
@@ -150,6 +153,13 @@ namespace Telbenix.Client
 
             _unpublishedImg.gameObject.SetActive(false);
             _leavedImg.gameObject.SetActive(remoteUser_isDestroyed.isDestroyed == false);
+
+            if (!remoteUser_isDestroyed.isDestroyed)
+            {
+                _selectedUserScreenRawImage.texture = null;
+                _selectedUserScreenRawImage.color = Color.clear;
+                return;
+            }
 
             UnselectUser();
         }

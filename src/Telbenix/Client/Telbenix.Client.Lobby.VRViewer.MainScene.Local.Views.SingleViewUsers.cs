@@ -87,6 +87,8 @@ namespace Telbenix.Client
           // Clears the other highlights silently, so their deselect handlers do not run and move
           // the selection back.
           _userItems.Where(_userItem => _userItem != _selectedItem).ForEach(_item => _item.SetSelectWithoutEvent(false));
+          // A tile hidden by the collect view is shown once the selection moves to it.
+          _selectedItem.gameObject.SetActive(true);
           // Invoked without a null check, so a subscriber must be set before any tile can become
           // selected.
           OnSelectecd(_selectedItem,true);
@@ -110,6 +112,11 @@ namespace Telbenix.Client
           else if ((selectedIndex - 1) >= 0)
           {
             _userItems[selectedIndex - 1].Selected = true;
+          }
+          // No neighbour is left to take the selection, so the deselect is reported.
+          else
+          {
+            OnSelectecd?.Invoke(_selectedItem, false);
           }
         }
       };
