@@ -162,6 +162,7 @@ public class LobbyTests : ViewerServerTest
         Command("tile Bob double");
         RunUntil(() => IsShown(Lobby + "FullView/Root"));
         Assert.Same(Video(Tile("Bob")), Video(Find(Lobby + "FullView/Root")));
+        Assert.False(IsShown(Lobby + "FullView/Root/Unpublished"), "the unpublished image covers live video");
         Click(Lobby + "FullView/Root/ReturnButton");
         RunUntil(() => !IsShown(Lobby + "FullView/Root"));
         Assert.True(IsShown(Lobby + "MultiView"));

@@ -235,7 +235,7 @@ namespace Telbenix.Client
 
             // A joined user without video shows the unpublished image; one not really joined shows
             // the left image.
-            _unpublishedImg.gameObject.SetActive(remoteUser_isRejoined.RemoteUser.IsRealJoined);
+            _unpublishedImg.gameObject.SetActive(remoteUser_isRejoined.RemoteUser.IsRealJoined && remoteUser_isRejoined.RemoteUser.VideoStream == null);
             _leavedImg.gameObject.SetActive(!remoteUser_isRejoined.RemoteUser.IsRealJoined);
 
             OnVideoTrackTextureReceived((
