@@ -77,9 +77,11 @@ namespace Telbenix.Client
             catch (Exception exception)
             {
                 // On failure or cancellation, a handle that was obtained is unloaded so no
-                // half-loaded additive scene remains.
+                // half-loaded additive scene remains, and the info is dropped so disposal does not
+                // unload it again.
                 if (addressableLoadAsyncOperationHandle.IsValid())
                 {
+                    _loadedSubSceneInfo = null;
                     await Addressables.UnloadSceneAsync(addressableLoadAsyncOperationHandle, UnloadSceneOptions.UnloadAllEmbeddedSceneObjects);
                     await Resources.UnloadUnusedAssets();
                 }
