@@ -52,8 +52,9 @@ namespace Telbenix.Core
         {
             if (_button.interactable)
             {
-                // Releasing returns to HIGHLIGHTED, since the pointer is still over the button.
-                Play(_HIGHLIGHTED_ACTION_NAME, false);
+                // Releasing returns to HIGHLIGHTED while the pointer is still over the button,
+                // and to NORMAL after it was dragged off.
+                Play(eventData.hovered.Contains(gameObject) ? _HIGHLIGHTED_ACTION_NAME : _NORMAL_ACTION_NAME, false);
             }
         }
         
@@ -96,15 +97,15 @@ namespace Telbenix.Core
             }
         }
         
-        // ReSharper disable once UnusedMember.Local
-        private void Reset()
+        protected override void Reset()
         {
+            base.Reset();
             _button = GetComponent<Button>();
         }
         
-        // ReSharper disable once UnusedMember.Local
-        private void OnValidate()
+        protected override void OnValidate()
         {
+            base.OnValidate();
             if (_button == null)
             {
                 _button = GetComponent<Button>();

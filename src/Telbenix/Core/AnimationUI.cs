@@ -91,12 +91,12 @@ namespace Telbenix.Core
             }
         }
 
-        private void Reset()
+        protected virtual void Reset()
         {
             _animancer = GetComponent<AnimancerComponent>();
         }
 
-        private void OnValidate()
+        protected virtual void OnValidate()
         {
             // Only fills a missing reference, so one assigned in the inspector is kept.
             if (_animancer == null)
