@@ -291,11 +291,11 @@ public class LobbyTests : ViewerServerTest
         // joining while the viewer is in the room
         Peer("join Live");
         Peer("join Vera role=VIEWER video=640x480 mic");
-        RunUntil(() => GridNames().Length == 3);
+        RunUntil(() => GridNames().Length == 4);
         RunFor(0.5f);
-        Assert.Equal(new[] { "Live", "Mic", "Old" }, GridNames().OrderBy(n => n));
+        Assert.Equal(new[] { "Anon", "Live", "Mic", "Old" }, GridNames().OrderBy(n => n));
         var service = Get<ClientVRViewerLiveKitService>("WorkScene/LiveKitService");
-        Assert.Equal(new[] { "Live", "Mic", "Old" }, service.RemoteUsers.Select(u => u.Name).OrderBy(n => n));
+        Assert.Equal(new[] { "Anon", "Live", "Mic", "Old" }, service.RemoteUsers.Select(u => u.Name).OrderBy(n => n));
     }
 
     [Fact]

@@ -152,17 +152,16 @@ namespace Telbenix.Client
                         if (null == _foundRemoteUser && null != _participant)
                         {
                             var _remoteParticipant = _participant as RemoteParticipant;
-                            if (_remoteParticipant.Attributes.TryGetValue("role", out var _roleValue))
+                            // A participant without a role is kept, as on the join and audio paths.
+                            _remoteParticipant.Attributes.TryGetValue("role", out var _roleValue);
+                            if (!string.Equals(_roleValue, "teacher", StringComparison.OrdinalIgnoreCase)
+                                && !string.Equals(_roleValue, "viewer", StringComparison.OrdinalIgnoreCase))
                             {
-                                if (!string.Equals(_roleValue, "teacher", StringComparison.OrdinalIgnoreCase)
-                                    && !string.Equals(_roleValue, "viewer", StringComparison.OrdinalIgnoreCase))
-                                {
-                                    _foundRemoteUser = new RemoteUser(this);
-                                    _foundRemoteUser.SetParticipant(_remoteParticipant);
-                                    _remoteUsers.Add(_foundRemoteUser);
-                                    SortRemoteUsers();
-                                    _onUserJoined.OnNext((_foundRemoteUser, false));
-                                }
+                                _foundRemoteUser = new RemoteUser(this);
+                                _foundRemoteUser.SetParticipant(_remoteParticipant);
+                                _remoteUsers.Add(_foundRemoteUser);
+                                SortRemoteUsers();
+                                _onUserJoined.OnNext((_foundRemoteUser, false));
                             }
                         }
                             
