@@ -209,13 +209,13 @@ public class ServerSettingsTests : ViewerServerTest
 
     [Theory]
     [InlineData("7880", true)]
-    [InlineData("0", true)]
+    [InlineData("0", false)]
     [InlineData("60000", true)]
     [InlineData("60001", false)]
     [InlineData("-1", false)]
     [InlineData("78x0", false)]
     [InlineData(" ", false)]
-    public void Port_numbers_from_0_to_60000_are_valid(string port, bool valid)
+    public void Port_numbers_from_1_to_60000_are_valid(string port, bool valid)
     {
         Assert.Equal(valid, ClientNetworkUtility.IsValidPort(port));
     }

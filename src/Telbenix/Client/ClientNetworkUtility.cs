@@ -213,8 +213,8 @@ namespace Telbenix.Client
                 return false;
             }
 
-            // Accepts 0 through 60000, inclusive.
-            if (portNum < 0 || portNum > 60000)
+            // Accepts 1 through 60000, inclusive, the range a saved server info takes.
+            if (portNum < 1 || portNum > 60000)
             {
                 return false;
             }

@@ -109,6 +109,10 @@ namespace Telbenix.Client
                     _onlinePanel.serverPortText.text = (appAccessInfoResponse.data.access_port ?? 0).ToString();
                     _onlinePanel.classCodeText.text = classCode;
                 }
+                catch (System.Exception e) when (e is not System.OperationCanceledException)
+                {
+                    _clientToastMessageMainSceneViewObject.ShowAndAutoHide("FAILED_GET_APP_ACCESS_INFO", 2f).Forget();
+                }
                 catch
                 {
                 }

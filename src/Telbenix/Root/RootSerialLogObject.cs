@@ -26,9 +26,11 @@ namespace Telbenix.Root {
     protected override void OnInitialized() {
       base.OnInitialized();
 
-      // Unsubscribes on dispose so no messages reach the logger after teardown.
+      // Unsubscribes on dispose so no messages reach the logger after teardown, then closes the
+      // file logger so its file is flushed and released.
       AddToFirstDisposable(R3.Disposable.Create(() => {
         Application.logMessageReceivedThreaded -= OnUnityLogMessageReceived;
+        Log.CloseAndFlush();
       }));
 
       // This event can fire from any thread, so the handler must not touch Unity objects.
