@@ -97,6 +97,25 @@ public class LobbyTests : ViewerServerTest
     }
 
     [Fact]
+    public void Logging_out_while_joining_returns_to_the_title_without_a_failure_or_the_progress_circle_and_enter_works_again()
+    {
+        Enter("CLS101");
+        RunUntil(() => IsShown(Main + "CircleProgress"));
+        Click(Lobby + "TopMenu/QuitButton");
+        Click(Main + "QuitOrLogOut/LogOutButton");
+        RunUntil(() => IsShown(Title) && !IsShown(Lobby.TrimEnd('/')));
+        RunFor(2f);
+        Assert.False(IsShown(Main + "CircleProgress"), "the progress circle stayed up");
+        Assert.Null(ToastText);
+        Assert.DoesNotContain(Logs, l => l.type == LogType.Exception);
+
+        Click(Title + "/EnterButton");
+        WaitForToast("CONNECTED_TO_MEDIA_SERVER");
+        RunFor(1f);
+        Assert.True(IsShown(Lobby.TrimEnd('/')));
+    }
+
+    [Fact]
     public void Each_student_with_video_gets_a_tile_and_a_leavers_tile_stays_only_while_pinned()
     {
         EnterLobby();
@@ -143,6 +162,7 @@ public class LobbyTests : ViewerServerTest
         Command("tile Bob double");
         RunUntil(() => IsShown(Lobby + "FullView/Root"));
         Assert.Same(Video(Tile("Bob")), Video(Find(Lobby + "FullView/Root")));
+        Assert.False(IsShown(Lobby + "FullView/Root/Unpublished"), "the unpublished image covers live video");
         Click(Lobby + "FullView/Root/ReturnButton");
         RunUntil(() => !IsShown(Lobby + "FullView/Root"));
         Assert.True(IsShown(Lobby + "MultiView"));
@@ -168,6 +188,12 @@ public class LobbyTests : ViewerServerTest
         RunUntil(() => Video(selected).width == 320);
         Assert.True(Tile("Bob").transform.Find("Selected").gameObject.activeSelf);
         Assert.False(Tile("Ann").transform.Find("Selected").gameObject.activeSelf);
+
+        Peer("leave Bob");
+        RunUntil(() => IsShown(Lobby + "SingleView/SelectedUser/Left"));
+        Command("tile Ann");
+        RunUntil(() => Video(selected)?.width == 640);
+        Assert.False(IsShown(Lobby + "SingleView/SelectedUser/Left"), "Bob's left image stayed over Ann");
 
         Command($"drag {Lobby}SingleView/Divider 800 500");
         RunFor(0.1f);
@@ -265,11 +291,11 @@ public class LobbyTests : ViewerServerTest
         // joining while the viewer is in the room
         Peer("join Live");
         Peer("join Vera role=VIEWER video=640x480 mic");
-        RunUntil(() => GridNames().Length == 3);
+        RunUntil(() => GridNames().Length == 4);
         RunFor(0.5f);
-        Assert.Equal(new[] { "Live", "Mic", "Old" }, GridNames().OrderBy(n => n));
+        Assert.Equal(new[] { "Anon", "Live", "Mic", "Old" }, GridNames().OrderBy(n => n));
         var service = Get<ClientVRViewerLiveKitService>("WorkScene/LiveKitService");
-        Assert.Equal(new[] { "Live", "Mic", "Old" }, service.RemoteUsers.Select(u => u.Name).OrderBy(n => n));
+        Assert.Equal(new[] { "Anon", "Live", "Mic", "Old" }, service.RemoteUsers.Select(u => u.Name).OrderBy(n => n));
     }
 
     [Fact]
@@ -354,6 +380,9 @@ public class LobbyTests : ViewerServerTest
         var signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(parts[0] + "." + parts[1])))
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
         Assert.Equal(signature, parts[2]);
+
+        var byDefault = JObject.Parse(Decode(new LiveKitTokenGenerator("key-1", "secret-1").GenerateToken("CLS101", "device_1", "Viewer", null).Split('.')[1]));
+        Assert.InRange((long)byDefault["exp"] - (long)byDefault["iat"], 12 * 3600, 12 * 3600 + 1);
     }
 
     private static string Decode(string part)
