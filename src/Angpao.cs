@@ -74,6 +74,7 @@ public class Angpao : MonoBehaviour
     private Vector3 originalPositionMiddle;
     private Vector3 originalPositionRight;
     private Vector3 originalQRCodeScale;
+    private float backgroundVolume = 1f;
 
     [Header("Logging")]
     [SerializeField] private bool enableLogging = true;
@@ -91,6 +92,7 @@ public class Angpao : MonoBehaviour
         }
 
         audioObject.SetActive(false);
+        if (audioSourceBackground != null) backgroundVolume = audioSourceBackground.volume;
 
         // Set all fortune bags to initially inactive
         fortuneBagLeft.SetActive(false);
@@ -305,6 +307,8 @@ public class Angpao : MonoBehaviour
         {
             if (enableLogging) CustomLogger.Log(this, "StartAngpao: Playing background music.");
             audioSourceBackground.clip = backgroundMusic;
+            // A close that stopped FadeOutAudio mid-fade skipped its volume restore.
+            audioSourceBackground.volume = backgroundVolume;
             audioSourceBackground.loop = true;
             audioSourceBackground.Play();
         }
@@ -423,6 +427,10 @@ public class Angpao : MonoBehaviour
 
         if (enableLogging) CustomLogger.Log(this, "CloseAngpao: Starting Angpao closing sequence.");
 
+        // A pick still shaking or a QR countdown still running would otherwise go on and show the
+        // QR code after the close, or close a later session.
+        StopAllCoroutines();
+
         // Stop background audio
         if (audioSourceBackground != null)
             StartCoroutine(FadeOutAudio(audioSourceBackground, 1.0f));
@@ -435,6 +443,7 @@ public class Angpao : MonoBehaviour
         // Deactivate overlays
         if (overlay) overlay.SetActive(false);
         if (overlay1) overlay1.SetActive(false);
+        if (qrCode) qrCode.SetActive(false);
 
         isBagSelected = false;
         isInitialized = false;
@@ -656,8 +665,13 @@ public class Angpao : MonoBehaviour
             {
                 yield return new WaitForSeconds(0.2f);
             }
-            bagAnimancer.Play(shakingAnimation);
-            if (enableLogging) CustomLogger.Log(this, $"FadeInBag: Playing shakingAnimation on '{bag.name}'.");
+            // A bag picked during its delay keeps the clip MoveAndScaleBag gave it, whose end
+            // releases the burst.
+            if (!isBagSelected)
+            {
+                bagAnimancer.Play(shakingAnimation);
+                if (enableLogging) CustomLogger.Log(this, $"FadeInBag: Playing shakingAnimation on '{bag.name}'.");
+            }
         }
         else if (enableLogging)
         {

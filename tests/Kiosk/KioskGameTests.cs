@@ -141,6 +141,25 @@ public class KioskGameTests : HostTest
         Assert.True(IsShown(Bags + "BagLeft") && IsShown(Bags + "BagMiddle") && IsShown(Bags + "BagRight"));
     }
 
+    [Fact]
+    public void RedEnvelope_ABagPickedBeforeItGrowsBurstsAndAClosedGameHidesItsQrCodeAndClosesNoLaterGame()
+    {
+        Start("kiosk");
+        Key("space");
+        Key("k");                                        // the middle bag is still waiting to grow
+        RunUntil(() => IsShown("AngpaoCanvas/QRCode"), 10f, "the picked bag never burst");
+        Game().CloseAngpao();                            // during the countdown
+        Assert.False(IsShown("AngpaoCanvas/QRCode") || IsShown("AngpaoCanvas/Overlay"));
+
+        RunFor(1f);
+        Key("space");                                    // the closed game's countdown leaves this one alone
+        RunFor(1f);
+        Key("j");
+        RunUntil(() => IsShown("AngpaoCanvas/QRCode"), 10f);
+        RunFor(27f);                                     // past the closed game's 30 s, within this one's
+        Assert.True(IsShown("AngpaoCanvas/QRCode"));
+    }
+
     [Theory]
     [InlineData("j", "BagLeft")]
     [InlineData("k", "BagMiddle")]
@@ -162,6 +181,8 @@ public class KioskGameTests : HostTest
         for (int i = 0; i < 5; i++) Command("click Background/ModeButton");
         Engine.Frame();
     }
+
+    private static Angpao Game() => Object.FindAnyObjectByType<Angpao>();
 
     private string Countdown() => Get<TMP_Text>("AngpaoCanvas/CountDown/Time").text;
 
