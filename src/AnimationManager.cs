@@ -86,8 +86,8 @@ public class AnimationManager : MonoBehaviour
     /// </summary>
     private void Start()
     {
-        // Basic init
-        Kristy = GameObject.FindGameObjectWithTag("Character");
+        // Basic init; the "Kristy" tag is the fallback, needed before the mouth lookup below
+        Kristy = GameObject.FindGameObjectWithTag("Character") ?? GameObject.FindGameObjectWithTag("Kristy");
 
         livekitController = ScriptManager.LivekitController;
         livekitTopicHandler = ScriptManager.LivekitTopicHandler;
@@ -110,8 +110,8 @@ public class AnimationManager : MonoBehaviour
         startupState = new StartupState(this, animationController);
         poseState = new PoseState(this);
 
-        // This runs before the "Kristy" tag fallback and the lookAnimator lookup below, so states
-        // entered now cannot rely on those yet.
+        // This runs before the lookAnimator lookup below, so states entered now cannot rely on it
+        // yet.
         ChangeState(AnimState.Idle);
 
         // Safety checks
@@ -532,6 +532,7 @@ public class AnimationManager : MonoBehaviour
                 category = "neutral";
             }
 
+            noAvailableAnimation = false;
             animRoutine = mgr.StartCoroutine(AnimationRoutine(category, intensity, skipIntensity));
         }
 
@@ -626,10 +627,10 @@ public class AnimationManager : MonoBehaviour
                 // 3) Select the chosen talking animation and intensity
                 ScriptManager.AnimationController.SelectAnimation(selectedAnim, category);
             }
-            else
+            else if (mgr.animationController != null)
             {
-                ScriptManager.AnimationController.faceLayer.Play(DatabaseLanguageHandler.Instance.GetFaceEntry("unknown_neutral_face")?.faceData.name);
-                ScriptManager.AnimationController.eyebrowLayer.Play(DatabaseLanguageHandler.Instance.GetFaceEntry("unknown_neutral_eyebrow")?.eyebrowData.name);
+                mgr.animationController.faceLayer.Play(DatabaseLanguageHandler.Instance.GetFaceEntry("unknown_neutral_face")?.faceData.name);
+                mgr.animationController.eyebrowLayer.Play(DatabaseLanguageHandler.Instance.GetFaceEntry("unknown_neutral_eyebrow")?.eyebrowData.name);
             }
         }
     }

@@ -32,6 +32,15 @@ public class KioskAnimationTests : KioskTest
     }
 
     [Fact]
+    public void An_avatar_tagged_Kristy_instead_of_Character_still_gets_its_state_machine()
+    {
+        HostPrograms.Start("kiosk", DataFolder);
+        Find("Character").tag = "Kristy";
+        Engine.Frame();
+        Assert.Equal(AnimationManager.AnimState.Idle, Manager.GetCurrentState()?.StateID);
+    }
+
+    [Fact]
     public void An_emotion_plays_its_clip_on_the_body_and_its_face_and_eyebrows_an_unknown_one_falls_back_to_idle()
     {
         StartKiosk();
