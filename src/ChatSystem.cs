@@ -616,6 +616,7 @@ public class ChatSystem : MonoBehaviour
             // The typed text is shown before being published, so it appears even when
             // LivekitController is null.
             CreateMessageBox(messageBoxText, true);
+            lastMessageSender = MessageSender.User;
             userInputField.text = "";
 
             if(ScriptManager.LivekitController != null)
@@ -657,8 +658,8 @@ public class ChatSystem : MonoBehaviour
 
     public void AddSeparatorMessage()
     {
-        // Check if the last message in the list is a "SeparatorChat"
-        if (messageBoxes.Count > 0 && messageBoxes[messageBoxes.Count - 1].name.Contains("SeparatorChat"))
+        // Check if the last message in the list is a separator (a "SeparatorBox" clone)
+        if (messageBoxes.Count > 0 && messageBoxes[messageBoxes.Count - 1].name.Contains("SeparatorBox"))
         {
             Utils.CustomLogger.Log(this, "The last message is already a separator. Skipping this trigger.");
             return;
@@ -708,7 +709,7 @@ public class ChatSystem : MonoBehaviour
         // separator is found.
         for (int i = messageBoxes.Count - 1; i >= 0; i--)
         {
-            if (messageBoxes[i].name.Contains("SeparatorChat"))
+            if (messageBoxes[i].name.Contains("SeparatorBox"))
             {
                 latestSeparatorIndex = i;
                 break;
@@ -762,7 +763,7 @@ public class ChatSystem : MonoBehaviour
         // Gather CanvasGroups for each message box
         List<CanvasGroup> canvasGroups = new List<CanvasGroup>();
         // CanvasGroups are gathered once at start; boxes added during the fade are not included
-        // and stay after the list is cleared.
+        // and stay in the list.
         for (int i = 0; i < messageBoxes.Count; i++)
         {
             GameObject messageBox = messageBoxes[i];
@@ -785,7 +786,8 @@ public class ChatSystem : MonoBehaviour
             float alpha = 1f - ((Time.time - startTime) / fadeDuration);
             foreach (CanvasGroup cg in canvasGroups)
             {
-                cg.alpha = alpha;
+                // A box the limit destroyed during the fade is skipped.
+                if (cg != null) cg.alpha = alpha;
             }
             yield return null;
         }
@@ -793,17 +795,17 @@ public class ChatSystem : MonoBehaviour
         // Set alpha to 0 at the end
         foreach (CanvasGroup cg in canvasGroups)
         {
+            if (cg == null) continue;
             cg.alpha = 0f;
+            messageBoxes.Remove(cg.gameObject);
             // The CanvasGroup sits on the box, so destroying its gameObject removes the whole box.
             Destroy(cg.gameObject);
             Utils.CustomLogger.Log(this, $"[ChatSystem] Destroyed faded-out message box {cg.gameObject.name}.");
 
         }
 
-        // Clear the list, so older messages are truly gone
-        messageBoxes.Clear();
-        // Indices and sender reset together with the list, so the next message always opens a new
-        // box.
+        // Only the faded boxes left the list above, so older messages are truly gone. Indices and
+        // sender reset, so the next message always opens a new box.
         lastUserMessageIndex = -1;
         lastAIMessageIndex = -1;
         lastMessageSender = MessageSender.None;
@@ -1025,7 +1027,7 @@ public class ChatSystem : MonoBehaviour
         
         // Find the Image component
         Transform textBoxTransform = newMessageBox.transform.Find("TextBox");
-        Image imageComponent = textBoxTransform.transform.Find("Image").GetComponentInChildren<Image>();
+        Image imageComponent = textBoxTransform.transform.Find("Image").GetComponentInChildren<Image>(true);
         GameObject loadingImageComponent = textBoxTransform.transform.Find("Loading").gameObject;
         
         if (imageComponent != null)
@@ -1119,8 +1121,8 @@ public class ChatSystem : MonoBehaviour
             Utils.CustomLogger.LogError(this, "Image component not found in AI message box", loggerColor);
         }
 
-        // Track this message box as an AI message
-        lastAIMessageIndex = messageBoxes.Count - 1;
+        // Track this message box as an AI message; boxes added during the download come after it
+        lastAIMessageIndex = messageBoxes.IndexOf(newMessageBox);
         lastMessageSender = MessageSender.AI;
         
         // Enforce the message box limit
@@ -1200,10 +1202,11 @@ public class ChatSystem : MonoBehaviour
                 if(closeButton != null)
                 {
                     // Listeners are added only when the button has no persistent (Inspector)
-                    // listeners; listeners added in code are not counted, so each popup opening
-                    // adds another.
+                    // listeners; listeners added in code are not counted, so the one added at an
+                    // earlier opening is removed first.
                     if(closeButton.onClick.GetPersistentEventCount() == 0)
                     {
+                        closeButton.onClick.RemoveAllListeners();
                         closeButton.onClick.AddListener(() => imagePopupPrefab.SetActive(false));
                     }
                 }
@@ -1212,9 +1215,10 @@ public class ChatSystem : MonoBehaviour
 
             if (btn != null)
             {
-                // Only add if it has 0 listeners
+                // Only add if it has no persistent listeners, replacing the one an earlier opening added
                 if (btn.onClick.GetPersistentEventCount() == 0)
                 {
+                    btn.onClick.RemoveAllListeners();
                     btn.onClick.AddListener(() =>
                     {
                         imagePopupPrefab.SetActive(false);

@@ -75,6 +75,29 @@ public class KioskChatTests : KioskTest
     }
 
     [Fact]
+    public void A_separator_fades_out_the_messages_above_it_after_its_countdown()
+    {
+        StartKiosk();
+        Agent.Send("user_transcription", "Earlier talk.");
+        RunUntil(() => Boxes().Count == 1);
+        Chat.AddSeparatorMessage();
+        RunFor(7.5f);                                    // 5 s, then a 2 s fade
+        Assert.Equal(0f, Find(Content + "/UserChatBox(Clone)").GetComponent<CanvasGroup>()?.alpha);
+    }
+
+    [Fact]
+    public void An_image_stays_the_last_agent_box_when_a_message_arrives_during_its_download()
+    {
+        StartKiosk();
+        Chat.ShowImageInChat(Agent.SendVisionImage(64, 48));
+        Chat.HandleTranscription("Nice picture", true);
+        RunUntil(() => IsShown(Content + "/ImageDisplayBox(Clone)/TextBox/Image"));
+        Agent.Send("agent_transcription", "Thank you.");
+        RunUntil(() => Boxes().Any(b => b.text == "Thank you."));
+        Assert.Contains(("UserChatBox(Clone)", "Anonymous", "Nice picture"), Boxes());
+    }
+
+    [Fact]
     public void The_microphone_is_published_by_toggle_and_unpublished_by_the_bar_button_its_devices_switch_and_its_level_shows()
     {
         StartKiosk();
