@@ -51,7 +51,8 @@ public class ChatUIController : MonoBehaviour
     {
         // Detecta clique do mouse (novo Input System) e fecha o chat se o clique
         // acontecer fora da área do chatPanel e fora do chatToggleButton.
-        if (IsChatOpen() && Mouse.current.leftButton.wasPressedThisFrame)
+        // Mouse.current is null on a device without a mouse, such as a touch-only target.
+        if (IsChatOpen() && Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame)
         {
             var mousePos = Mouse.current.position.ReadValue();
 
@@ -275,9 +276,8 @@ public class ChatUIController : MonoBehaviour
     // API pública: força a abertura do chat (uso programático)
     public void ForceOpen()
     {
-        // This goes through the toggle, so calling it while the chat is already open closes it
-        // instead.
-        OnChatToggleButtonClick();
+        // Opens directly rather than through the toggle, so a chat already open stays open.
+        OpenChat();
     }
 
     #region Channel List Control

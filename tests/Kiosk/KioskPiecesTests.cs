@@ -156,6 +156,15 @@ public class KioskPiecesTests : HostTest
         Command("mouse 1700 540");                       // elsewhere: closes
         RunFor(0.1f);
         Assert.False(IsShown("ChatOverlay/ChatPanel") || IsShown("ChatOverlay/InputPanel"));
+
+        var chat = Get<ChatUIController>("ChatOverlay");
+        chat.ForceOpen();
+        chat.ForceOpen();                                // already open: stays open
+        Assert.True(IsShown("ChatOverlay/ChatPanel"));
+        Engine.MouseAttached = false;                    // a touch-only device
+        Command("tap 1700 540");
+        RunFor(0.1f);
+        Assert.DoesNotContain(Logs, l => l.type == LogType.Exception);
     }
 
     [Fact]

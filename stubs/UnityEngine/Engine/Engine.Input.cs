@@ -15,6 +15,7 @@
 //   Engine.MouseClick(Vector2 screen, int button = 0)
 //                                        Input.mousePosition moves there; the mouse button is down next frame.
 //   Engine.Tap(Vector2 screen)           one touch: Began next frame, Ended the frame after.
+//   Engine.MouseAttached                 false: no mouse device (InputSystem's Mouse.current is null); true again at Reset.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -29,6 +30,7 @@ namespace UnityEngine
         private static readonly List<Touch> s_endTouches = new List<Touch>();
 
         public static Func<GameObject, bool> PointerFilter { get; set; }
+        public static bool MouseAttached { get; set; } = true;
 
         public static void Press(string keys)
         {
@@ -107,6 +109,7 @@ namespace UnityEngine
             Event.BeginFrame(new List<Event>());
             Event.current = null;
             PointerFilter = null;
+            MouseAttached = true;
         }
 
         /// <summary>Moves pressed keys and taps into this frame's input state.</summary>

@@ -109,7 +109,8 @@ namespace UnityEngine.InputSystem
     public partial class Mouse : InputDevice
     {
         private static readonly Mouse s_current = new Mouse();
-        public static Mouse current => s_current;
+        /// <summary>Null while Engine.MouseAttached is false (a device without a mouse), as Unity's is.</summary>
+        public static Mouse current => Engine.MouseAttached ? s_current : null;
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
         public Vector2Control scroll { get; }
