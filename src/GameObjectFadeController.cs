@@ -8,6 +8,10 @@ public class GameObjectFadeController : MonoBehaviour
 {
     private CanvasGroup canvasGroup;
     public float fadeDuration = 1.0f;
+    /// <summary>
+    /// The running fade-out; while set, the object counts as hidden. Cleared when it deactivates.
+    /// </summary>
+    private Coroutine fadeOutRoutine;
 
     void Awake()
     {
@@ -24,15 +28,18 @@ public class GameObjectFadeController : MonoBehaviour
     public void ToggleObject()
     {
         // A coroutine cannot start on an inactive object, so the inactive branch activates the
-        // object before FadeIn starts.
-        if (gameObject.activeSelf)
+        // object before FadeIn starts. An object still fading out counts as hidden, and each fade
+        // stops the one running so the two do not fight.
+        StopAllCoroutines();
+        if (gameObject.activeSelf && fadeOutRoutine == null)
         {
             // If active, play fade-out and deactivate when complete
-            StartCoroutine(FadeOut());
+            fadeOutRoutine = StartCoroutine(FadeOut());
         }
         else
         {
             // If inactive, activate immediately and fade in
+            fadeOutRoutine = null;
             gameObject.SetActive(true);
             StartCoroutine(FadeIn());
         }
@@ -53,6 +60,9 @@ public class GameObjectFadeController : MonoBehaviour
 
         if (fadeIn)
         {
+            // A fade-out still running would otherwise deactivate the object after this fade-in.
+            StopAllCoroutines();
+            fadeOutRoutine = null;
             if (!gameObject.activeSelf)
             {
                 // Alpha is zeroed before activation so the first visible frame is not fully
@@ -70,11 +80,17 @@ public class GameObjectFadeController : MonoBehaviour
         }
         else
         {
-            if (gameObject.activeSelf)
+            if (gameObject.activeSelf && fadeOutRoutine == null)
             {
-                StartCoroutine(FadeOut());       // fade out, then deactivate
+                StopAllCoroutines();
+                fadeOutRoutine = StartCoroutine(FadeOut());       // fade out, then deactivate
             }
         }
+    }
+
+    void OnDisable()
+    {
+        fadeOutRoutine = null;
     }
 
     private IEnumerator FadeIn()

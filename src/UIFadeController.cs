@@ -33,6 +33,8 @@ public class UIFadeController : MonoBehaviour
     }
     public void ShowUI()
     {
+        // A fade-out still running would otherwise fight this fade and then hide the canvas.
+        StopAllCoroutines();
         if (canvas != null)
         {
             // The canvas is activated before fading. The coroutine runs on this component, so this
@@ -54,7 +56,9 @@ public class UIFadeController : MonoBehaviour
 
     public void HideUI()
     {
-        // Does not activate the canvas. The fade runs anyway and ends by deactivating it.
+        // Does not activate the canvas. The fade runs anyway and ends by deactivating it; a
+        // fade-in still running is stopped so the two do not fight.
+        StopAllCoroutines();
         StartCoroutine(FadeOut());
     }
 

@@ -94,6 +94,13 @@ public class KioskPiecesTests : HostTest
         Click("Help/CloseButton");
         RunFor(1.2f);
         Assert.False(IsShown("Help"));
+        Click("Settings/HelpButton");
+        RunFor(1.2f);
+        Click("Help/CloseButton");
+        RunFor(0.3f);
+        Click("Settings/HelpButton");                    // shown again while it fades out: stays
+        RunFor(1.2f);
+        Assert.Equal((true, 1f), (IsShown("Help"), Get<CanvasGroup>("Help").alpha));
 
         Click("Settings/InfoButton");
         RunFor(1.2f);
@@ -102,6 +109,13 @@ public class KioskPiecesTests : HostTest
         Click("Settings/InfoButton");
         RunFor(1.2f);
         Assert.False(IsShown("Settings/InfoPanel"));
+        Click("Settings/InfoButton");
+        RunFor(1.2f);
+        Click("Settings/InfoButton");
+        RunFor(0.3f);
+        Click("Settings/InfoButton");                    // toggled again while it fades out: comes back
+        RunFor(1.2f);
+        Assert.Equal((true, 1f), (IsShown("Settings/InfoPanel"), Get<CanvasGroup>("Settings/InfoPanel").alpha));
     }
 
     [Fact]
