@@ -47,9 +47,9 @@ public class MessageBarController : MonoBehaviour
             return;
         }
 
-        // initialMicState is read here but never passed on; the visuals below take the serialized
-        // isRealtimeOn field, which starts false.
+        // The visuals start from the microphone's actual state, kept in isRealtimeOn.
         bool initialMicState = ScriptManager.LivekitController?.IsMicrophonePublished ?? false;
+        isRealtimeOn = initialMicState;
         SetRealtimeVisuals(isRealtimeOn);
 
         // Starts in the idle layout: send shown, stop hidden, input editable.
