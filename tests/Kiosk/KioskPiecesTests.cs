@@ -94,6 +94,13 @@ public class KioskPiecesTests : HostTest
         Click("Help/CloseButton");
         RunFor(1.2f);
         Assert.False(IsShown("Help"));
+        Click("Settings/HelpButton");
+        RunFor(1.2f);
+        Click("Help/CloseButton");
+        RunFor(0.3f);
+        Click("Settings/HelpButton");                    // shown again while it fades out: stays
+        RunFor(1.2f);
+        Assert.Equal((true, 1f), (IsShown("Help"), Get<CanvasGroup>("Help").alpha));
 
         Click("Settings/InfoButton");
         RunFor(1.2f);
@@ -102,6 +109,13 @@ public class KioskPiecesTests : HostTest
         Click("Settings/InfoButton");
         RunFor(1.2f);
         Assert.False(IsShown("Settings/InfoPanel"));
+        Click("Settings/InfoButton");
+        RunFor(1.2f);
+        Click("Settings/InfoButton");
+        RunFor(0.3f);
+        Click("Settings/InfoButton");                    // toggled again while it fades out: comes back
+        RunFor(1.2f);
+        Assert.Equal((true, 1f), (IsShown("Settings/InfoPanel"), Get<CanvasGroup>("Settings/InfoPanel").alpha));
     }
 
     [Fact]
@@ -156,6 +170,15 @@ public class KioskPiecesTests : HostTest
         Command("mouse 1700 540");                       // elsewhere: closes
         RunFor(0.1f);
         Assert.False(IsShown("ChatOverlay/ChatPanel") || IsShown("ChatOverlay/InputPanel"));
+
+        var chat = Get<ChatUIController>("ChatOverlay");
+        chat.ForceOpen();
+        chat.ForceOpen();                                // already open: stays open
+        Assert.True(IsShown("ChatOverlay/ChatPanel"));
+        Engine.MouseAttached = false;                    // a touch-only device
+        Command("tap 1700 540");
+        RunFor(0.1f);
+        Assert.DoesNotContain(Logs, l => l.type == LogType.Exception);
     }
 
     [Fact]
