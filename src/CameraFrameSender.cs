@@ -362,20 +362,11 @@ public class CameraFrameSender : MonoBehaviour
         // Rotation
         debugRawImage.transform.localEulerAngles = new Vector3(0f, 0f, -rotationAngle);
 
-        // Mirroring / flipping via UV rect
-        if (rotationAngle == 90 || rotationAngle == 270)
-        {
-            debugRawImage.uvRect = mirrored
-                ? new Rect(0f, 1f, 1f, -1f)
-                : new Rect(0f, 0f, 1f, 1f);
-        }
-        else
-        {
-            // A vertically mirrored feed is flipped vertically in the texture, whatever the rotation.
-            debugRawImage.uvRect = mirrored
-                ? new Rect(0f, 1f, 1f, -1f)
-                : new Rect(0f, 0f, 1f, 1f);
-        }
+        // Mirroring / flipping via UV rect: a vertically mirrored feed is flipped vertically in
+        // the texture, whatever the rotation (as CameraManager's preview does).
+        debugRawImage.uvRect = mirrored
+            ? new Rect(0f, 1f, 1f, -1f)
+            : new Rect(0f, 0f, 1f, 1f);
     }
 
     #endregion
