@@ -91,15 +91,15 @@ namespace Telbenix.Client
                 // takes the newest entry, or null when the list is empty.
                 versions.versions.Sort((a, b) => CompareVersion(a.version, b.version));
 
-                var lastestVersion = versions.versions.LastOrDefault();
-                if (lastestVersion == null)
+                var latestVersion = versions.versions.LastOrDefault();
+                if (latestVersion == null)
                 {
                     return;
                 }
 
                 // The update prompt appears only when the running version is strictly lower. A
                 // local build that is ahead of the manifest is treated as up to date.
-                if (CompareVersion(Application.version, lastestVersion.version) >= 0)
+                if (CompareVersion(Application.version, latestVersion.version) >= 0)
                 {
                     await _clientCircleProgressMainSceneViewObject.Hide(cancellationToken);
                     return;
@@ -116,7 +116,7 @@ namespace Telbenix.Client
                     // The chosen manifest entry is passed as Base64 of its UTF-8 JSON, so quotes
                     // and spaces in it survive as a single command-line argument.
                     var patcherFullPath = Path.GetFullPath(PATCHER);
-                    var jsonData = JsonConvert.SerializeObject(lastestVersion);
+                    var jsonData = JsonConvert.SerializeObject(latestVersion);
                     var base64Data = Convert.ToBase64String(Encoding.UTF8.GetBytes(jsonData));
 
                     // Any already running patcher with the same file name is killed first so that

@@ -33,7 +33,7 @@ namespace Telbenix.Client
         {
             // This lambda is added on every Show and never removed, so repeated Show calls stack
             // handlers.
-            users.OnSelectecd += (_selectedUserItem, _isSelected) =>
+            users.OnSelected += (_selectedUserItem, _isSelected) =>
             {
                 if (_isSelected)
                 {

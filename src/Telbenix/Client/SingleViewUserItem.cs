@@ -28,7 +28,7 @@ namespace Telbenix.Client
     private string _userId = string.Empty;
     private string _name = string.Empty;
 
-    public Action<SingleViewUserItem, bool> OnSelectecd;
+    public Action<SingleViewUserItem, bool> OnSelected;
 
     public DateTime JoinedAt => _joinedAt;
 
@@ -45,18 +45,18 @@ namespace Telbenix.Client
       get => _selectedImg.gameObject.activeSelf;
       set
       {
-        // Raises OnSelectecd only on an actual change, so assigning the current value again fires
+        // Raises OnSelected only on an actual change, so assigning the current value again fires
         // no event.
         if (value && !Selected || !value && Selected)
         {
           _selectedImg.gameObject.SetActive(value);
-          OnSelectecd?.Invoke(this,value);
+          OnSelected?.Invoke(this,value);
         }
       }
     }
 
     /// <summary>
-    /// Changes the highlight without raising OnSelectecd, so the list can clear other tiles without
+    /// Changes the highlight without raising OnSelected, so the list can clear other tiles without
     /// re-entering its own handler.
     /// </summary>
     public void SetSelectWithoutEvent(bool isSelected) { _selectedImg.gameObject.SetActive(isSelected); }

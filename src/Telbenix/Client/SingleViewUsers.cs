@@ -26,7 +26,7 @@ namespace Telbenix.Client
 
     private readonly List<SingleViewUserItem> _userItems = new List<SingleViewUserItem>();
 
-    public System.Action<SingleViewUserItem,bool> OnSelectecd;
+    public System.Action<SingleViewUserItem,bool> OnSelected;
 
     /// <summary>
     /// Rebuilds the tiles from the users the service already holds, replaying the same events in
@@ -70,7 +70,7 @@ namespace Telbenix.Client
     public void Clear()
     {
       // Drops outside subscribers before the tiles are destroyed.
-      OnSelectecd = null;
+      OnSelected = null;
       RemoveUserItems();
     }
 
@@ -80,7 +80,7 @@ namespace Telbenix.Client
       // Instantiate alone does not run VContainer injection.
       var newUserItem = Instantiate(_userItemPrefab.gameObject, _userScrollRect.content).GetComponent<SingleViewUserItem>();
       _objectResolver.Inject(newUserItem);
-      newUserItem.OnSelectecd += (_selectedItem,_isSelected)=>
+      newUserItem.OnSelected += (_selectedItem,_isSelected)=>
       {
         if (_isSelected)
         {
@@ -91,7 +91,7 @@ namespace Telbenix.Client
           _selectedItem.gameObject.SetActive(true);
           // Invoked without a null check, so a subscriber must be set before any tile can become
           // selected.
-          OnSelectecd(_selectedItem,true);
+          OnSelected(_selectedItem,true);
         }
         else
         {
@@ -99,7 +99,7 @@ namespace Telbenix.Client
           var selectedIndex = _userItems.FindIndex(_userItem => _userItem == _selectedItem);
           if (selectedIndex is -1)
           {
-            OnSelectecd?.Invoke(_selectedItem, false);
+            OnSelected?.Invoke(_selectedItem, false);
             return;
           }
           
@@ -116,7 +116,7 @@ namespace Telbenix.Client
           // No neighbour is left to take the selection, so the deselect is reported.
           else
           {
-            OnSelectecd?.Invoke(_selectedItem, false);
+            OnSelected?.Invoke(_selectedItem, false);
           }
         }
       };

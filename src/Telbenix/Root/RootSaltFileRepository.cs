@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Telbenix.Root {
   public sealed class RootSaltFileRepository : RootRepositoryBase, IRootSaltRepository {
     private const string SALT_FILE_PATH = "data/";
-    private const string SALT_FILE_FILE_NAME = "{0}.dat";
+    private const string SALT_FILE_NAME = "{0}.dat";
 
     /// <summary>
     /// Returns the stored salt, or creates and writes a new one if the file is missing or empty.
@@ -44,7 +44,7 @@ namespace Telbenix.Root {
 
     private string GetFullPath(string key) {
       // The key becomes the file name; for example "sd_s" maps to data/sd_s.dat.
-      return Path.Combine(Application.persistentDataPath, SALT_FILE_PATH, string.Format(SALT_FILE_FILE_NAME, key));
+      return Path.Combine(Application.persistentDataPath, SALT_FILE_PATH, string.Format(SALT_FILE_NAME, key));
     }
 
     private void CreateDirectory() {
