@@ -43,7 +43,7 @@ namespace Telbenix.Core
                 for (var index = childScopeInstallerList.Count - 1; index >= 0; index--)
                 {
                     var childScopeInstaller = childScopeInstallerList[index];
-                    childScopeInstaller.RegisterDisposeCallbackInSceneScope(childScopeContainerBuilder);
+                    childScopeInstaller.RegisterDisposeCallbackInChildScope(childScopeContainerBuilder);
                 }
                 
                 // Dispose

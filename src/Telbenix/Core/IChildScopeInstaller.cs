@@ -9,6 +9,6 @@ namespace Telbenix.Core
     {
         void InstallBindingsInChildScope(IContainerBuilder childScopeContainerBuilder);
 
-        void RegisterDisposeCallbackInSceneScope(IContainerBuilder childScopeContainerBuilder);
+        void RegisterDisposeCallbackInChildScope(IContainerBuilder childScopeContainerBuilder);
     }
 }

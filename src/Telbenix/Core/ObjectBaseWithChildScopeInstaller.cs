@@ -17,7 +17,7 @@ namespace Telbenix.Core
             childScopeContainerBuilder.RegisterInstance(this, GetType()).As<IInitializable>().As<IStartable>();
         }
 
-        void IChildScopeInstaller.RegisterDisposeCallbackInSceneScope(IContainerBuilder childScopeContainerBuilder)
+        void IChildScopeInstaller.RegisterDisposeCallbackInChildScope(IContainerBuilder childScopeContainerBuilder)
         {
             childScopeContainerBuilder.RegisterDisposeCallback(_ =>
             {
