@@ -126,12 +126,11 @@ namespace Telbenix.Client {
                     _rootConnectedServerRepository.SetClassCode(savedData.offlineInfo.classCode);
                 }
 
-                // Despite the name, this is a completion source. It receives the join result from
-                // the callback, or false if the join call throws.
-                var liveKitCTS = new UniTaskCompletionSource<bool>();
+                // Receives the join result from the callback, or false if the join call throws.
+                var joinCompletionSource = new UniTaskCompletionSource<bool>();
                 // The delay is awaited together with the join, so the progress circle shows for at
                 // least one second even when the join finishes sooner.
-                var minimumWaitCTS = UniTask.Delay(TimeSpan.FromSeconds(1f), cancellationToken: currentSequenceCTS.Token);
+                var minimumWait = UniTask.Delay(TimeSpan.FromSeconds(1f), cancellationToken: currentSequenceCTS.Token);
 
                 try {
                     // Event subscriptions are made before JoinToRoom, so joins and tracks raised
@@ -163,19 +162,19 @@ namespace Telbenix.Client {
                             { "deviceModel", "windows" },
                             { "role", "viewer" },
                         },
-                        (_isSuccess) => liveKitCTS.TrySetResult(_isSuccess), 
+                        (_isSuccess) => joinCompletionSource.TrySetResult(_isSuccess), 
                         currentSequenceCTS.Token);
                 } catch (Exception _e) {
                     // A join exception is turned into a false result. It then surfaces as the
                     // exception below, after the minimum wait has passed.
                     Debug.LogError(_e);
-                    liveKitCTS.TrySetResult(false);
+                    joinCompletionSource.TrySetResult(false);
                 }
 
-                await UniTask.WhenAll(liveKitCTS.Task, minimumWaitCTS);
+                await UniTask.WhenAll(joinCompletionSource.Task, minimumWait);
 
                 // Safe to read synchronously because WhenAll has already completed this task.
-                if (!liveKitCTS.Task.GetAwaiter().GetResult()) {
+                if (!joinCompletionSource.Task.GetAwaiter().GetResult()) {
                     throw new Exception("failed to connect to media server");
                 }
 

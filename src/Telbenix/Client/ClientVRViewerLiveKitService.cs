@@ -21,17 +21,17 @@ namespace Telbenix.Client
         private readonly R3.Subject<LiveKit.Proto.ConnectionState> _onConnectionStateChanged = new();
         public R3.Observable<LiveKit.Proto.ConnectionState> OnConnectionStateChanged => _onConnectionStateChanged;
 
-        private readonly R3.Subject<(RemoteUser participant, bool rejoin)> _onUserJoined = new();
-        public R3.Observable<(RemoteUser participant, bool rejoin)> OnUserJoined => _onUserJoined;
+        private readonly R3.Subject<(RemoteUser remoteUser, bool rejoin)> _onUserJoined = new();
+        public R3.Observable<(RemoteUser remoteUser, bool rejoin)> OnUserJoined => _onUserJoined;
 
-        private readonly R3.Subject<(RemoteUser participant, bool left)> _onUserLeft = new();
-        public R3.Observable<(RemoteUser participant, bool left)> OnUserLeft => _onUserLeft;
+        private readonly R3.Subject<(RemoteUser remoteUser, bool destroyed)> _onUserLeft = new();
+        public R3.Observable<(RemoteUser remoteUser, bool destroyed)> OnUserLeft => _onUserLeft;
 
         private readonly R3.Subject<RemoteUser> _onVideoTrackSubscribed = new();
         public R3.Observable<RemoteUser> OnVideoTrackSubscribed => _onVideoTrackSubscribed;
 
-        private readonly R3.Subject<(RemoteUser participant, UnityEngine.Texture texture)> _onVideoTrackTextureReceived = new();
-        public R3.Observable<(RemoteUser participant, UnityEngine.Texture texture)> OnVideoTrackTextureReceived => _onVideoTrackTextureReceived;
+        private readonly R3.Subject<(RemoteUser remoteUser, UnityEngine.Texture texture)> _onVideoTrackTextureReceived = new();
+        public R3.Observable<(RemoteUser remoteUser, UnityEngine.Texture texture)> OnVideoTrackTextureReceived => _onVideoTrackTextureReceived;
 
         private readonly Subject<RemoteUser> _onVideoTrackUnsubscribed = new();
         public R3.Observable<RemoteUser> OnVideoTrackUnsubscribed => _onVideoTrackUnsubscribed;
@@ -79,7 +79,7 @@ namespace Telbenix.Client
             CancellationToken cancellationToken = default
         )
         {
-            using var _linkedCT = CancellationTokenSource.CreateLinkedTokenSource(RunCT, cancellationToken);
+            using var _linkedCTS = CancellationTokenSource.CreateLinkedTokenSource(RunCT, cancellationToken);
 
             try
             {
@@ -225,7 +225,7 @@ namespace Telbenix.Client
                     JoinRetries = 10
                 });
                 
-                await UniTask.WaitUntil(() => _connectInstruction.IsDone, cancellationToken: _linkedCT.Token).Timeout(TimeSpan.FromSeconds(10));
+                await UniTask.WaitUntil(() => _connectInstruction.IsDone, cancellationToken: _linkedCTS.Token).Timeout(TimeSpan.FromSeconds(10));
 
                 if (_connectInstruction.IsError)
                 {

@@ -311,11 +311,11 @@ namespace Telbenix.Client
             _userScreenRawImage.color = Color.clear;
         }
 
-        public void OnAudioTrackSubscribed(ClientVRViewerLiveKitService.RemoteUser a)
+        public void OnAudioTrackSubscribed(ClientVRViewerLiveKitService.RemoteUser remoteUser)
         {
         }
 
-        public void OnAudioTrackUnsubscribed(ClientVRViewerLiveKitService.RemoteUser a)
+        public void OnAudioTrackUnsubscribed(ClientVRViewerLiveKitService.RemoteUser remoteUser)
         {
         }
 

@@ -94,7 +94,7 @@ namespace Telbenix.Client
       Selected = !remoteUser_isDestroyed.IsDestroyed && Selected;
     }
 
-    public void OnVideoTrackSubscribed(RemoteUser a)
+    public void OnVideoTrackSubscribed(RemoteUser remoteUser)
     {
       _unpublishedImg.gameObject.SetActive(false);
       _leavedImg.gameObject.SetActive(false);
@@ -118,7 +118,7 @@ namespace Telbenix.Client
       }
     }
 
-    public void OnVideoTrackUnsubscribed(RemoteUser a)
+    public void OnVideoTrackUnsubscribed(RemoteUser remoteUser)
     {
       _unpublishedImg.gameObject.SetActive(true);
       _leavedImg.gameObject.SetActive(false);
@@ -126,9 +126,9 @@ namespace Telbenix.Client
       _subscribedUserScreenRawImg.color = Color.clear;
     }
 
-    public void OnAudioTrackSubscribed(RemoteUser a) { }
+    public void OnAudioTrackSubscribed(RemoteUser remoteUser) { }
 
-    public void OnAudioTrackUnsubscribed(RemoteUser a) { }
+    public void OnAudioTrackUnsubscribed(RemoteUser remoteUser) { }
 
     /// <summary>
     /// Maps the frame rotation to a UV rect; a negative width or height mirrors the image on that
