@@ -28,8 +28,7 @@ namespace Telbenix.Client
             var jsonData = JsonConvert.SerializeObject(requestBodyData);
             var postData = Encoding.UTF8.GetBytes(jsonData);
 
-            var request = new UnityWebRequest(ClientBackendInfo.hostAddress + "cert/app/GetAppAccessInfo", "POST");
-            using var _ = request;
+            using var request = new UnityWebRequest(ClientBackendInfo.hostAddress + "cert/app/GetAppAccessInfo", "POST");
 
             request.uploadHandler = new UploadHandlerRaw(postData);
             request.downloadHandler = new DownloadHandlerBuffer();

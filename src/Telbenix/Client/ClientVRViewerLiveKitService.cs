@@ -151,14 +151,13 @@ namespace Telbenix.Client
                         var _foundRemoteUser = _remoteUsers.FirstOrDefault(_remoteUser => string.Equals(_remoteUser.Id, _participant?.Identity));
                         if (null == _foundRemoteUser && null != _participant)
                         {
-                            var _remoteParticipant = _participant as RemoteParticipant;
                             // A participant without a role is kept, as on the join and audio paths.
-                            _remoteParticipant.Attributes.TryGetValue("role", out var _roleValue);
+                            _participant.Attributes.TryGetValue("role", out var _roleValue);
                             if (!string.Equals(_roleValue, "teacher", StringComparison.OrdinalIgnoreCase)
                                 && !string.Equals(_roleValue, "viewer", StringComparison.OrdinalIgnoreCase))
                             {
                                 _foundRemoteUser = new RemoteUser(this);
-                                _foundRemoteUser.SetParticipant(_remoteParticipant);
+                                _foundRemoteUser.SetParticipant(_participant);
                                 _remoteUsers.Add(_foundRemoteUser);
                                 SortRemoteUsers();
                                 _onUserJoined.OnNext((_foundRemoteUser, false));
@@ -177,9 +176,8 @@ namespace Telbenix.Client
                         if (null == _foundRemoteUser && null != _participant
                             && !(_participant.Attributes.TryGetValue("role", out var _roleValue) && (string.Equals(_roleValue, "teacher", StringComparison.OrdinalIgnoreCase) || string.Equals(_roleValue, "viewer", StringComparison.OrdinalIgnoreCase))))
                         {
-                            var _remoteParticipant = _participant as RemoteParticipant;
                             _foundRemoteUser = new RemoteUser(this);
-                            _foundRemoteUser.SetParticipant(_remoteParticipant);
+                            _foundRemoteUser.SetParticipant(_participant);
                             _remoteUsers.Add(_foundRemoteUser);
                             SortRemoteUsers();
                             _onUserJoined.OnNext((_foundRemoteUser, false));

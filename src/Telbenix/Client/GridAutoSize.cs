@@ -32,9 +32,8 @@ namespace Telbenix.Client
         private void Update()
         {
             var targetRegionRectTransform = _targetRegionRectTransform;
-            var fitType = _fitType;
 
-            switch (fitType)
+            switch (_fitType)
             {
                 case FitType.BY_WIDTH:
                 {

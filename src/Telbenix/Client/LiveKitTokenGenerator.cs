@@ -71,9 +71,7 @@ namespace Telbenix.Client
             var encodedPayload = Base64UrlEncode(Encoding.UTF8.GetBytes(payloadJson));
 
             var signature = CreateSignature(encodedHeader + "." + encodedPayload, secret);
-            var jwt = encodedHeader + "." + encodedPayload + "." + signature;
-
-            return jwt;
+            return encodedHeader + "." + encodedPayload + "." + signature;
         }
 
         private string CreateSignature(string data, string secret)

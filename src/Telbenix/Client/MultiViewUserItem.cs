@@ -245,7 +245,7 @@ namespace Telbenix.Client
                 // inside it.
                 _subscribedUserScreenAspectRatioFitter.aspectMode = string.Equals(remoteUser_texture.remoteUser.GetAttributeValue("deviceModel"), "quest", System.StringComparison.OrdinalIgnoreCase) ? AspectRatioFitter.AspectMode.EnvelopeParent : AspectRatioFitter.AspectMode.FitInParent;
                 // For example, a 1920x1080 texture gives a ratio of about 1.78.
-                _subscribedUserScreenAspectRatioFitter.aspectRatio = (float)_subscribedUserScreenRawImg.texture.width / (float)_subscribedUserScreenRawImg.texture.height;
+                _subscribedUserScreenAspectRatioFitter.aspectRatio = (float)_subscribedUserScreenRawImg.texture.width / _subscribedUserScreenRawImg.texture.height;
                 // A negative width or height in uvRect flips the image on that axis. With no frame
                 // yet, the 0° mapping is used, flipped on both axes.
                 _subscribedUserScreenRawImg.uvRect = remoteUser_texture.remoteUser.VideoFrame != null ? GetUvRect(remoteUser_texture.remoteUser.VideoFrame.Rotation) : new Rect(1, 1, -1, -1);

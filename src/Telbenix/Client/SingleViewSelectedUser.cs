@@ -186,7 +186,7 @@ namespace Telbenix.Client
                 // Quest devices envelope the parent; others fit inside it. The ratio is width over
                 // height.
                 _selectedUserScreenAspectRatioFitter.aspectMode = string.Equals(remoteUser_texture.remoteUser.GetAttributeValue("deviceModel"), "quest", System.StringComparison.OrdinalIgnoreCase) ? AspectRatioFitter.AspectMode.EnvelopeParent : AspectRatioFitter.AspectMode.FitInParent;
-                _selectedUserScreenAspectRatioFitter.aspectRatio = (float)_selectedUserScreenRawImage.texture.width / (float)_selectedUserScreenRawImage.texture.height;
+                _selectedUserScreenAspectRatioFitter.aspectRatio = (float)_selectedUserScreenRawImage.texture.width / _selectedUserScreenRawImage.texture.height;
                 // The flipped 0° mapping is used as a fallback when there is no frame.
                 _selectedUserScreenRawImage.uvRect = remoteUser_texture.remoteUser.VideoFrame != null ? GetUvRect(remoteUser_texture.remoteUser.VideoFrame.Rotation) : new Rect(1, 1, -1, -1);
             }

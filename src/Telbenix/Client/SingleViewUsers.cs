@@ -46,7 +46,7 @@ namespace Telbenix.Client
 
           if (remoteUser.VideoStream.Texture != null)
           {
-            OnVideoTrackTextureReceived((remoteUser, (Texture)remoteUser.VideoStream.Texture));
+            OnVideoTrackTextureReceived((remoteUser, remoteUser.VideoStream.Texture));
           }
         }
 

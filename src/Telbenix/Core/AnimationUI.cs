@@ -36,14 +36,14 @@ namespace Telbenix.Core
             {
                 if (isImmediately)
                 {
-                    state = _animancer.Play(clipTransition) as AnimancerState;
+                    state = _animancer.Play(clipTransition);
                     // A normalized time of 1 shows the final pose at once instead of animating
                     // toward it.
                     state!.NormalizedTime = 1f;
                 }
                 else
                 {
-                    state = _animancer.Play(clipTransition) as AnimancerState;
+                    state = _animancer.Play(clipTransition);
                 }
             }
 
