@@ -1,4 +1,4 @@
-// Issue 5: the viewer's lobby in its LiveKit room - joining as a viewer, the roster, the multi, single and
+// The viewer's lobby in its LiveKit room - joining as a viewer, the roster, the multi, single and
 // full views, sound and the top menu - run through the host's viewer scenes with stand-in participants
 // (`peer ...`); then the rules they rest on (role filter, sorting, grid columns, the join token, rotation).
 using System;

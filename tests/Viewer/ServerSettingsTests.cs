@@ -1,4 +1,4 @@
-// Issue 4: the viewer's version check, server settings (online and offline), class-code registration and
+// The viewer's version check, server settings (online and offline), class-code registration and
 // the way into the lobby, run through the host's viewer scenes against the backend stand-in; then the rules
 // they rest on (server info validity, port checks, the backend's result codes).
 using System;

@@ -1,4 +1,4 @@
-// The viewer's main scene and sub-scenes (issue 3): boot to the title through the splash, the auto-enter toggle,
+// The viewer's main scene and sub-scenes: boot to the title through the splash, the auto-enter toggle,
 // the quit dialog, entering without server info, toast and progress circle, and the rules they rest on
 // (view visual statuses, the sub-scene loop's hand-over, the message box result per button).
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// The viewer's root (issue 2): boot settings, the encrypted saved settings, the file log, the scopes'
+// The viewer's root: boot settings, the encrypted saved settings, the file log, the scopes'
 // teardown on quit, and the rules they rest on (SafeCompositeDisposable, Cryptography, the scope parent hand-over).
 using System;
 using System.Collections.Generic;

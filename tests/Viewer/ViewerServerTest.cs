@@ -1,4 +1,4 @@
-// Shared steps of the viewer's server and lobby tests (issues 4 and 5): the localized texts, the toast, the
+// Shared steps of the viewer's server and lobby tests: the localized texts, the toast, the
 // saved server info, and the way into the lobby through the title's Enter.
 using System.Linq;
 using TMPro;
