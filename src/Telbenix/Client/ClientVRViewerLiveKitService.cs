@@ -21,17 +21,17 @@ namespace Telbenix.Client
         private readonly R3.Subject<LiveKit.Proto.ConnectionState> _onConnectionStateChanged = new();
         public R3.Observable<LiveKit.Proto.ConnectionState> OnConnectionStateChanged => _onConnectionStateChanged;
 
-        private readonly R3.Subject<(RemoteUser participant, bool rejoin)> _onUserJoined = new();
-        public R3.Observable<(RemoteUser participant, bool rejoin)> OnUserJoined => _onUserJoined;
+        private readonly R3.Subject<(RemoteUser remoteUser, bool rejoin)> _onUserJoined = new();
+        public R3.Observable<(RemoteUser remoteUser, bool rejoin)> OnUserJoined => _onUserJoined;
 
-        private readonly R3.Subject<(RemoteUser participant, bool left)> _onUserLeft = new();
-        public R3.Observable<(RemoteUser participant, bool left)> OnUserLeft => _onUserLeft;
+        private readonly R3.Subject<(RemoteUser remoteUser, bool destroyed)> _onUserLeft = new();
+        public R3.Observable<(RemoteUser remoteUser, bool destroyed)> OnUserLeft => _onUserLeft;
 
         private readonly R3.Subject<RemoteUser> _onVideoTrackSubscribed = new();
         public R3.Observable<RemoteUser> OnVideoTrackSubscribed => _onVideoTrackSubscribed;
 
-        private readonly R3.Subject<(RemoteUser participant, UnityEngine.Texture texture)> _onVideoTrackTextureReceived = new();
-        public R3.Observable<(RemoteUser participant, UnityEngine.Texture texture)> OnVideoTrackTextureReceived => _onVideoTrackTextureReceived;
+        private readonly R3.Subject<(RemoteUser remoteUser, UnityEngine.Texture texture)> _onVideoTrackTextureReceived = new();
+        public R3.Observable<(RemoteUser remoteUser, UnityEngine.Texture texture)> OnVideoTrackTextureReceived => _onVideoTrackTextureReceived;
 
         private readonly Subject<RemoteUser> _onVideoTrackUnsubscribed = new();
         public R3.Observable<RemoteUser> OnVideoTrackUnsubscribed => _onVideoTrackUnsubscribed;
@@ -79,7 +79,7 @@ namespace Telbenix.Client
             CancellationToken cancellationToken = default
         )
         {
-            using var _linkedCT = CancellationTokenSource.CreateLinkedTokenSource(RunCT, cancellationToken);
+            using var _linkedCTS = CancellationTokenSource.CreateLinkedTokenSource(RunCT, cancellationToken);
 
             try
             {
@@ -151,14 +151,13 @@ namespace Telbenix.Client
                         var _foundRemoteUser = _remoteUsers.FirstOrDefault(_remoteUser => string.Equals(_remoteUser.Id, _participant?.Identity));
                         if (null == _foundRemoteUser && null != _participant)
                         {
-                            var _remoteParticipant = _participant as RemoteParticipant;
                             // A participant without a role is kept, as on the join and audio paths.
-                            _remoteParticipant.Attributes.TryGetValue("role", out var _roleValue);
+                            _participant.Attributes.TryGetValue("role", out var _roleValue);
                             if (!string.Equals(_roleValue, "teacher", StringComparison.OrdinalIgnoreCase)
                                 && !string.Equals(_roleValue, "viewer", StringComparison.OrdinalIgnoreCase))
                             {
                                 _foundRemoteUser = new RemoteUser(this);
-                                _foundRemoteUser.SetParticipant(_remoteParticipant);
+                                _foundRemoteUser.SetParticipant(_participant);
                                 _remoteUsers.Add(_foundRemoteUser);
                                 SortRemoteUsers();
                                 _onUserJoined.OnNext((_foundRemoteUser, false));
@@ -177,9 +176,8 @@ namespace Telbenix.Client
                         if (null == _foundRemoteUser && null != _participant
                             && !(_participant.Attributes.TryGetValue("role", out var _roleValue) && (string.Equals(_roleValue, "teacher", StringComparison.OrdinalIgnoreCase) || string.Equals(_roleValue, "viewer", StringComparison.OrdinalIgnoreCase))))
                         {
-                            var _remoteParticipant = _participant as RemoteParticipant;
                             _foundRemoteUser = new RemoteUser(this);
-                            _foundRemoteUser.SetParticipant(_remoteParticipant);
+                            _foundRemoteUser.SetParticipant(_participant);
                             _remoteUsers.Add(_foundRemoteUser);
                             SortRemoteUsers();
                             _onUserJoined.OnNext((_foundRemoteUser, false));
@@ -225,7 +223,7 @@ namespace Telbenix.Client
                     JoinRetries = 10
                 });
                 
-                await UniTask.WaitUntil(() => _connectInstruction.IsDone, cancellationToken: _linkedCT.Token).Timeout(TimeSpan.FromSeconds(10));
+                await UniTask.WaitUntil(() => _connectInstruction.IsDone, cancellationToken: _linkedCTS.Token).Timeout(TimeSpan.FromSeconds(10));
 
                 if (_connectInstruction.IsError)
                 {

@@ -28,7 +28,7 @@ namespace Telbenix.Client
     private string _userId = string.Empty;
     private string _name = string.Empty;
 
-    public Action<SingleViewUserItem, bool> OnSelectecd;
+    public Action<SingleViewUserItem, bool> OnSelected;
 
     public DateTime JoinedAt => _joinedAt;
 
@@ -45,18 +45,18 @@ namespace Telbenix.Client
       get => _selectedImg.gameObject.activeSelf;
       set
       {
-        // Raises OnSelectecd only on an actual change, so assigning the current value again fires
+        // Raises OnSelected only on an actual change, so assigning the current value again fires
         // no event.
         if (value && !Selected || !value && Selected)
         {
           _selectedImg.gameObject.SetActive(value);
-          OnSelectecd?.Invoke(this,value);
+          OnSelected?.Invoke(this,value);
         }
       }
     }
 
     /// <summary>
-    /// Changes the highlight without raising OnSelectecd, so the list can clear other tiles without
+    /// Changes the highlight without raising OnSelected, so the list can clear other tiles without
     /// re-entering its own handler.
     /// </summary>
     public void SetSelectWithoutEvent(bool isSelected) { _selectedImg.gameObject.SetActive(isSelected); }
@@ -94,7 +94,7 @@ namespace Telbenix.Client
       Selected = !remoteUser_isDestroyed.IsDestroyed && Selected;
     }
 
-    public void OnVideoTrackSubscribed(RemoteUser a)
+    public void OnVideoTrackSubscribed(RemoteUser remoteUser)
     {
       _unpublishedImg.gameObject.SetActive(false);
       _leavedImg.gameObject.SetActive(false);
@@ -118,7 +118,7 @@ namespace Telbenix.Client
       }
     }
 
-    public void OnVideoTrackUnsubscribed(RemoteUser a)
+    public void OnVideoTrackUnsubscribed(RemoteUser remoteUser)
     {
       _unpublishedImg.gameObject.SetActive(true);
       _leavedImg.gameObject.SetActive(false);
@@ -126,9 +126,9 @@ namespace Telbenix.Client
       _subscribedUserScreenRawImg.color = Color.clear;
     }
 
-    public void OnAudioTrackSubscribed(RemoteUser a) { }
+    public void OnAudioTrackSubscribed(RemoteUser remoteUser) { }
 
-    public void OnAudioTrackUnsubscribed(RemoteUser a) { }
+    public void OnAudioTrackUnsubscribed(RemoteUser remoteUser) { }
 
     /// <summary>
     /// Maps the frame rotation to a UV rect; a negative width or height mirrors the image on that
