@@ -323,11 +323,11 @@ public class AndroidAudioOutputController : MonoBehaviour
             Utils.CustomLogger.Log(this, $"Error setting: {selectedDevice.displayName}");
             // On failure the dropdown is moved back to the last confirmed id, then the default,
             // then index 0, without raising another change event.
-            int currementIndex = _availableOutputDevices.FindIndex(d => d.id == _currentSelectedDeviceId);
-            if(currementIndex < 0) currementIndex = _availableOutputDevices.FindIndex(d => d.id == 0); 
-            if(currementIndex < 0) currementIndex = 0;
-            if (outputDeviceDropdown.value != currementIndex) {
-                 outputDeviceDropdown.SetValueWithoutNotify(currementIndex);
+            int currentIndex = _availableOutputDevices.FindIndex(d => d.id == _currentSelectedDeviceId);
+            if(currentIndex < 0) currentIndex = _availableOutputDevices.FindIndex(d => d.id == 0); 
+            if(currentIndex < 0) currentIndex = 0;
+            if (outputDeviceDropdown.value != currentIndex) {
+                 outputDeviceDropdown.SetValueWithoutNotify(currentIndex);
             }
         }
     }

@@ -683,9 +683,9 @@ public class AndroidMicrophoneController : MonoBehaviour
                 // Re-set activity context for the plugin after resume, if needed by plugin logic.
                 // The InitializePlugin itself now calls receiveUnityActivity.
                 // However, for existing instances on resume, it might be good to re-register for safety.
-                using (AndroidJavaClass pluginTest = new AndroidJavaClass(PLUGIN_NAME))
+                using (AndroidJavaClass staticPluginClass = new AndroidJavaClass(PLUGIN_NAME))
                 {
-                    pluginTest.CallStatic("receiveUnityActivity", _unityActivity);
+                    staticPluginClass.CallStatic("receiveUnityActivity", _unityActivity);
                 }
 
                 Debug.Log("[AndroidMicrophoneController] Restarting device change listening (resume).");

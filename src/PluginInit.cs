@@ -604,10 +604,10 @@ public class PluginInit : MonoBehaviour
         }
 
         // Clear the float queue
-        float[] dream;
+        float[] drained;
         // The queue is drained after the plugin stop call, so chunks already pulled in just before
         // the stop do not linger into the next stream.
-        while (_csharpAudioFloatQueue.TryDequeue(out dream)) { /* Drain queue */ }
+        while (_csharpAudioFloatQueue.TryDequeue(out drained)) { /* Drain queue */ }
         _pendingLeftoverSamples = null;
 
         // _currentSelectedPluginDeviceName is kept; UI handlers decide whether to clear it.
