@@ -59,8 +59,7 @@ public class LiveKitNativePlatform : BaseLiveKitPlatform
                 CustomLogger.LogError(_coroutineRunner, "Room instance is null, cannot connect.", _loggerColor);
             yield break;
         }
-        var connectOptions = new RoomOptions();
-        var connect = _room.Connect(url, token, connectOptions);
+        var connect = _room.Connect(url, token, new RoomOptions());
         yield return connect;
         if (connect.IsError) yield break;
         // Runs only after Connect has succeeded. It needs a NativeMicrophoneModule in the scene, or
@@ -185,8 +184,7 @@ public class LiveKitNativePlatform : BaseLiveKitPlatform
             // Needs a GameObject tagged "Character" with a uLipSyncBlendShape component, or the
             // listener hookup below throws.
             var character = GameObject.FindGameObjectWithTag("Character");
-            var profile = Resources.Load<uLipSync.Profile>("LipSyncProfile/uLipSync-Profile-Agent");
-            lipSync.profile = profile;
+            lipSync.profile = Resources.Load<uLipSync.Profile>("LipSyncProfile/uLipSync-Profile-Agent");
             lipSync.onLipSyncUpdate.AddListener(character.GetComponent<uLipSyncBlendShape>().OnLipSyncUpdate);
             // Indexer assignment replaces the map entry if a Sid comes in again.
             _remoteAudioObjects[track.Sid] = audioObject;

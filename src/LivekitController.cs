@@ -238,8 +238,7 @@ public class LivekitController : MonoBehaviour
             // Lerp with t = deltaTime * 5 smooths the bar instead of jumping. At 60 fps t is about
             // 0.083, so each frame covers roughly 8% of the gap. If a frame takes longer than
             // 0.2s, t reaches 1 or more, Lerp clamps it, and the bar snaps to the target.
-            float volBar = Mathf.Lerp(microphoneVolumeBar.fillAmount, vol, Time.deltaTime * 5f);
-            microphoneVolumeBar.fillAmount = volBar;
+            microphoneVolumeBar.fillAmount = Mathf.Lerp(microphoneVolumeBar.fillAmount, vol, Time.deltaTime * 5f);
         }
     }
 
