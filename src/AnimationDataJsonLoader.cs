@@ -168,9 +168,7 @@ public class AnimationDataJsonLoader : MonoBehaviour
             ? $"{baseFolder}/{filepath}/{animationName}"
             : $"{baseFolder}/{filepath}/{subfolder}/{animationName}";
 
-        AnimationClip clip = Resources.Load<AnimationClip>(resourcePath);
-
-        return clip;
+        return Resources.Load<AnimationClip>(resourcePath);
     }
 
     public void CheckAllAnimations(string filePath, string bodySubfolder = "Body", string faceSubfolder = "Face", string vfxSubfolder = "VFX")

@@ -502,9 +502,7 @@ public class ChatSystem : MonoBehaviour
 
         // Now check if newSegment starts with that exact substring:
         // e.g. new partial = "So, you said that's not a Linux..."
-        bool startsWithOldUpToPunct = newSegment.StartsWith(oldBeforeLastPunct);
-
-        return startsWithOldUpToPunct;
+        return newSegment.StartsWith(oldBeforeLastPunct);
     }
     
     /// <summary>

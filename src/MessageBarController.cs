@@ -48,8 +48,7 @@ public class MessageBarController : MonoBehaviour
         }
 
         // The visuals start from the microphone's actual state, kept in isRealtimeOn.
-        bool initialMicState = ScriptManager.LivekitController?.IsMicrophonePublished ?? false;
-        isRealtimeOn = initialMicState;
+        isRealtimeOn = ScriptManager.LivekitController?.IsMicrophonePublished ?? false;
         SetRealtimeVisuals(isRealtimeOn);
 
         // Starts in the idle layout: send shown, stop hidden, input editable.
@@ -184,8 +183,7 @@ public class MessageBarController : MonoBehaviour
          }
          // The realtime toggle stays locked while a mic operation is pending, so a second toggle
          // cannot start before the first settles.
-         bool interactableRealtime = !isAgentActive && !_isRealtimeOperationPending;
-         realtimeBtn.interactable = interactableRealtime;
+         realtimeBtn.interactable = !isAgentActive && !_isRealtimeOperationPending;
     }
 
     // Sets visuals based on the passed boolean (assumed to be the actual state)
