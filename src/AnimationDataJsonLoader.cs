@@ -298,10 +298,10 @@ public class AnimationDataJsonLoader : MonoBehaviour
         }
 
         // Loop through each category in the dictionary
-        foreach (var category in animationDictionary)
+        foreach (var categoryKvp in animationDictionary)
         {
-            string categoryName = category.Key;
-            List<AnimationData> animations = category.Value;
+            string categoryName = categoryKvp.Key;
+            List<AnimationData> animations = categoryKvp.Value;
 
             // Iterate through each animation inside the category
             foreach (var animData in animations)

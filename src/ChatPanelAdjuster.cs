@@ -92,7 +92,7 @@ public class ChatPanelAdjuster : MonoBehaviour
 
         // Uses the physical size in inches, for example 1920x1200 at 240 dpi gives 8 by 5, which
         // fails the strict height-under-5 test.
-        bool isHighDPI = dpi > 0 && (width / dpi > 7) && (height / dpi > 4) && (height / dpi < 5);
+        bool isTabletPhysicalSize = dpi > 0 && (width / dpi > 7) && (height / dpi > 4) && (height / dpi < 5);
 
         // Common tablet resolutions (width x height)
         if ((width == 1536 && height == 2048) ||
@@ -111,6 +111,6 @@ public class ChatPanelAdjuster : MonoBehaviour
         }
 
         // Check aspect ratio and screen size for tablets
-        return width > 1200 && width <= 2000 && aspectRatio < 1.6f && isHighDPI;
+        return width > 1200 && width <= 2000 && aspectRatio < 1.6f && isTabletPhysicalSize;
     }
 }
