@@ -168,9 +168,7 @@ public class AnimationDataJsonLoader : MonoBehaviour
             ? $"{baseFolder}/{filepath}/{animationName}"
             : $"{baseFolder}/{filepath}/{subfolder}/{animationName}";
 
-        AnimationClip clip = Resources.Load<AnimationClip>(resourcePath);
-
-        return clip;
+        return Resources.Load<AnimationClip>(resourcePath);
     }
 
     public void CheckAllAnimations(string filePath, string bodySubfolder = "Body", string faceSubfolder = "Face", string vfxSubfolder = "VFX")
@@ -300,10 +298,10 @@ public class AnimationDataJsonLoader : MonoBehaviour
         }
 
         // Loop through each category in the dictionary
-        foreach (var category in animationDictionary)
+        foreach (var categoryKvp in animationDictionary)
         {
-            string categoryName = category.Key;
-            List<AnimationData> animations = category.Value;
+            string categoryName = categoryKvp.Key;
+            List<AnimationData> animations = categoryKvp.Value;
 
             // Iterate through each animation inside the category
             foreach (var animData in animations)
