@@ -40,13 +40,13 @@ public class FloorConnection: BaseConnection
             yield break;
         }
 
-        string wsUrl = tokenRes.Value?.token;
+        string token = tokenRes.Value?.token;
 
         livekitRoom = new Room();
         Debug.Log($"Connecting to Floor {floorId}...");
 
         // A missing url falls back to an empty string instead of null.
-        var connectInstruction = livekitRoom.Connect(tokenRes.Value.url ?? "", wsUrl, new RoomOptions());
+        var connectInstruction = livekitRoom.Connect(tokenRes.Value.url ?? "", token, new RoomOptions());
         yield return connectInstruction;
 
         if (connectInstruction.IsError)

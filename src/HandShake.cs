@@ -11,9 +11,9 @@ using UnityEngine;
 public abstract class HandShake : MonoBehaviour
 {
     public const int PING_INTERVAL_MS = 5000;
-    private float lastPingTime = 0f;
-    private int pingIntervalMs;
-    public int PingIntervalMs => pingIntervalMs;
+    private float timeSinceLastPingMs = 0f;
+    private int pingDelayMs;
+    public int PingDelayMs => pingDelayMs;
 
     public Action<int> OnPingUpdated;
 
@@ -45,10 +45,10 @@ public abstract class HandShake : MonoBehaviour
 
         // Accumulates frame time in milliseconds; the remainder over the interval is discarded on
         // reset, so the period drifts slightly later each cycle.
-        lastPingTime += Time.deltaTime * 1000f;
-        if (lastPingTime >= PING_INTERVAL_MS)
+        timeSinceLastPingMs += Time.deltaTime * 1000f;
+        if (timeSinceLastPingMs >= PING_INTERVAL_MS)
         {
-            lastPingTime = 0;
+            timeSinceLastPingMs = 0;
 
             var ping = new Metaverse.Ping
             {
@@ -68,8 +68,8 @@ public abstract class HandShake : MonoBehaviour
     /// </summary>
     void OnReceivePong(Room room, Pong msg)
     {
-        pingIntervalMs = (int)msg.DelayMs;
-        OnPingUpdated?.Invoke(pingIntervalMs);
+        pingDelayMs = (int)msg.DelayMs;
+        OnPingUpdated?.Invoke(pingDelayMs);
     }
 
 }

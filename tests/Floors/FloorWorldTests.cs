@@ -53,7 +53,7 @@ public class FloorWorldTests : FloorWorldTest
         Assert.InRange(CountLogs("Sent data of type='Ping'") - before, 2, 3);
         RunUntil(() => delays.Count >= 2);
         Assert.All(delays, d => Assert.True(d >= 0));
-        Assert.Equal(delays.Last(), FloorConnection.Instance.PingIntervalMs);
+        Assert.Equal(delays.Last(), FloorConnection.Instance.PingDelayMs);
     }
 
     [Fact]
