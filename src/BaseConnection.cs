@@ -37,7 +37,7 @@ public abstract class BaseConnection : HandShake
     /// Maps an envelope type string to its subscribers; several subscribers may share a type, and
     /// each gets its own drop check.
     /// </summary>
-    private Dictionary<string, List<MessageSubscriptionBase>> OnReceiveMessage = new Dictionary<string, List<MessageSubscriptionBase>>();
+    private Dictionary<string, List<MessageSubscriptionBase>> messageSubscriptions = new Dictionary<string, List<MessageSubscriptionBase>>();
 
     private AudioHelper audioHelper;
     private VideoHelper videoHelper;
@@ -79,12 +79,12 @@ public abstract class BaseConnection : HandShake
     /// </summary>
     public void SubscribeMessage<T>(string type, MessageSubscription<T> subscription) where T : IMessage<T>, new()
     {
-        if (!OnReceiveMessage.ContainsKey(type))
+        if (!messageSubscriptions.ContainsKey(type))
         {
-            OnReceiveMessage[type] = new List<MessageSubscriptionBase>();
+            messageSubscriptions[type] = new List<MessageSubscriptionBase>();
         }
 
-        OnReceiveMessage[type].Add(subscription);
+        messageSubscriptions[type].Add(subscription);
     }
 
     /// <summary>
@@ -93,12 +93,12 @@ public abstract class BaseConnection : HandShake
     /// </summary>
     public void UnsubscribeMessage<T>(string type, MessageSubscription<T> subscription) where T : IMessage<T>, new()
     {
-        if (!OnReceiveMessage.ContainsKey(type))
+        if (!messageSubscriptions.ContainsKey(type))
         {
             return;
         }
 
-        OnReceiveMessage[type].Remove(subscription);
+        messageSubscriptions[type].Remove(subscription);
     }
 
     /// <summary>Deserializes payload and invokes any callbacks subscribed to this message type.</summary>
@@ -116,7 +116,7 @@ public abstract class BaseConnection : HandShake
         // A payload that is not a valid Envelope throws here, and no subscriber sees it.
         var env = Envelope.Parser.ParseFrom(data);
 
-        if (!OnReceiveMessage.TryGetValue(env.Type, out var subscriptions))
+        if (!messageSubscriptions.TryGetValue(env.Type, out var subscriptions))
         {
             Debug.LogWarning($"GameConnection: No handler for message type='{env.Type}'");
             return;

@@ -17,25 +17,25 @@ public abstract class HandShake : MonoBehaviour
 
     public Action<int> OnPingUpdated;
 
-    MessageSubscription<Pong> OnPongMessage;
+    MessageSubscription<Pong> pongSubscription;
     private BaseConnection connection;
     private bool canPing = false;
     protected virtual void Awake()
     {
         connection = GetComponent<BaseConnection>();
 
-        OnPongMessage = new MessageSubscription<Pong>(OnReceivePong);
+        pongSubscription = new MessageSubscription<Pong>(OnReceivePong);
     }
 
     protected virtual void OnEnable()
     {
-        connection.SubscribeMessage("Pong", OnPongMessage);
+        connection.SubscribeMessage("Pong", pongSubscription);
         connection.OnConnected += OnConnected;
         connection.OnDisconnected += OnDisconnected;
     }
     protected virtual void OnDisable()
     {
-        connection.UnsubscribeMessage("Pong", OnPongMessage);
+        connection.UnsubscribeMessage("Pong", pongSubscription);
         connection.OnConnected -= OnConnected;
         connection.OnDisconnected -= OnDisconnected;
     }

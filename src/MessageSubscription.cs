@@ -14,14 +14,14 @@ public class MessageSubscription<T> : MessageSubscriptionBase where T : IMessage
     private readonly MessageParser<T> parser;
     private readonly Action<Room, T> callback;
 
-    private readonly Func<T, string> RealiabilityFunctionInternal;
+    private readonly Func<T, string> ReliabilityFunctionInternal;
     private readonly Dictionary<string, long> lastReceivedTimestamps = new();
 
-    public MessageSubscription(Action<Room, T> callback, Func<T, string> realiabilityTagFunction = null)
+    public MessageSubscription(Action<Room, T> callback, Func<T, string> reliabilityTagFunction = null)
     {
         this.callback = callback;
         parser = new MessageParser<T>(() => new T());
-        RealiabilityFunctionInternal = realiabilityTagFunction;
+        ReliabilityFunctionInternal = reliabilityTagFunction;
 
     }
     public override void Invoke(Room room, Envelope env)
@@ -36,12 +36,12 @@ public class MessageSubscription<T> : MessageSubscriptionBase where T : IMessage
     /// </summary>
     public override bool ShouldDropMessage(Envelope env)
     {
-        if (RealiabilityFunctionInternal == null) return false;
+        if (ReliabilityFunctionInternal == null) return false;
 
         // The payload is parsed here and parsed again in Invoke.
         T data = parser.ParseFrom(env.Payload);
 
-        string tag = RealiabilityFunctionInternal(data);
+        string tag = ReliabilityFunctionInternal(data);
         if (string.IsNullOrEmpty(tag)) return false;
 
         long timestamp = env.Timestamp;

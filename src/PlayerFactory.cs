@@ -17,18 +17,18 @@ public class PlayerFactory : MonoBehaviour
     [SerializeField] private LocalCharacter localPlayerPrefab;
     [SerializeField] private RemoteCharacter remotePlayerPrefab;
 
-    private MessageSubscription<PlayerState> OnPlayerMove;
-    private MessageSubscription<WorldState> OnReceiveWorldState;
+    private MessageSubscription<PlayerState> playerStateSubscription;
+    private MessageSubscription<WorldState> worldStateSubscription;
 
     private void Awake()
     {
         // Keyed by player id, so any PlayerState whose envelope timestamp is not newer than the
         // last recorded one for that player is dropped.
-        OnPlayerMove = new MessageSubscription<PlayerState>(
+        playerStateSubscription = new MessageSubscription<PlayerState>(
             OnReceivePlayerMove,
             (msg) => msg.Id
         );
-        OnReceiveWorldState = new MessageSubscription<WorldState>(OnWorldState);
+        worldStateSubscription = new MessageSubscription<WorldState>(OnWorldState);
     }
 
 #region "Event Binding"
@@ -40,8 +40,8 @@ public class PlayerFactory : MonoBehaviour
         FloorConnection.Instance.OnInitialRoomList += OnInitialRoomList;
 
 
-        FloorConnection.Instance.SubscribeMessage<PlayerState>("PlayerState", OnPlayerMove);
-        FloorConnection.Instance.SubscribeMessage<WorldState>("WorldState", OnReceiveWorldState);
+        FloorConnection.Instance.SubscribeMessage<PlayerState>("PlayerState", playerStateSubscription);
+        FloorConnection.Instance.SubscribeMessage<WorldState>("WorldState", worldStateSubscription);
     }
 
     /// <summary>
@@ -59,8 +59,8 @@ public class PlayerFactory : MonoBehaviour
         FloorConnection.Instance.OnInitialRoomList -= OnInitialRoomList;
 
 
-        FloorConnection.Instance.UnsubscribeMessage<PlayerState>("PlayerState",OnPlayerMove);
-        FloorConnection.Instance.UnsubscribeMessage<WorldState>("WorldState",OnReceiveWorldState);
+        FloorConnection.Instance.UnsubscribeMessage<PlayerState>("PlayerState",playerStateSubscription);
+        FloorConnection.Instance.UnsubscribeMessage<WorldState>("WorldState",worldStateSubscription);
     }
 #endregion
 
@@ -103,7 +103,7 @@ public class PlayerFactory : MonoBehaviour
 
         // Clears the staleness record so a player who rejoins is not filtered out by old
         // timestamps.
-        OnPlayerMove.DeleteTimestampForTag(participant.Identity);
+        playerStateSubscription.DeleteTimestampForTag(participant.Identity);
     }
 
     void OnReceivePlayerMove(Room room, PlayerState msg)
