@@ -24,9 +24,9 @@ public class AdminHelper : MonoBehaviour
     }
 
     /// <summary>Kicks a remote participant via backend API.</summary>
-    public void KickRemoteParticipant(string participant)
+    public void KickRemoteParticipant(string participantIdentity)
     {
-        if (participant == null)
+        if (participantIdentity == null)
         {
             return;
         }
@@ -50,7 +50,7 @@ public class AdminHelper : MonoBehaviour
         var dto = new RemoveParticipantDto
         {
             roomId = roomId,
-            userId = participant
+            userId = participantIdentity
         };
 
         StartCoroutine(RemoveParticipantRequest(dto));

@@ -89,9 +89,9 @@ public class Minimap : MonoBehaviour
 
 		Vector3 characterPosition = LocalCharacter.Instance.transform.position;
 
-		foreach (var kvp in minimapObjects)
+		foreach (var minimapObject in minimapObjects)
 		{
-			if (spawnedIcons.TryGetValue(kvp, out Image icon))
+			if (spawnedIcons.TryGetValue(minimapObject, out Image icon))
 			{
 				if (icon == null)
 				{
@@ -99,9 +99,9 @@ public class Minimap : MonoBehaviour
 				}
 
 				// Size is multiplied by zoom only for objects that opt in.
-				icon.rectTransform.sizeDelta = kvp.Size * (kvp.IsChangingSizeWithZoom ? zoomLevel : 1f);
+				icon.rectTransform.sizeDelta = minimapObject.Size * (minimapObject.IsChangingSizeWithZoom ? zoomLevel : 1f);
 
-				Vector3 distance = kvp.transform.position - characterPosition;
+				Vector3 distance = minimapObject.transform.position - characterPosition;
 
 				// The size terms cancel, so this is world offset times zoom: 10 units east at zoom
 				// 2 gives x = 20.
@@ -110,9 +110,9 @@ public class Minimap : MonoBehaviour
 					distance.z / minimapSize.y * zoomLevel * minimapSize.y
 				);
 
-				if (kvp.IsRotating)
+				if (minimapObject.IsRotating)
 				{
-					var rotation = kvp.transform.rotation;
+					var rotation = minimapObject.transform.rotation;
 					// World yaw becomes a counter-clockwise UI rotation, hence the negation.
 					icon.rectTransform.localRotation = Quaternion.Euler(0, 0, -rotation.eulerAngles.y);
 				}
@@ -125,7 +125,7 @@ public class Minimap : MonoBehaviour
 				float yRange = minimapSize.y / 2;
 
 				// If it needs to hide while on the edge, hide it when the scaled position reaches the min/max edge; otherwise keep it visible
-				if (kvp.HideWhenOnEdge && (Math.Abs(targetPos.x) >= xRange || Math.Abs(targetPos.y) >= yRange))
+				if (minimapObject.HideWhenOnEdge && (Math.Abs(targetPos.x) >= xRange || Math.Abs(targetPos.y) >= yRange))
 				{
 					icon.enabled = false;
 				}
