@@ -179,8 +179,8 @@ public abstract class BaseConnection : HandShake
 
         OnInitialRoomList?.Invoke(room.LocalParticipant, room.RemoteParticipants);
 
-        room.ParticipantConnected += participant => OnParticipantConnected?.Invoke(participant as RemoteParticipant);
-        room.ParticipantDisconnected += participant => OnParticipantDisconnected?.Invoke(participant as RemoteParticipant);
+        room.ParticipantConnected += participant => OnParticipantConnected?.Invoke(participant);
+        room.ParticipantDisconnected += participant => OnParticipantDisconnected?.Invoke(participant);
 
         room.TrackSubscribed += (remoteTrack, trackPublication, remoteParticipant) => OnTrackSubscribed?.Invoke(remoteTrack, trackPublication, remoteParticipant);
         room.TrackUnsubscribed += (remoteTrack, trackPublication, remoteParticipant) => OnTrackUnsubscribed?.Invoke(remoteTrack, trackPublication, remoteParticipant);
@@ -211,8 +211,8 @@ public abstract class BaseConnection : HandShake
     /// </summary>
     protected void UnbindEvents(Room room)
     {
-        room.ParticipantConnected -= participant => OnParticipantConnected?.Invoke(participant as RemoteParticipant);
-        room.ParticipantDisconnected -= participant => OnParticipantDisconnected?.Invoke(participant as RemoteParticipant);
+        room.ParticipantConnected -= participant => OnParticipantConnected?.Invoke(participant);
+        room.ParticipantDisconnected -= participant => OnParticipantDisconnected?.Invoke(participant);
 
         room.TrackSubscribed -= (remoteTrack, trackPublication, remoteParticipant) => OnTrackSubscribed?.Invoke(remoteTrack, trackPublication, remoteParticipant);
         room.TrackUnsubscribed -= (remoteTrack, trackPublication, remoteParticipant) => OnTrackUnsubscribed?.Invoke(remoteTrack, trackPublication, remoteParticipant);

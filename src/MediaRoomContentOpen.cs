@@ -54,9 +54,9 @@ public class MediaRoomContentOpen : BaseInteractable
 
 	private string GetCurrentRoomId()
 	{
-		// Mask -1 checks all layers and includes triggers, since room detectors are colliders; the
+		// The mask checks all layers and includes triggers, since room detectors are colliders; the
 		// first detector found wins.
-		Collider[] hitColliders = Physics.OverlapSphere(transform.position, mediaRoomDetectionRadius, -1, QueryTriggerInteraction.Collide);
+		Collider[] hitColliders = Physics.OverlapSphere(transform.position, mediaRoomDetectionRadius, Physics.AllLayers, QueryTriggerInteraction.Collide);
 
 		foreach (var hitCollider in hitColliders)
 		{
