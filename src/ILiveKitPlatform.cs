@@ -25,7 +25,7 @@ public interface ILiveKitPlatform
     /// <summary>
     /// Event fired when data is received from the room
     /// </summary>
-    event Action<string, byte[], object, object> DataReceived; // (identity, data, participant, kind)
+    event Action<string, byte[], object, object> DataReceived; // (topic, data, participant, kind)
     
     /// <summary>
     /// Event fired when a track is subscribed
