@@ -20,7 +20,7 @@ public abstract class BaseInteractable : MonoBehaviour
 	public bool IsInteracting => isInteracting;
 
 	/// <summary>
-	/// Called by the LocalInteractable when a valid interaction is initiated.
+	/// Called by the LocalInteractor when a valid interaction is initiated.
 	/// </summary>
 	public virtual void OnInteractionStart()
 	{
@@ -29,7 +29,7 @@ public abstract class BaseInteractable : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Called by the LocalInteractable when player starts trying to exit the interaction (by pressing E key).
+	/// Called by the LocalInteractor when player starts trying to exit the interaction (by pressing E key).
 	/// </summary>
 	/// <returns>Returns false if the interaction can't be exited at the moment, for example, if it's not active</returns>
 	public virtual bool OnInteractionEnd()
